@@ -1,0 +1,2 @@
+namespace ZalveRo.Services;
+public sealed record FlightRun(int Checked, int Problems, string Error);

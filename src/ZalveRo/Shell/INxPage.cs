@@ -1,0 +1,6 @@
+namespace ZalveRo.Ui;
+
+public interface INxPage
+{
+    void OnNavigatedTo();
+}

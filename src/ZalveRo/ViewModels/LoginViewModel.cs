@@ -1,0 +1,9 @@
+namespace ZalveRo.Views;
+
+public enum LoginMode
+{
+    Setup,
+    SignIn,
+    Unlock,
+    NewPassword
+}
