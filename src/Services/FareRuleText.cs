@@ -317,3 +317,61 @@ public static class FareRuleText
         return lines;
     }
 }
+
+/// <summary>One condition of the fare: "" not known, "Free", "Fee" (with its amount) or "Not allowed".</summary>
+public sealed class RuleCharge
+{
+    public string Mode { get; set; } = "";
+    public decimal Amount { get; set; }
+    /// <summary>The rules give more than one amount; <see cref="Amount"/> is the highest.</summary>
+    public bool Varies { get; set; }
+
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool Known => Mode is "Free" or "Fee" or "Not allowed";
+
+    public RuleCharge Copy() => new() { Mode = Mode, Amount = Amount, Varies = Varies };
+
+    public static RuleCharge No() => new() { Mode = "Not allowed" };
+    public static RuleCharge Free() => new() { Mode = "Free" };
+    public static RuleCharge Fee(decimal amount) => new() { Mode = "Fee", Amount = amount };
+}
+
+/// <summary>The change and refund conditions of a booking's fare, saved with the booking.</summary>
+public sealed class FareRules
+{
+    public string Text { get; set; } = "";
+    public RuleCharge ChangeBefore { get; set; } = new();
+    public RuleCharge ChangeAfter { get; set; } = new();
+    public RuleCharge RefundBefore { get; set; } = new();
+    public RuleCharge RefundAfter { get; set; } = new();
+    public RuleCharge NoShow { get; set; } = new();
+    public bool? TaxesRefundable { get; set; }
+    /// <summary>The currency of the amounts; "" is the agency's own.</summary>
+    public string Currency { get; set; } = "";
+    public string Notes { get; set; } = "";
+
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool IsEmpty => !new[] { ChangeBefore, ChangeAfter, RefundBefore, RefundAfter, NoShow }.Any(c => c.Known)
+                           && TaxesRefundable == null && Notes.Trim().Length == 0;
+
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool SameCurrency => Currency.Length == 0 || string.Equals(Currency, Fmt.Settings.Currency, StringComparison.OrdinalIgnoreCase);
+
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool NonRefundable => RefundBefore.Mode == "Not allowed";
+
+    public FareRules Copy() => new()
+    {
+        Text = Text, ChangeBefore = ChangeBefore.Copy(), ChangeAfter = ChangeAfter.Copy(),
+        RefundBefore = RefundBefore.Copy(), RefundAfter = RefundAfter.Copy(), NoShow = NoShow.Copy(),
+        TaxesRefundable = TaxesRefundable, Currency = Currency, Notes = Notes
+    };
+}
+
+/// <summary>What <see cref="FareRuleText.Read"/> found, with the checks shown beside it.</summary>
+public sealed class FareRuleResult
+{
+    public FareRules Rules { get; } = new();
+    public List<(string Level, string Text)> Checks { get; } = new();
+    public bool Found => !Rules.IsEmpty;
+}

@@ -330,3 +330,9 @@ public static class Reference
         new AirlineRef("NZ","Air New Zealand",         "086"),
     };
 }
+
+/// <summary>A built-in airport: IATA code, city, airport name, country code.</summary>
+public sealed record Place(string Code, string City, string Name, string Country);
+
+/// <summary>A built-in airline: IATA code, name, 3-digit ticket prefix ("" for low-cost carriers).</summary>
+public sealed record AirlineRef(string Code, string Name, string Prefix);

@@ -1,4 +1,3 @@
-using ZalveRo.Data;
 using ZalveRo.Models;
 
 namespace ZalveRo.Services;

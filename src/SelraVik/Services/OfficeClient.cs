@@ -163,6 +163,51 @@ public sealed class OfficeClient : IDisposable
 
     // ---------- Requests ----------
 
+    // One request, then its answer, on the one connection under the I/O lock. The envelope:
+    //   request  {"Id": n, "Op": op, "Token": token ("" before sign-in), "Data": data}
+    //   answer   {"Id": n, "Ok": true, "Data": result}
+    //        or  {"Id": n, "Ok": false, "Code": "auth" | "denied" | "conflict" | "invalid" | "server", "Error": message}
+    // Only OfficeException leaves here. A connection kept from before that fails is tried once
+    // more, but a write that may have reached the server is never sent twice.
+    JsonNode? Call(string op, JsonObject? data = null, bool write = false, int timeout = 60000)
+    {
+        var token = Token;
+        JsonObject answer;
+        lock (_io)
+        {
+            var request = new JsonObject { ["Id"] = ++_nextId, ["Op"] = op, ["Token"] = token, ["Data"] = data };
+            for (var attempt = 0; ; attempt++)
+            {
+                var fresh = _ssl == null;
+                if (fresh) Connect();
+                var sent = false;
+                try
+                {
+                    _ssl!.ReadTimeout = timeout;
+                    OfficeWire.Write(_ssl, request);
+                    sent = true;
+                    answer = OfficeWire.Read(_ssl) ?? throw new EndOfStreamException(L.T("The office server closed the connection."));
+                    break;
+                }
+                catch (Exception ex) when (ex is IOException or InvalidDataException or ObjectDisposedException or SocketException)
+                {
+                    Lost(ex.Message);
+                    if (!fresh && attempt == 0 && !(write && sent)) continue;
+                    throw new OfficeException("offline", L.F("The connection to the office server was lost: {0}", ex.Message));
+                }
+            }
+        }
+        if (OfficeWire.Bool(answer, "Ok")) return answer["Data"];
+        var code = OfficeWire.Str(answer, "Code");
+        var error = OfficeWire.Str(answer, "Error");
+        if (code == "auth" && token.Length > 0 && !_stopping)
+        {
+            Token = "";
+            SessionLost?.Invoke(error);
+        }
+        throw new OfficeException(code.Length > 0 ? code : "server", error.Length > 0 ? error : L.T("The office server could not do this."));
+    }
+
     public T? Get<T>(string op, JsonObject? data = null)
     {
         var a = Call(op, data);

@@ -408,3 +408,22 @@ public sealed class LicenseStatus
                 ? L.T("This change is not possible: the trial has ended. Enter a licence key in Settings › License.")
                 : L.T("This change is not possible: the licence has ended. Enter a licence key in Settings › License.");
 }
+
+/// <summary>One backup zip in a backup folder.</summary>
+public sealed class BackupInfo
+{
+    public string Path { get; set; } = "";
+    public DateTime CreatedLocal { get; set; }
+    public long Size { get; set; }
+}
+
+/// <summary>backup-info.json inside every backup zip.</summary>
+public sealed class BackupManifest
+{
+    public string Product { get; set; } = AppInfo.ProductName;
+    public string Version { get; set; } = AppInfo.Version;
+    public DateTime CreatedUtc { get; set; }
+    public string Computer { get; set; } = "";
+    public string Reason { get; set; } = "";
+    public int Files { get; set; }
+}

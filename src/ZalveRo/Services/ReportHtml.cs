@@ -143,7 +143,7 @@ public sealed class ReportHtml
 
     public int TableCount { get; private set; }
 
-    public ReportHtml Table(string[] headers, IEnumerable<string[]> rows, int maxRows = 500, string? csvTitle = null)
+    public ReportHtml Table(string[] headers, IEnumerable<string[]> rows, int limit = 500, string? csvTitle = null)
     {
         var list = rows.ToList();
         TableCount++;
@@ -157,7 +157,7 @@ public sealed class ReportHtml
             _body.Append("<th>").Append(E(L.T(h))).Append("</th>");
         }
         _body.Append("</tr></thead><tbody>");
-        foreach (var row in list.Take(maxRows))
+        foreach (var row in list.Take(limit))
         {
             _body.Append("<tr>");
             foreach (var cell in row)
@@ -167,9 +167,9 @@ public sealed class ReportHtml
             _body.Append("</tr>");
         }
         _body.Append("</tbody></table>");
-        if (list.Count > maxRows)
+        if (list.Count > limit)
         {
-            _body.Append("<p class=\"note\">").Append(E($"Showing {maxRows} of {list.Count} rows.")).Append("</p>");
+            _body.Append("<p class=\"note\">").Append(E($"Showing {limit} of {list.Count} rows.")).Append("</p>");
         }
 
         _csv.Append("\r\n");

@@ -3,7 +3,6 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
-using ZalveRo.Helpers;
 using static ZalveRo.Services.TravelDb;
 
 namespace ZalveRo.Services;

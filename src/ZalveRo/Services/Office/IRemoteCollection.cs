@@ -6,7 +6,7 @@ namespace ZalveRo.Services.Office;
 public interface IRemoteCollection
 {
     string Name { get; }
-    void ApplyRemote(IReadOnlyList<(string id, JsonObject? item, long rev)> changes);
+    void ApplyRemote(IReadOnlyList<(string Id, JsonObject? Record, long Rev)> changes);
 
     // The office has no records at all for this collection. Unlike ApplyRemote with an empty list,
     // which is the harmless "nothing new" answer.
