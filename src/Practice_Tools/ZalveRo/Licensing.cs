@@ -26,7 +26,7 @@ public static class LicenseFormat
     public const string Supplies = "ZentaLin Supplies";
     public const string Sim = "ZentaLin SIM";
     public const string Admin = "ZentaLin Admin";
-    public const string Travel = "ZentaLin Travel";
+    public const string Travel = "Lordanex-IT Travel";
 
     public static readonly string[] Products = { Fleet, Supplies, Sim, Admin, Travel };
 
