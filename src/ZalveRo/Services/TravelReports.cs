@@ -200,7 +200,7 @@ public static class TravelReports
         return warnings.Count > 0 ? ReportHtml.Warn(string.Join("; ", warnings)) : ReportHtml.Good("OK");
     }
 
-    public static string DefaultFolder => Path.Combine(TravelDocs.DocumentsRoot(), "ZentaLin Travel Reports");
+    public static string DefaultFolder => Path.Combine(TravelDocs.DocumentsRoot(), "Lordanex-IT Travel Reports");
 
     /// <summary>Save the report (and a CSV with the same title) to a folder; returns the report file.</summary>
     public static string Save(ReportHtml report, string title, string folder, bool csv)
