@@ -112,6 +112,9 @@ public static class FlightWatch
     /// <summary>The service.</summary>
     public const string Host = "aerodatabox.p.rapidapi.com";
 
+    /// <summary>Where the service answers: the real host unless a test or a run points it at another.</summary>
+    public static string ServiceUrl { get; set; } = Environment.GetEnvironmentVariable("LORDANEX_FLIGHT_STATUS_URL") ?? "https://" + Host;
+
     /// <summary>Units one check costs.</summary>
     public const int UnitsPerCheck = 2;
 
@@ -166,7 +169,7 @@ public static class FlightWatch
 
             try
             {
-                string url = "https://" + Host + "/flights/number/" + Uri.EscapeDataString(s.Airline + s.FlightNumber.TrimStart('0')) + "/" + s.Departure.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "?dateLocalRole=Departure";
+                string url = ServiceUrl + "/flights/number/" + Uri.EscapeDataString(s.Airline + s.FlightNumber.TrimStart('0')) + "/" + s.Departure.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "?dateLocalRole=Departure";
                 using (var req = new HttpRequestMessage(HttpMethod.Get, url))
                 {
                     req.Headers.Add("X-RapidAPI-Key", apiKey.Trim());
