@@ -58,17 +58,17 @@ public static class WhatsApp
 
     // ── messages the agent can send in one click ───────────────────────────────
 
-    private static string Lang => TravelDocs.Language ?? Fmt.Settings.DocumentLanguage;
+    internal static string Lang => TravelDocs.Language ?? Fmt.Settings.DocumentLanguage;
     private static string Day(DateTime d) => d.ToString("ddd dd MMM", System.Globalization.CultureInfo.InvariantCulture);
     private static string Hm(DateTime? d) => d?.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture) ?? "";
 
-    private static string Signature()
+    internal static string Signature()
     {
         var s = Fmt.Settings;
         return string.Join("\n", new[] { s.CompanyDisplay, s.CompanyPhone.Trim() }.Where(x => x.Length > 0));
     }
 
-    private static string Greeting(Booking b, bool ar)
+    internal static string Greeting(Booking b, bool ar)
     {
         // A company booking is booked against the firm, so the message greets the
         // contact person — writing "Dear Acme Trading LLC," reads as though the
