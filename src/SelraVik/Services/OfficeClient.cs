@@ -49,7 +49,7 @@ public sealed class OfficeClient : IDisposable
     DateTime _lastFailUtc = DateTime.MinValue;
     readonly Dictionary<string, string> _docVersions = new();
 
-    OfficeClient(OfficeConfig config) => Config = config;
+    internal OfficeClient(OfficeConfig config) => Config = config;
 
     public static void Register(IRemoteCollection c)
     {
@@ -203,6 +203,7 @@ public sealed class OfficeClient : IDisposable
         if (code == "auth" && token.Length > 0 && !_stopping)
         {
             Token = "";
+            User = null;
             SessionLost?.Invoke(error);
         }
         throw new OfficeException(code.Length > 0 ? code : "server", error.Length > 0 ? error : L.T("The office server could not do this."));

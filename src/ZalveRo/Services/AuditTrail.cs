@@ -36,21 +36,41 @@ public static class AuditTrail
     private static readonly object Gate = new();
     private static readonly Dictionary<string, (long Seq, string Hash)> Last = new();
 
-    public static string CurrentUser { get; private set; } = "";
-    public static string CurrentRole { get; private set; } = "";
-    public static string CurrentDisplayName { get; private set; } = "";
+    private static AppUserInfo? _signedIn;
+
+    // On the office server's threads, the user of the request being answered.
+    [ThreadStatic] private static bool _acting;
+    [ThreadStatic] private static AppUserInfo? _actingFor;
+
+    private static AppUserInfo? User => _acting ? _actingFor : _signedIn;
+
+    public static string CurrentUser => User?.Username ?? "";
+    public static string CurrentRole => User?.Role ?? "";
+    public static string CurrentDisplayName => User is { } u ? (u.DisplayName.Trim().Length > 0 ? u.DisplayName.Trim() : u.Username) : "";
 
     public static string FilePath => Path.Combine(AppPaths.DataFolder, "audit.log");
 
     /// <summary>Everything written from now on is in this user's name.</summary>
     public static void SignIn(AppUserInfo user)
     {
-        CurrentUser = user.Username;
-        CurrentRole = user.Role;
-        CurrentDisplayName = user.DisplayName.Trim().Length > 0 ? user.DisplayName.Trim() : user.Username;
+        if (_acting) _actingFor = user;
+        else _signedIn = user;
     }
 
-    public static void SignOut() => CurrentUser = CurrentRole = CurrentDisplayName = "";
+    public static void SignOut() => _signedIn = null;
+
+    /// <summary>On an office server thread: everything done until the scope ends is in this user's name.</summary>
+    public static IDisposable ActAs(AppUserInfo? user)
+    {
+        var (was, wasFor) = (_acting, _actingFor);
+        (_acting, _actingFor) = (true, user);
+        return new Undo(() => (_acting, _actingFor) = (was, wasFor));
+    }
+
+    private sealed class Undo(Action undo) : IDisposable
+    {
+        public void Dispose() => undo();
+    }
 
     /// <summary>Writes one entry. A failure to write never reaches the caller.</summary>
     public static void Write(string action, string target = "", string detail = "", string result = AuditResult.Ok)

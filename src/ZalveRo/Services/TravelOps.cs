@@ -553,17 +553,21 @@ public static class TravelOps
     {
         var highest = used.Where(n => n.StartsWith(prefix + "-", StringComparison.Ordinal))
             .Select(n => int.TryParse(n[(prefix.Length + 1)..], out var v) ? v : 0).DefaultIfEmpty(0).Max();
-        int next;
-        if (OfficeClient.Remote) next = OfficeClient.Current!.Number(prefix, highest + 1);
-        else
-            lock (CounterGate)
-            {
-                var path = Path.Combine(AppPaths.DataFolder, "counters.json");
-                var counters = JsonFile.Read<Dictionary<string, int>>(path) ?? new();
-                next = Math.Max(counters.GetValueOrDefault(prefix) + 1, highest + 1);
-                counters[prefix] = next;
-                JsonFile.Write(path, counters);
-            }
+        var next = OfficeClient.Remote ? OfficeClient.Current!.Number(prefix, highest + 1) : Counter(prefix, highest + 1);
         return $"{prefix}-{next:00000}";
+    }
+
+    /// <summary>The next value of a counter in the data folder's counters.json, at least <paramref name="minimum"/>.</summary>
+    internal static int Counter(string prefix, int minimum)
+    {
+        lock (CounterGate)
+        {
+            var path = Path.Combine(AppPaths.DataFolder, "counters.json");
+            var counters = JsonFile.Read<Dictionary<string, int>>(path) ?? new();
+            var next = Math.Max(counters.GetValueOrDefault(prefix) + 1, minimum);
+            counters[prefix] = next;
+            JsonFile.Write(path, counters);
+            return next;
+        }
     }
 }
