@@ -55,15 +55,15 @@ public static class Money
     public static decimal Total(Booking b, TicketLine t) => Net(t) + Vat(b, t);
     public static decimal Profit(TicketLine t) => Net(t) - t.Cost;
 
-    public static decimal SalesNet(Booking b)
+    public static decimal SalesNet(this Booking b)
         => b.Tickets.Sum(Net) + b.Extras.Sum(x => x.Price);
 
     public static decimal VatTotal(Booking b)
         => b.Tickets.Sum(t => Vat(b, t)) + b.Extras.Sum(x => Vat(b, x));
 
-    public static decimal SalesTotal(Booking b) => SalesNet(b) + VatTotal(b);
-    public static decimal Cost(Booking b) => b.Tickets.Sum(t => t.Cost) + b.Extras.Sum(x => x.Cost);
-    public static decimal Profit(Booking b) => SalesNet(b) - Cost(b);
+    public static decimal SalesTotal(this Booking b) => SalesNet(b) + VatTotal(b);
+    public static decimal Cost(this Booking b) => b.Tickets.Sum(t => t.Cost) + b.Extras.Sum(x => x.Cost);
+    public static decimal Profit(this Booking b) => SalesNet(b) - Cost(b);
 
     public static decimal Fares(Booking b) => b.Tickets.Sum(t => t.BaseFare);
     public static decimal Taxes(Booking b) => b.Tickets.Sum(t => t.Taxes);

@@ -194,7 +194,7 @@ public sealed class PaymentsPage : UserControl, INxPage
             column.Children.Add(Detail.Line(L.T("Charged"), Fmt.Money(TravelOps.Charges(booking))));
             column.Children.Add(Detail.Line(L.T("Paid"), Fmt.Money(TravelOps.Paid(booking))));
             column.Children.Add(Detail.Line(L.T("Still to pay"), Fmt.Money(Math.Max(0, TravelOps.Due(booking))),
-                TravelOps.Due(booking) > 0.005m ? NxColors.Danger : NxColors.Success, strong: true));
+                TravelOps.Due(booking) > 0.005m ? NxColors.Danger : NxColors.Success, bold: true));
             column.Children.Add(PageKit.LinkButton("Open booking " + booking.Number + " →", () => MainWindow.Current?.OpenBooking(bid)));
         }
 
@@ -204,7 +204,7 @@ public sealed class PaymentsPage : UserControl, INxPage
             var balance = TravelOps.Balance(p.CustomerId);
             column.Children.Add(Detail.Heading("Customer account"));
             column.Children.Add(Detail.Line(L.T(balance < -0.005m ? "Credit" : "Owes in total"), Fmt.Money(Math.Abs(balance)),
-                balance > 0.005m ? NxColors.Danger : NxColors.Success, strong: true));
+                balance > 0.005m ? NxColors.Danger : NxColors.Success, bold: true));
         }
 
         _detail.Content = column;

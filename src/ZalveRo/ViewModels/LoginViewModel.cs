@@ -3,6 +3,7 @@ namespace ZalveRo.Views;
 public enum LoginMode
 {
     Setup,
+    CreateFirst = Setup,
     SignIn,
     Unlock,
     NewPassword

@@ -734,7 +734,7 @@ public static class TravelActions
 
     /// </summary>
 
-    public static async void WhatsAppItinerary(string bookingId, bool withPdf)
+    public static async void WhatsAppItinerary(string bookingId, bool withPdf = false)
 
     {
 

@@ -20,6 +20,48 @@ public sealed class PaymentEditor : EditorWindow
     private readonly TextBlock _info = new() { FontSize = 13.5, TextWrapping = TextWrapping.Wrap };
     private bool _filling;
 
+    public PaymentEditor(Payment p, bool isNew = false)
+        : base(isNew ? (PaymentKinds.IsIncoming(p.Kind) ? "Receive Payment" : "Make Payment") : L.T("Payment ") + p.Number, 640)
+    {
+        _p = p;
+        var kinds = Lists.Words(PaymentKinds.All);
+        _kind.ItemsSource = kinds;
+        _kind.SelectedItem = kinds.OfType<Pick>().FirstOrDefault(k => k.Id == p.Kind) ?? kinds[0];
+        var methods = Lists.Words(PaymentMethods.All);
+        _method.ItemsSource = methods;
+        _method.SelectedItem = methods.OfType<Pick>().FirstOrDefault(m => m.Id == p.Method) ?? methods[0];
+        _date.SelectedDate = (p.Date == default ? AppClock.Now() : p.Date).Date;
+        _amount.Text = Num.Show(p.Amount);
+        _reference.Text = p.Reference;
+        _notes.Text = p.Notes;
+        foreach (var box in new Control[] { _kind, _party, _booking, _method, _date, _amount, _reference }) box.MinHeight = 32;
+        _amount.TextAlignment = TextAlignment.Right;
+        _notes.AcceptsReturn = true;
+        _notes.TextWrapping = TextWrapping.Wrap;
+        _notes.MinHeight = 56;
+
+        Field("Kind", _kind, wide: true);
+        var party = new StackPanel { Margin = new Thickness(0, 0, 0, 12) };
+        _partyLabel.FontWeight = FontWeights.SemiBold;
+        _partyLabel.Margin = new Thickness(0, 0, 0, 4);
+        party.Children.Add(_partyLabel);
+        party.Children.Add(_party);
+        AddElement(party, stretch: true);
+        Field("Booking", _booking, wide: true);
+        AddElement(_info, stretch: true);
+        Field("Amount", _amount);
+        Field("Date", _date);
+        Field("Method", _method);
+        Field("Reference", _reference, hint: "Cheque, transfer or card reference");
+        Field("Notes", _notes, wide: true);
+
+        FillParties();
+        _kind.SelectionChanged += (_, _) => { if (!_filling) FillParties(); };
+        _party.SelectionChanged += (_, _) => { if (!_filling) FillBookings(); };
+        _booking.SelectionChanged += (_, _) => { if (_filling) return; SuggestAmount(); UpdateInfo(); };
+        Loaded += (_, _) => _amount.Focus();
+    }
+
     private string Kind => (_kind.SelectedItem as Pick)?.Id ?? "Received from customer";
     private bool ForCustomer => PaymentKinds.IsCustomer(Kind);
 

@@ -138,7 +138,7 @@ public sealed class ChangesPage : UserControl, INxPage
         if (c.CustomerAmount < -0.005m && booking is not null)
         {
             var bid = booking.Id;
-            actions.Children.Add(Detail.Small("Pay Back", () => TravelActions.PayBack(bid) is not null, Refresh, fill: true));
+            actions.Children.Add(Detail.Small("Pay Back", () => TravelActions.PayBack(bid) is not null, Refresh, primary: true));
         }
         actions.Children.Add(Detail.Small("Undo", () => TravelActions.UndoChange(id), () => { CloseDetail(); Refresh(); }, danger: true));
         p.Children.Add(actions);

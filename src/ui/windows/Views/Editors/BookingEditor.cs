@@ -38,6 +38,91 @@ public sealed class BookingEditor : EditorWindow
     readonly TextBox _ruleCurrency, _ruleNotes;
     readonly TextBlock _rulesInfo;
 
+    public BookingEditor(Booking b, bool isNew = false, string subtitle = "")
+        : base(isNew ? (b.Status == "Reserved" ? "New Reservation" : "New Booking") : L.T("Booking ") + b.Number, 1220)
+    {
+        _b = b;
+        _isNew = isNew;
+        _wasIssued = !isNew && b.IsIssued;
+        _locked = TravelDb.ChangesFor(b).Select(c => c.TicketLineId).ToHashSet();
+        _rules = b.Rules.Copy();
+        Subtitle = subtitle.Length > 0 ? subtitle
+            : isNew ? "Paste the PNR from the GDS, or type each passenger, flight and price on its own line." : "";
+
+        _gds = new ComboBox { ItemsSource = GdsNames, IsEditable = true, Text = b.Gds, MinHeight = 32 };
+        _pnr = Text(b.Pnr, 12);
+        _pnr.CharacterCasing = CharacterCasing.Upper;
+        _carrier = Text(b.ValidatingCarrier, 3);
+        _carrier.CharacterCasing = CharacterCasing.Upper;
+        var customers = Lists.Customers(b.CustomerId);
+        _customer = Choice(customers, Lists.Find(new ComboBox { ItemsSource = customers }, b.CustomerId));
+        _customer.IsTextSearchEnabled = true;
+        var suppliers = Lists.Suppliers(b.SupplierId);
+        _supplier = Choice(suppliers, suppliers.OfType<Pick>().FirstOrDefault(s => s.Id == b.SupplierId) ?? suppliers[0], false);
+        var statuses = new List<object> { new Pick("Reserved", L.T("Reservation")), new Pick("Issued", L.T("Issued tickets")) };
+        _status = Choice(statuses, statuses.OfType<Pick>().First(s => s.Id == (b.Status == "Reserved" ? "Reserved" : "Issued")), false);
+        _issueDate = Date(b.IssueDate == default ? AppClock.Now().Date : b.IssueDate.Date);
+        _timeLimit = new DateTimeInput { Value = b.TimeLimit };
+        _remarks = Multiline(b.TicketRemarks);
+        _notes = Multiline(b.Notes);
+        _paxRows = new StackPanel();
+        _segRows = new StackPanel();
+        _extraRows = new StackPanel();
+        _totals = new TextBlock { FontSize = 14, Margin = new Thickness(0, 6, 0, 2), TextWrapping = TextWrapping.Wrap };
+        _vatNote = PageKit.Muted("", 12);
+        var rules = new StackPanel();
+        _chBefore = new RuleRow("Change before departure", rules, false);
+        _chAfter = new RuleRow("Change after departure", rules, false);
+        _rfBefore = new RuleRow("Refund before departure", rules, false);
+        _rfAfter = new RuleRow("Refund after departure", rules, false);
+        _noShow = new RuleRow("No-show", rules, true);
+        _taxes = new ComboBox { ItemsSource = new List<object> { new Pick("", L.T("Not known")), new Pick("yes", L.T("Yes")), new Pick("no", L.T("No")) }, Width = 130 };
+        rules.Children.Add(RuleRow.Line("Taxes refundable", _taxes));
+        _ruleCurrency = new TextBox { Width = 70, MaxLength = 3, MinHeight = 30, CharacterCasing = CharacterCasing.Upper, ToolTip = L.T("Blank: the agency's currency") };
+        rules.Children.Add(RuleRow.Line("Currency", _ruleCurrency));
+        _ruleNotes = new TextBox { Width = 420, MaxLength = 300, MinHeight = 30 };
+        rules.Children.Add(RuleRow.Line("Notes", _ruleNotes));
+        _rulesInfo = PageKit.Muted("", 12);
+
+        AddElement(Row(PageKit.Primary("Paste from GDS", PasteFromGds), PageKit.Muted("  " + L.T("Sabre, Amadeus or Galileo: the PNR, the ticket list and the price quote."))));
+        Section("Booking");
+        Field("GDS", _gds);
+        Field("Booking reference (PNR)", _pnr);
+        Field("Customer", Columns((_customer, Star), (PageKit.LinkButton("+ New", NewCustomer), Auto)), hint: "A ticket needs one.");
+        Field("Supplier", _supplier);
+        Field("Status", _status);
+        Field("Issuing airline", _carrier, hint: "Two characters, e.g. SV");
+        Field("Issue date", _issueDate);
+        Field("Ticketing time limit", _timeLimit, hint: "Reservations only");
+        Section("Passengers");
+        AddElement(PaxRow.Header());
+        AddElement(_paxRows);
+        AddElement(Row(PageKit.LinkButton("+ Passenger", () => AddPax(new TicketLine())), PageKit.LinkButton("+ Saved passenger", PickSavedPassenger),
+            PageKit.LinkButton("Copy the first prices to all", CopyPrices)));
+        Section("Flights");
+        AddElement(SegRow.Header());
+        AddElement(_segRows);
+        AddElement(Row(PageKit.LinkButton("+ Flight", () => AddSeg(NextFlight())), PageKit.LinkButton("+ Return flight", AddReturn)));
+        Section("Other services", "Hotel, visa, insurance, transfers, extra baggage: each with its cost and price.");
+        AddElement(_extraRows);
+        AddElement(PageKit.LinkButton("+ Service", () => AddExtra(new ExtraItem())));
+        Section("Fare rules");
+        AddElement(_rulesInfo);
+        AddElement(rules);
+        AddElement(PageKit.LinkButton("Paste fare rules", PasteRules));
+        Section("Remarks");
+        Field("Remarks on the ticket", _remarks);
+        Field("Notes (not printed)", _notes);
+        AddElement(_totals, stretch: true);
+        AddElement(_vatNote, stretch: true);
+
+        foreach (var x in b.Extras) AddExtra(x);
+        ShowRules();
+        Rebuild();
+        _status.SelectionChanged += (_, _) => UpdateStatusFields();
+        UpdateStatusFields();
+    }
+
     bool Issued => (_status.SelectedItem as Pick)?.Id != "Reserved";
 
     void UpdateStatusFields()
@@ -165,7 +250,7 @@ public sealed class BookingEditor : EditorWindow
         var window = new GdsPasteWindow(_b) { Owner = this };
         if (window.ShowDialog() != true || window.Result is null) return;
 
-        var changed = GdsReader.ApplyTo(_b, window.Result, overwrite: true);
+        var changed = GdsReader.ApplyTo(_b, window.Result, replaceFlights: true);
 
         // Fare rules pasted in the same GDS display fill the conditions too.
         if (_rules.IsEmpty)
@@ -317,7 +402,7 @@ public sealed class BookingEditor : EditorWindow
         {
             if (_totals.Inlines.Count > 0) _totals.Inlines.Add(new Run("     ") { Foreground = Muted });
             _totals.Inlines.Add(new Run(L.T(label) + "  ") { Foreground = Muted });
-            _totals.Inlines.Add(new Run(Fmt.Money(v)) { FontWeight = strong ? FontWeights.Bold : FontWeights.SemiBold, Foreground = color ?? Text });
+            _totals.Inlines.Add(new Run(Fmt.Money(v)) { FontWeight = strong ? FontWeights.Bold : FontWeights.SemiBold, Foreground = color ?? NxColors.Text });
         }
         Add("Sale", sale);
         if (preview.VatPercent > 0 && preview.VatOn != "none") Add("VAT", vat);
