@@ -81,10 +81,17 @@ public class FlightStatusTests
     }
 
     [Fact]
-    public void TheStatusPagesNameTheFlight()
+    public void TheStatusPageIsFoundAndRead()
     {
-        var s = new Segment { Airline = "SV", FlightNumber = "0123", Departure = new DateTime(2026, 12, 12, 9, 0, 0) };
-        Assert.Equal("https://www.google.com/search?q=SV123%20flight%20status%2012%20December%202026", GoogleFlight.SearchUrl(s));
-        Assert.Equal("https://www.flightradar24.com/data/flights/sv123", GoogleFlight.Flightradar24Url(s));
+        var s = new Segment { Airline = "SV", FlightNumber = "1023", From = "JED", Departure = new DateTime(2026, 12, 12, 14, 35, 0) };
+        Assert.Equal("https://www.google.com/search?q=SV1023%20flight%20status%2012%20December%202026", GoogleFlight.SearchUrl(s));
+        Assert.Equal("https://www.flightradar24.com/data/flights/sv1023", GoogleFlight.Flightradar24Url(s));
+
+        var delayed = GoogleFlight.Read("Flights\nSaudia SV 1023\nDelayed\nJeddah JED\nDeparts 3:15 PM\nTerminal N  Gate B12\nRiyadh RUH 4:50 PM", s);
+        Assert.Equal(new FlightReading(true, "Delayed", s.Departure.AddMinutes(40), "N", "B12"), delayed);
+        Assert.Equal(new FlightReading(true, "", null, "", ""), GoogleFlight.Read("SV1023 On time 14:35 Jeddah", s));
+        Assert.Equal("Early", GoogleFlight.Read("SV 1023 Scheduled 14:05", s).Alert);
+        Assert.Equal("Cancelled", GoogleFlight.Read("SV 1023 Cancelled", s).Alert);
+        Assert.False(GoogleFlight.Read("No results for this search", s).Found);
     }
 }

@@ -55,7 +55,7 @@ public sealed class BookingEditor : EditorWindow
         _carrier = Text(b.ValidatingCarrier, 3);
         _carrier.CharacterCasing = CharacterCasing.Upper;
         var customers = Lists.Customers(b.CustomerId);
-        _customer = Choice(customers, Lists.Find(new ComboBox { ItemsSource = customers }, b.CustomerId));
+        _customer = Choice(customers, customers.OfType<Pick>().FirstOrDefault(c => c.Id == b.CustomerId));
         _customer.IsTextSearchEnabled = true;
         var suppliers = Lists.Suppliers(b.SupplierId);
         _supplier = Choice(suppliers, suppliers.OfType<Pick>().FirstOrDefault(s => s.Id == b.SupplierId) ?? suppliers[0], false);
