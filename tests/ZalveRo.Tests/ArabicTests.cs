@@ -1,0 +1,43 @@
+using System.Text.RegularExpressions;
+
+namespace ZalveRo.Tests;
+
+public class ArabicTests
+{
+    [Fact]
+    public void TheScreensComeUpInArabic()
+    {
+        Folder.Fresh();
+        try
+        {
+            L.Use("ar");
+            Assert.True(L.Rtl);
+            Assert.Equal("تذاكر اليوم", L.T("Tickets Today"));
+            Assert.Equal("تجريبي: متبقٍ 12 يوماً", L.F("Trial: {0} days left", 12));
+            Assert.Equal("\n\nفتح الإعدادات › الترخيص الآن؟", L.T("\n\nOpen Settings › License now?"));
+            Assert.Equal("الاسم مطلوب.", TravelOps.SaveSupplier(new Supplier()).Error);
+            Assert.Equal("A text with no entry", L.T("A text with no entry"));
+            Assert.Equal("10 ديسمبر 2026", Fmt.Date(new DateTime(2026, 12, 10)));   // Gregorian, not Um Al-Qura
+        }
+        finally { L.Use("en"); }
+        Assert.Equal("Tickets Today", L.T("Tickets Today"));
+        Assert.Equal("10 Dec 2026", Fmt.Date(new DateTime(2026, 12, 10)));
+        Assert.Equal(("en", "ar", "en"), (L.Normalize("fr"), L.Normalize(" AR "), L.Normalize(null)));
+    }
+
+    [Fact]
+    public void EveryTextPassedToLHasAnArabicEntry()
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "ZalveRo.sln"))) root = Path.GetDirectoryName(root)!;
+        L.Use("ar");
+        try
+        {
+            var missing = Directory.GetFiles(Path.Combine(root, "src"), "*.cs", SearchOption.AllDirectories)
+                .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"\bL\.[TF]\(\s*""((?:[^""\\]|\\.)*)""").Select(m => Regex.Unescape(m.Groups[1].Value)))
+                .Distinct().Where(text => L.T(text) == text).ToList();
+            Assert.Empty(missing);
+        }
+        finally { L.Use("en"); }
+    }
+}
