@@ -90,8 +90,6 @@ public sealed class SettingsPage : UserControl, INxPage
         return new ComboBox { ItemsSource = list, SelectedItem = list.FirstOrDefault(p => p.Id == selected) ?? list[0], Width = 260, MinHeight = 32, HorizontalAlignment = HorizontalAlignment.Left };
     }
 
-    private static string Id(ComboBox box) => (box.SelectedItem as Pick)?.Id ?? "";
-
     private static CheckBox Check(string text, bool value) => new() { Content = L.T(text), IsChecked = value, Margin = new Thickness(0, 4, 0, 0) };
 
     private void Heading(string text, string note = "")
@@ -155,13 +153,13 @@ public sealed class SettingsPage : UserControl, INxPage
         Buttons(PageKit.Primary("Save", () =>
         {
             if (!Num.TryDecimal(vat.Text, out var percent)) { Ops.Show(Window.GetWindow(this), "Enter a valid VAT %.", "Settings"); return; }
-            var code = Id(language);
+            var code = Lists.Id(language);
             if (!Save(s =>
             {
                 s.CompanyName = name.Text.Trim(); s.CompanyAddress = address.Text.Trim(); s.CompanyCity = city.Text.Trim();
                 s.CompanyPhone = phone.Text.Trim(); s.CompanyEmail = email.Text.Trim(); s.CompanyWebsite = web.Text.Trim();
                 s.CommercialRegistration = cr.Text.Trim(); s.VatNumber = vatNo.Text.Trim(); s.AgencyCode = agency.Text.Trim();
-                s.Currency = currency.Text.Trim().ToUpperInvariant(); s.DateFormat = Id(format); s.VatPercent = percent; s.VatOn = Id(vatOn);
+                s.Currency = currency.Text.Trim().ToUpperInvariant(); s.DateFormat = Lists.Id(format); s.VatPercent = percent; s.VatOn = Lists.Id(vatOn);
                 s.PassportWarnMonths = Whole(passport, s.PassportWarnMonths); s.AutoLockMinutes = Whole(autoLock, s.AutoLockMinutes);
                 s.StartWithWindows = startup.IsChecked == true;
             }, "General")) return;
@@ -204,7 +202,7 @@ public sealed class SettingsPage : UserControl, INxPage
         var cc = Field("Copy every email to", Box(_s.EmailCc, 640), "Comma-separated addresses.");
         Buttons(PageKit.Primary("Save", () => Save(s =>
         {
-            s.DocumentLanguage = Id(language); s.TicketNotes = ticket.Text; s.TicketNotesAr = ticketAr.Text;
+            s.DocumentLanguage = Lists.Id(language); s.TicketNotes = ticket.Text; s.TicketNotesAr = ticketAr.Text;
             s.InvoiceNotes = invoice.Text; s.InvoiceNotesAr = invoiceAr.Text;
             s.ShowFareOnTicket = fare.IsChecked == true; s.ShowRulesOnTicket = rules.IsChecked == true;
             s.PhoneCountryCode = country.Text.Trim(); s.EmailSignature = signature.Text.Trim(); s.EmailCc = cc.Text.Trim();

@@ -282,18 +282,16 @@ public static class TravelOps
 
         var warnings = new List<string>();
         var wasIssued = old?.IsIssued == true;
-        var vatPercent = wasIssued ? old!.VatPercent : Fmt.Settings.VatPercent;
-        var vatOn = wasIssued ? old!.VatOn : Fmt.Settings.VatOn;
+        // The rate of the day of the first issue; a saved, issued booking keeps its own.
+        b.VatPercent = wasIssued ? old!.VatPercent : Fmt.Settings.VatPercent;
+        b.VatOn = wasIssued ? old!.VatOn : Fmt.Settings.VatOn;
         if (issue)
         {
             var customer = TravelDb.Customer(b.CustomerId)!;
-            var priced = JsonSerializer.Deserialize<Booking>(JsonSerializer.Serialize(b))!;
-            priced.VatPercent = vatPercent;
-            priced.VatOn = vatOn;
-            var after = Balance(customer.Id) - (wasIssued ? Money.SalesTotal(old!) : 0) + Money.SalesTotal(priced);
+            var after = Balance(customer.Id) - (wasIssued ? Money.SalesTotal(old!) : 0) + Money.SalesTotal(b);
             if (customer.CreditLimit > 0 && after > customer.CreditLimit)
                 warnings.Add(L.F("{0} will owe {1}, over the credit limit of {2}.", customer.Name, Fmt.Money(after), Fmt.Money(customer.CreditLimit)));
-            if (Money.Profit(priced) < 0) warnings.Add(L.F("This booking makes a loss of {0}.", Fmt.Money(-Money.Profit(priced))));
+            if (Money.Profit(b) < 0) warnings.Add(L.F("This booking makes a loss of {0}.", Fmt.Money(-Money.Profit(b))));
             if (b.Tickets.Any(t => t.Cost == 0)) warnings.Add(L.T("A ticket has no cost: the supplier balance will not show it."));
             if (b.SupplierId.Length == 0 && TravelDb.Suppliers.Count > 0) warnings.Add(L.T("No supplier is chosen: the cost shows in no supplier balance."));
             foreach (var t in b.Tickets.Where(t => t.TicketNumber.Length == 13))
@@ -317,8 +315,6 @@ public static class TravelOps
         if (b.IssueDate == DateTime.MinValue) b.IssueDate = now;
         if (b.AgentName.Length == 0) b.AgentName = AuditTrail.CurrentDisplayName;
         if (b.Status != BookingStatus.Reserved) b.TimeLimit = null;
-        b.VatPercent = vatPercent;
-        b.VatOn = vatOn;
         if (wasIssued)
         {
             b.InvoiceNumber = old!.InvoiceNumber;
