@@ -129,8 +129,10 @@ public class TravelOpsTests
         var r = new Booking { Status = BookingStatus.Reserved, CustomerId = customer.Id, TimeLimit = DateTime.Now.AddDays(2) };
         r.Tickets.Add(new TicketLine { Name = "altair/grom mr", BaseFare = 900 });
         r.Segments.Add(new Segment { Airline = "SV", FlightNumber = "1", From = "jed", To = "ruh", Departure = DateTime.Now.AddDays(9) });
-        Assert.True(TravelOps.SaveBooking(r, false).Ok);
-        Assert.Equal(("BK-00001", "", "ALTAIR/GROM MR"), (r.Number, r.InvoiceNumber, r.Tickets[0].Name));
+        var pax = TravelDb.Passengers.Save(new Passenger { LastName = "ALTAIR", FirstName = "GROM", Title = "MR", PassportExpiry = DateTime.Today.AddMonths(2) });
+        Assert.StartsWith("The passport of ALTAIR/GROM MR expires on", TravelOps.SaveBooking(r, false).Warnings.Single());   // typed by name, not picked
+        Assert.True(TravelOps.SaveBooking(r, true).Ok);
+        Assert.Equal(("BK-00001", "", "ALTAIR/GROM MR", pax.Id, DateTime.MinValue), (r.Number, r.InvoiceNumber, r.Tickets[0].Name, r.Tickets[0].PassengerId, r.IssueDate));
 
         var deposit = new Payment { Kind = PaymentKinds.Received, CustomerId = customer.Id, BookingId = r.Id, Amount = 100 };
         Assert.True(TravelOps.SavePayment(deposit, true).Ok);
@@ -177,6 +179,7 @@ public class TravelOpsTests
     {
         var (customer, supplier) = Folder.Agency();
         var b = Folder.Issued(customer, supplier);
+        Assert.Equal(DateTime.Today, b.IssueDate.Date);
 
         var bad = TravelOps.CopyForNew(b);
         bad.Tickets[0].TicketNumber = "065123";
@@ -186,6 +189,8 @@ public class TravelOpsTests
         bad.CustomerId = "";
         bad.Tickets[0].TicketNumber = "0651234567777";
         Assert.Equal("Choose the customer: a ticket needs one.", TravelOps.SaveBooking(bad, true).Error);
+        b.Status = BookingStatus.Reserved;
+        Assert.Equal("Issued tickets stay issued: void or refund them instead.", TravelOps.SaveBooking(b, true).Error);
 
         var t = b.Tickets[0];
         Assert.True(TravelOps.SaveChange(new TicketChange { Kind = ChangeKinds.Void, BookingId = b.Id, TicketLineId = t.Id }, true).Ok);

@@ -267,6 +267,7 @@ public static class TravelOps
         if (b.Segments.Any(s => s.From.Length != 3 || s.To.Length != 3 || !s.From.All(char.IsAsciiLetter) || !s.To.All(char.IsAsciiLetter)))
             return OpResult.Fail("Every flight needs a 3-letter airport code for From and To.");
         if (!BookingStatus.All.Contains(b.Status)) return OpResult.Fail("Choose reserved or issued.");
+        if (old?.IsIssued == true && !issue) return OpResult.Fail("Issued tickets stay issued: void or refund them instead.");
         if (issue)
         {
             if (b.CustomerId.Length == 0 || TravelDb.Customer(b.CustomerId) is null) return OpResult.Fail("Choose the customer: a ticket needs one.");
@@ -304,7 +305,7 @@ public static class TravelOps
         }
         if (Fmt.Settings.PassportWarnMonths > 0 && b.LastArrival is { } back)
             foreach (var t in b.Tickets)
-                if (TravelDb.Passenger(t.PassengerId) is { PassportExpiry: { } exp } p && exp < back.AddMonths(Fmt.Settings.PassportWarnMonths))
+                if ((TravelDb.Passenger(t.PassengerId) ?? KnownPassenger(b, t)) is { PassportExpiry: { } exp } p && exp < back.AddMonths(Fmt.Settings.PassportWarnMonths))
                     warnings.Add(L.F("The passport of {0} expires on {1}.", p.TicketName, Fmt.Date(exp)));
         if (!wasIssued && b.FirstDeparture is { } dep && dep < AppClock.Now())
             warnings.Add(L.T("The first flight has already left."));
@@ -312,7 +313,7 @@ public static class TravelOps
 
         var now = AppClock.Now();
         if (b.Number.Length == 0) b.Number = Next("BK", TravelDb.Bookings.All().Select(x => x.Number));
-        if (b.IssueDate == DateTime.MinValue) b.IssueDate = now;
+        if (issue && b.IssueDate == DateTime.MinValue) b.IssueDate = now;
         if (b.AgentName.Length == 0) b.AgentName = AuditTrail.CurrentDisplayName;
         if (b.Status != BookingStatus.Reserved) b.TimeLimit = null;
         if (wasIssued)
@@ -340,14 +341,21 @@ public static class TravelOps
         {
             if (t.PassengerId.Length > 0 && TravelDb.Passenger(t.PassengerId) is not null) continue;
             var (last, first, title) = SplitTicketName(t.Name);
-            var known = TravelDb.Passengers.All().FirstOrDefault(p => p.LastName == last && p.FirstName == first
-                && (p.CustomerId == b.CustomerId || p.CustomerId.Length == 0));
+            var known = KnownPassenger(b, t);
             known ??= TravelDb.Passengers.Save(new Passenger
             {
                 LastName = last, FirstName = first, Title = title, PaxType = t.PaxType, CustomerId = b.CustomerId
             });
             t.PassengerId = known.Id;
         }
+    }
+
+    /// <summary>The passenger of the list that a ticket line names, of this customer or of none.</summary>
+    private static Passenger? KnownPassenger(Booking b, TicketLine t)
+    {
+        var (last, first, _) = SplitTicketName(t.Name);
+        return TravelDb.Passengers.All().FirstOrDefault(p => p.LastName == last && p.FirstName == first
+            && (p.CustomerId == b.CustomerId || p.CustomerId.Length == 0));
     }
 
     public static OpResult CancelReservation(string id, string reason)
