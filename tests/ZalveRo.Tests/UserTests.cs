@@ -90,8 +90,15 @@ public class UserTests
         Assert.Equal(("Lordanex-IT Travel", "Test"), (manifest.Product, manifest.Reason));
 
         TravelDb.Customers.Save(new Customer { Name = "After" });
+        AuditTrail.Write("Customer saved", "After");
+        var before = AuditTrail.Read(out _).Count;
         var previous = AppBackup.Restore(zip, settings);
         TravelDb.ReloadAll();
+        AuditTrail.Write("Backup restored");
+        var log = AuditTrail.Read(out var intact);
+        Assert.True(intact);
+        Assert.Equal(log.Count, log[^1].Seq);
+        Assert.True(log.Count < before);
         Assert.Equal(new[] { "Before" }, TravelDb.Customers.All().Select(c => c.Name));
         Assert.True(File.Exists(Path.Combine(previous, "data", "customers.json")));
         Assert.Contains("After", File.ReadAllText(Path.Combine(previous, "data", "customers.json")));

@@ -263,6 +263,7 @@ public static class AppBackup
             throw;
         }
         TryDelete(staging);
+        AuditTrail.Reload();
         string note = Path.Combine(data, RestoredMarker);
         File.WriteAllText(note,
             L.F("Restored from {0} (made {1:yyyy-MM-dd HH:mm} on {2}). Previous data: {3}",

@@ -110,6 +110,12 @@ public static class AuditTrail
         }
     }
 
+    /// <summary>Forgets the last entries seen, once the log was put back from a backup.</summary>
+    public static void Reload()
+    {
+        lock (Gate) Last.Clear();
+    }
+
     /// <summary>The entries, oldest first; <paramref name="intact"/> is false where the chain is broken.</summary>
     public static List<AuditEntry> Read(out bool intact)
     {
