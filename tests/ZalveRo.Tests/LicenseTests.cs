@@ -1,6 +1,4 @@
-using System.Security.Cryptography;
 using ZalveRo.Stubs;
-using ZentaLin.Licensing;
 
 namespace ZalveRo.Tests;
 
@@ -8,25 +6,10 @@ public class LicenseTests
 {
     private static readonly DateTime Day1 = new(2026, 3, 1, 9, 0, 0, DateTimeKind.Utc);
 
-    /// <summary>A fresh data folder with this test's own key pair, and the company server at a closed loopback port.</summary>
-    private static ECDsa Fresh()
-    {
-        var dir = Folder.Fresh();
-        var key = LicenseFormat.NewSigningKey();
-        AppLicense.UseForTests(LicenseFormat.PublicKeyText(key), Path.Combine(dir, "ProgramData"));
-        OnlineLicense.UseForTests("", Path.Combine(dir, "ProgramData"), "http://127.0.0.1:1/api/license/check", null);
-        return key;
-    }
-
-    private static string Key(ECDsa signer, string pc, DateTime? expires = null) => LicenseFormat.Create(new LicensePayload
-    {
-        Product = AppLicense.Product, Company = "Altair Travel", Pc = pc, IssuedUtc = Day1, Expires = expires
-    }, signer);
-
     [Fact]
     public void TheTrialCountsDownThenTurnsReadOnly()
     {
-        Fresh();
+        Folder.Fresh();
         var first = AppLicense.Refresh(Day1);
         Assert.Equal((LicenseMode.Trial, 90, false), (first.Mode, first.DaysLeft, first.ReadOnly));
         Assert.Equal(60, AppLicense.Refresh(Day1.AddDays(30)).DaysLeft);
@@ -38,51 +21,48 @@ public class LicenseTests
     [Fact]
     public void TheClockSetBackIsAClockProblem()
     {
-        Fresh();
+        Folder.Fresh();
         AppLicense.Refresh(Day1.AddDays(10));
         Assert.Equal(LicenseMode.ClockProblem, AppLicense.Refresh(Day1.AddDays(7)).Mode);
         Assert.True(AppLicense.Current.ReadOnly);
     }
 
     [Fact]
-    public void ASignedKeyActivatesAndOthersAreRefused()
+    public void MadeUpKeysAreRefusedAndTheTrialStays()
     {
-        var signer = Fresh();
+        Folder.Fresh();
         AppLicense.Refresh(Day1);
-        Assert.Contains("another PC", AppLicense.Activate(Key(signer, "AAAA-BBBB-CCCC-DDDD"), Day1));
-        Assert.Contains("expired", AppLicense.Activate(Key(signer, AppLicense.PcCode, Day1.AddDays(-3)), Day1));
-        Assert.Contains("not valid", AppLicense.Activate(Key(LicenseFormat.NewSigningKey(), AppLicense.PcCode), Day1));
-        Assert.Equal(LicenseMode.Trial, AppLicense.Current.Mode);
-
-        Assert.Null(AppLicense.Activate(Key(signer, AppLicense.PcCode, Day1.AddYears(1)), Day1));
-        Assert.Equal((LicenseMode.Licensed, "Altair Travel"), (AppLicense.Current.Mode, AppLicense.Current.Company));
-        Assert.Equal(LicenseMode.Licensed, AppLicense.Refresh(Day1.AddDays(10)).Mode);
-
-        // Never confirmed by the company server within the grace days: overdue.
-        var late = AppLicense.Refresh(Day1.AddDays(OnlineLicense.GraceDays + 1));
-        Assert.Equal((LicenseMode.Blocked, OnlineBlock.Overdue), (late.Mode, late.Online));
+        Assert.Equal("Paste the licence key.", AppLicense.Activate("  ", Day1));
+        Assert.Equal("This is not a Lordanex-IT Travel licence key.", AppLicense.Activate("ABCD-1234-EFGH", Day1));
+        Assert.Equal("This licence key is for another ZentaLin app, not Lordanex-IT Travel.", AppLicense.Activate("NXF1-eyJWIjoxfQ.c2lnbmVk", Day1));
+        Assert.Equal("This copy of Lordanex-IT Travel was built without a licence public key, so keys cannot be checked.",
+            AppLicense.Activate("NXT1-eyJWIjoxfQ.c2lnbmVk", Day1));
+        Assert.DoesNotContain("NXT1", File.ReadAllText(Path.Combine(AppPaths.DataFolder, "license.json")));
+        var status = AppLicense.Refresh(Day1.AddDays(1));
+        Assert.Equal((LicenseMode.Trial, 89, ""), (status.Mode, status.DaysLeft, AppLicense.CurrentKey));
     }
 
     [Fact]
-    public async Task TheCompanyServersRefusalBlocksALicensedCopy()
+    public async Task TheCompanyServersRefusalIsStoredAndTheTrialStays()
     {
-        var signer = Fresh();
+        var dir = Folder.Fresh();
         AppLicense.Refresh(Day1);
-        Assert.Null(AppLicense.Activate(Key(signer, ""), Day1));
         using var server = new LicenseServerStandIn();
-        OnlineLicense.UseForTests("", Path.Combine(AppPaths.DataFolder, "ProgramData"), server.Url, null);
+        OnlineLicense.UseForTests("", Path.Combine(dir, "ProgramData"), server.Url, null);
 
         Assert.True(await OnlineLicense.CheckAsync(Day1));
-        Assert.Contains(AppLicense.Current.LicenseId, server.Requests.Last());
+        Assert.Contains($"\"product\":\"{AppLicense.Product}\"", server.Requests.Single());
+        Assert.Contains($"\"pc\":\"{AppLicense.PcCode}\"", server.Requests.Single());
+        Assert.Contains("This licence key is not known to the company server.", File.ReadAllText(Path.Combine(dir, "ProgramData", "online-check.json")));
+        Assert.Contains(AuditTrail.Read(out _), e => e.Action == "Licence checked" && e.Result == AuditResult.Declined);
         var status = AppLicense.Refresh(Day1);
-        Assert.Equal((LicenseMode.Blocked, OnlineBlock.Invalid, true), (status.Mode, status.Online, status.ReadOnly));
-        Assert.Equal("This licence key is not known to the company server.", status.BlockedMessage);
+        Assert.Equal((LicenseMode.Trial, OnlineBlock.None, false), (status.Mode, status.Online, status.ReadOnly));
     }
 
     [Fact]
     public void ReadOnlyAndMissingPermissionsAreRefusedAndAudited()
     {
-        Fresh();
+        Folder.Fresh();
         AppAuth.CreateFirst("grom", "Grom", "Secret123", "Secret123", out _);
         AppAuth.CreateUser("vera", "Vera", AppRoles.Viewer, "Viewer123", false);
         AppAuth.SignIn("vera", "Viewer123", false, out _);
