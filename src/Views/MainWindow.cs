@@ -96,6 +96,7 @@ public sealed class MainWindow : Window
         AppLicense.Changed += LicenceChanged;
         PreviewMouseMove += (_, _) => _lastInput = DateTime.UtcNow;
         PreviewKeyDown += (_, _) => _lastInput = DateTime.UtcNow;
+        Activated += (_, _) => _lastInput = DateTime.UtcNow;     // back from one of the program's own dialogs
         _idle.Tick += (_, _) => LockIfIdle();
         _flights.Tick += async (_, _) => await FlightMonitor.RunAsync(false);
         Closing += (_, e) =>

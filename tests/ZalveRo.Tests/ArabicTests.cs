@@ -16,6 +16,7 @@ public class ArabicTests
             Assert.Equal("تجريبي: متبقٍ 12 يوماً", L.F("Trial: {0} days left", 12));
             Assert.Equal("\n\nفتح الإعدادات › الترخيص الآن؟", L.T("\n\nOpen Settings › License now?"));
             Assert.Equal("الاسم مطلوب.", TravelOps.SaveSupplier(new Supplier()).Error);
+            Assert.Equal("هذا ليس مفتاح ترخيص لـ Lordanex-IT Travel.", L.T(AppLicense.Activate("ABCD-1234", DateTime.UtcNow)));
             Assert.Equal("A text with no entry", L.T("A text with no entry"));
             Assert.Equal("10 ديسمبر 2026", Fmt.Date(new DateTime(2026, 12, 10)));   // Gregorian, not Um Al-Qura
         }
@@ -34,7 +35,10 @@ public class ArabicTests
         try
         {
             var missing = Directory.GetFiles(Path.Combine(root, "src"), "*.cs", SearchOption.AllDirectories)
-                .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"\bL\.[TF]\(\s*""((?:[^""\\]|\\.)*)""").Select(m => Regex.Unescape(m.Groups[1].Value)))
+                // What L translates, and the messages the writers return, throw or fail with for the screens to show.
+                .SelectMany(f => Regex.Matches(File.ReadAllText(f),
+                        @"\bL\.[TF]\(\s*""((?:[^""\\]|\\.)*)""|(?:\bFail\(|\breturn|\berror =|Exception\((?:""\w+"", )?|[?:])\s*""([A-Z][^""\\]* [^""\\]*[.?])""\s*[);:]")
+                    .Select(m => m.Groups[1].Success ? Regex.Unescape(m.Groups[1].Value) : m.Groups[2].Value))
                 .Distinct().Where(text => L.T(text) == text).ToList();
             Assert.Empty(missing);
         }

@@ -34,6 +34,7 @@ public sealed class SettingsPage : UserControl, INxPage
         _subtitle.Text = L.T("The company, the documents and how this program works.");
         Content = Layout.Page(PageKit.Header("Settings", _subtitle), _tabs,
             new ScrollViewer { Content = _body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        _tabs.Select(_section);
         AppLicense.Changed += () => Dispatcher.BeginInvoke(() => { if (_section == "license" && IsLoaded) Build(); });
     }
 
@@ -146,26 +147,36 @@ public sealed class SettingsPage : UserControl, INxPage
         var vat = Field("VAT %", Box(_s.VatPercent.ToString("0.##", CultureInfo.InvariantCulture), 80), "0 adds no VAT. A ticket keeps the rate of the day it was issued.");
         var vatOn = Field("VAT is on", Choice(VatModes.All.Select(v => new Pick(v, L.T(VatModes.Describe(v)))), _s.VatOn));
         var passport = Field("Passport warning (months)", Box(_s.PassportWarnMonths.ToString(CultureInfo.InvariantCulture), 80), "Warn when a passport expires within this many months of the return. 0 turns it off.");
-        Heading("This PC");
-        var language = Field("Language", Choice([new Pick("en", "English"), new Pick("ar", "العربية")], _s.Language), "The program starts again in the language chosen.");
-        var startup = Field("", Check("Start with Windows", AppSettings.IsRegisteredForStartup()));
         var autoLock = Field("Lock after (minutes without use)", Box(_s.AutoLockMinutes.ToString(CultureInfo.InvariantCulture), 80), "0 never locks.");
         Buttons(PageKit.Primary("Save", () =>
         {
             if (!Num.TryDecimal(vat.Text, out var percent)) { Ops.Show(Window.GetWindow(this), "Enter a valid VAT %.", "Settings"); return; }
-            var code = Lists.Id(language);
-            if (!Save(s =>
+            Save(s =>
             {
                 s.CompanyName = name.Text.Trim(); s.CompanyAddress = address.Text.Trim(); s.CompanyCity = city.Text.Trim();
                 s.CompanyPhone = phone.Text.Trim(); s.CompanyEmail = email.Text.Trim(); s.CompanyWebsite = web.Text.Trim();
                 s.CommercialRegistration = cr.Text.Trim(); s.VatNumber = vatNo.Text.Trim(); s.AgencyCode = agency.Text.Trim();
                 s.Currency = currency.Text.Trim().ToUpperInvariant(); s.DateFormat = Lists.Id(format); s.VatPercent = percent; s.VatOn = Lists.Id(vatOn);
                 s.PassportWarnMonths = Whole(passport, s.PassportWarnMonths); s.AutoLockMinutes = Whole(autoLock, s.AutoLockMinutes);
-                s.StartWithWindows = startup.IsChecked == true;
-            }, "General")) return;
-            try { AppSettings.ApplyStartup(startup.IsChecked == true); }
+            }, "General");
+        }));
+        // This PC's own settings, for anyone signed in.
+        Heading("This PC");
+        var language = Field("Language", Choice([new Pick("en", "English"), new Pick("ar", "العربية")], _s.Language), "The program starts again in the language chosen.");
+        var startup = Field("", Check("Start with Windows", AppSettings.IsRegisteredForStartup()));
+        Buttons(PageKit.Primary("Save", () =>
+        {
+            var s = AppSettings.Load();
+            s.StartWithWindows = startup.IsChecked == true;
+            try { s.Save(); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or OfficeException)
+            {
+                Ops.Show(Window.GetWindow(this), ex.Message, "Settings", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+            try { AppSettings.ApplyStartup(s.StartWithWindows); }
             catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException or IOException) { }
-            if (code != L.Code) App.ChangeLanguage(code);
+            if (Lists.Id(language) is var code && code != L.Code) App.ChangeLanguage(code);
         }));
     }
 

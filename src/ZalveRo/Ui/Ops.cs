@@ -11,8 +11,11 @@ public static class Ops
     public static MessageBoxResult Show(Window? owner, string message, string title,
         MessageBoxButton button = MessageBoxButton.OK, MessageBoxImage icon = MessageBoxImage.None)
         => owner is null
-            ? MessageBox.Show(L.T(message), L.T(title), button, icon)
-            : MessageBox.Show(owner, L.T(message), L.T(title), button, icon);
+            ? MessageBox.Show(L.T(message), L.T(title), button, icon, MessageBoxResult.None, Direction)
+            : MessageBox.Show(owner, L.T(message), L.T(title), button, icon, MessageBoxResult.None, Direction);
+
+    /// <summary>Right to left in Arabic, as every window is.</summary>
+    private static MessageBoxOptions Direction => L.Rtl ? MessageBoxOptions.RtlReading | MessageBoxOptions.RightAlign : MessageBoxOptions.None;
 
     public static bool Confirm(Window? owner, string message, string title)
         => Show(owner, message, title, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
