@@ -17,6 +17,7 @@ public class ArabicTests
             Assert.Equal("\n\nفتح الإعدادات › الترخيص الآن؟", L.T("\n\nOpen Settings › License now?"));
             Assert.Equal("الاسم مطلوب.", TravelOps.SaveSupplier(new Supplier()).Error);
             Assert.Equal("هذا ليس مفتاح ترخيص لـ Lordanex-IT Travel.", L.T(AppLicense.Activate("ABCD-1234", DateTime.UtcNow)));
+            Assert.DoesNotContain(TravelReports.All, k => L.T(k.Title) == k.Title || L.T(k.Description) == k.Description);
             Assert.Equal("A text with no entry", L.T("A text with no entry"));
             Assert.Equal("10 ديسمبر 2026", Fmt.Date(new DateTime(2026, 12, 10)));   // Gregorian, not Um Al-Qura
         }
