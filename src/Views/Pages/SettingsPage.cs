@@ -109,10 +109,10 @@ public sealed class SettingsPage : UserControl, INxPage
 
     private static int Whole(TextBox box, int fallback) => int.TryParse(box.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? v : fallback;
 
-    /// <summary>Saves the settings, for an Administrator; the screens follow at once.</summary>
-    private bool Save(Action<AppSettings> change, string what)
+    /// <summary>Saves the settings, the office's for an Administrator and this PC's for anyone; the screens follow at once.</summary>
+    private bool Save(Action<AppSettings> change, string what, bool office = true)
     {
-        if (!TravelActions.Allowed(Permission.ManageSettings)) return false;
+        if (office && !TravelActions.Allowed(Permission.ManageSettings)) return false;
         var s = AppSettings.Load();
         change(s);
         try { s.Save(); }
@@ -166,17 +166,12 @@ public sealed class SettingsPage : UserControl, INxPage
         var startup = Field("", Check("Start with Windows", AppSettings.IsRegisteredForStartup()));
         Buttons(PageKit.Primary("Save", () =>
         {
-            var s = AppSettings.Load();
-            s.StartWithWindows = startup.IsChecked == true;
-            try { s.Save(); }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or OfficeException)
-            {
-                Ops.Show(Window.GetWindow(this), ex.Message, "Settings", MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
-            try { AppSettings.ApplyStartup(s.StartWithWindows); }
+            var start = startup.IsChecked == true;
+            var code = Lists.Id(language);
+            if (!Save(s => s.StartWithWindows = start, "This PC", office: false)) return;
+            try { AppSettings.ApplyStartup(start); }
             catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException or IOException) { }
-            if (Lists.Id(language) is var code && code != L.Code) App.ChangeLanguage(code);
+            if (code != L.Code) App.ChangeLanguage(code);
         }));
     }
 
