@@ -35,11 +35,20 @@ public class ArabicTests
         L.Use("ar");
         try
         {
-            var missing = Directory.GetFiles(Path.Combine(root, "src"), "*.cs", SearchOption.AllDirectories)
+            var missing = new[] { "*.cs", "*.xaml" }.SelectMany(kind => Directory.GetFiles(Path.Combine(root, "src"), kind, SearchOption.AllDirectories))
                 // What L translates, and the messages the writers return, throw or fail with for the screens to show.
                 .SelectMany(f => Regex.Matches(File.ReadAllText(f),
-                        @"\bL\.[TF]\(\s*""((?:[^""\\]|\\.)*)""|(?:\bFail\(|\breturn|\berror =|Exception\((?:""\w+"", )?|[?:])\s*""([A-Z][^""\\]* [^""\\]*[.?])""\s*[);:]")
-                    .Select(m => m.Groups[1].Success ? Regex.Unescape(m.Groups[1].Value) : m.Groups[2].Value))
+                        @"\bL\.[TF]\(\s*""((?:[^""\\]|\\.)*)""|(?:\bFail\(|\breturn|\berror =|Exception\((?:""\w+"", )?|[?:])\s*""([A-Z][^""\\]* [^""\\]*[.?])""\s*[);:]"
+                        // The labels handed to the helpers that translate them: the first argument of a page,
+                        // drawer or editor helper, either branch of a choice inside L.T, any argument of a
+                        // message box, prompt, precondition, dashboard step, warning or card, an editor's subtitle, a text in
+                        // XAML, and the label of a drawer's fact or menu entry. Brand names stay as they are.
+                        + @"|(?:\b(?:Header|CardTitle|LinkButton|Primary|Plain|Danger|Search|Muted|Text|TwoLine|Badge|Actions|Heading|Box|Small|Do|Menu|Field(?:<\w+>)?|Section|Check|Note|Label|Table|base|Commit|Choice|PeriodPicker|RuleRow|ShowError)\(\s*\[?\s*(?:(?:[^""()\n;]|\([^()\n]*\))*\?\s*)?"
+                        + @"|(?<=\bL\.T\((?:[^;()]|\((?:[^()]|\([^()]*\))*\))*[?:]\s*)"
+                        + @"|(?<=\b(?:Ops\.\w+|TextPrompt|ChoicePrompt|Need|Step|Warn|Card)\((?:[^;()""]|""[^""\n]*""|\((?:[^()]|\([^()]*\))*\))*[(,?:]\s*)"
+                        + @"|\bSubtitle = |\b(?:Text|Content|Title)=|(?m:^\s*)\(\s*|\.Add\(\((?=""[^""\n]*"",\s*\(\)))"
+                        + @"(?!""(?:Google|Flightradar24|WhatsApp|ZentaLin Travel)"")""([A-Z][^""\\]*[a-z][^""\\]*)""")
+                    .Select(m => m.Groups[1].Success ? Regex.Unescape(m.Groups[1].Value) : m.Groups[2].Value + m.Groups[3].Value))
                 .Distinct().Where(text => L.T(text) == text).ToList();
             Assert.Empty(missing);
         }

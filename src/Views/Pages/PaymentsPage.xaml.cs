@@ -195,7 +195,7 @@ public sealed class PaymentsPage : UserControl, INxPage
             column.Children.Add(Detail.Line(L.T("Paid"), Fmt.Money(TravelOps.Paid(booking))));
             column.Children.Add(Detail.Line(L.T("Still to pay"), Fmt.Money(Math.Max(0, TravelOps.Due(booking))),
                 TravelOps.Due(booking) > 0.005m ? NxColors.Danger : NxColors.Success, bold: true));
-            column.Children.Add(PageKit.LinkButton("Open booking " + booking.Number + " →", () => MainWindow.Current?.OpenBooking(bid)));
+            column.Children.Add(PageKit.LinkButton(L.F("Open booking {0} →", booking.Number), () => MainWindow.Current?.OpenBooking(bid)));
         }
 
         if (customer)

@@ -174,7 +174,7 @@ public sealed class ChangesPage : UserControl, INxPage
         {
             var bid = booking.Id;
             p.Children.Add(new Border { Height = 8 });
-            p.Children.Add(PageKit.LinkButton($"Open booking {booking.Number} →", () => MainWindow.Current?.OpenBooking(bid)));
+            p.Children.Add(PageKit.LinkButton(L.F("Open booking {0} →", booking.Number), () => MainWindow.Current?.OpenBooking(bid)));
         }
         _detail.Content = p;
     }
