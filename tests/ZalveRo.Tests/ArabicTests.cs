@@ -31,6 +31,7 @@ public class ArabicTests
     public void EveryTextPassedToLHasAnArabicEntry()
     {
         var root = AppContext.BaseDirectory;
+        const string parens = @"\((?:[^()]|\([^()]*\))*\)";   // a call in the arguments, one call deep inside it
         while (!File.Exists(Path.Combine(root, "ZalveRo.sln"))) root = Path.GetDirectoryName(root)!;
         L.Use("ar");
         try
@@ -41,11 +42,12 @@ public class ArabicTests
                         @"\bL\.[TF]\(\s*""((?:[^""\\]|\\.)*)""|(?:\bFail\(|\breturn|\berror =|Exception\((?:""\w+"", )?|[?:])\s*""([A-Z][^""\\]* [^""\\]*[.?])""\s*[);:]"
                         // The labels handed to the helpers that translate them: the first argument of a page,
                         // drawer or editor helper, either branch of a choice inside L.T, any argument of a
-                        // message box, prompt, precondition, dashboard step, warning or card, an editor's subtitle, a text in
-                        // XAML, and the label of a drawer's fact or menu entry. Brand names stay as they are.
+                        // message box, prompt, precondition, dashboard step, warning or card, an editor's
+                        // subtitle, a text in XAML, and the label of a drawer's fact or menu entry.
+                        // Brand names stay as they are.
                         + @"|(?:\b(?:Header|CardTitle|LinkButton|Primary|Plain|Danger|Search|Muted|Text|TwoLine|Badge|Actions|Heading|Box|Small|Do|Menu|Field(?:<\w+>)?|Section|Check|Note|Label|Table|base|Commit|Choice|PeriodPicker|RuleRow|ShowError)\(\s*\[?\s*(?:(?:[^""()\n;]|\([^()\n]*\))*\?\s*)?"
-                        + @"|(?<=\bL\.T\((?:[^;()]|\((?:[^()]|\([^()]*\))*\))*[?:]\s*)"
-                        + @"|(?<=\b(?:Ops\.\w+|TextPrompt|ChoicePrompt|Need|Step|Warn|Card)\((?:[^;()""]|""[^""\n]*""|\((?:[^()]|\([^()]*\))*\))*[(,?:]\s*)"
+                        + @"|(?<=\bL\.T\((?:[^;()]|" + parens + @")*[?:]\s*)"
+                        + @"|(?<=\b(?:Ops\.\w+|TextPrompt|ChoicePrompt|Need|Step|Warn|Card)\((?:[^;()""]|""[^""\n]*""|" + parens + @")*[(,?:]\s*)"
                         + @"|\bSubtitle = |\b(?:Text|Content|Title)=|(?m:^\s*)\(\s*|\.Add\(\((?=""[^""\n]*"",\s*\(\)))"
                         + @"(?!""(?:Google|Flightradar24|WhatsApp|ZentaLin Travel)"")""([A-Z][^""\\]*[a-z][^""\\]*)""")
                     .Select(m => m.Groups[1].Success ? Regex.Unescape(m.Groups[1].Value) : m.Groups[2].Value + m.Groups[3].Value))
