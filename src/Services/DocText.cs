@@ -61,7 +61,7 @@ public static class DocText
         // receipt / voucher
         ["Received from"] = "استلمنا من", ["Paid to"] = "دفعنا إلى", ["The sum of"] = "مبلغ وقدره",
         ["Payment method"] = "طريقة الدفع", ["Reference"] = "المرجع", ["For"] = "عن",
-        ["Received by"] = "المستلم", ["Signature"] = "التوقيع", ["Balance after this payment"] = "الرصيد بعد هذه الدفعة",
+        ["Received by"] = "المستلم", ["Paid by"] = "صرف بواسطة", ["Signature"] = "التوقيع", ["Balance after this payment"] = "الرصيد بعد هذه الدفعة",
 
         // statement
         ["Customer"] = "العميل", ["Supplier"] = "المورد", ["Period"] = "الفترة",

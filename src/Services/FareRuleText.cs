@@ -25,7 +25,7 @@ public static class FareRuleText
         var result = new FareRuleResult();
 
         /* Normalise spaces but keep line breaks; each line is read on its own. */
-        string t = (text ?? "").Replace('\u00A0', ' ').Replace('\t', ' ');
+        string t = (text ?? "").Replace("\r\n", "\n").Replace('\u00A0', ' ').Replace('\t', ' ');
         if (t.Length > 40000) t = t[..40000];
         result.Rules.Text = t.Trim();
 
@@ -68,7 +68,7 @@ public static class FareRuleText
                     : isCancel && !isChange ? Kind.Refund
                     : Kind.None;
 
-            if (isBare && k is Kind.Change or Kind.Refund) { pending = k; pendB = pendA = true; }
+            if (isBare && k is Kind.Change or Kind.Refund or Kind.NoShow) { pending = k; pendB = pendA = true; }
             if (Regex.IsMatch(L, @"BEFORE DEPARTURE|PRIOR TO DEPARTURE|BEFORE DEPT"))
             { pendB = true; pendA = false; }
             else if (Regex.IsMatch(L, @"AFTER DEPARTURE|AFTER DEPT"))
@@ -99,7 +99,7 @@ public static class FareRuleText
             if (mChg.Success && !NotCurrency.Contains(mChg.Groups["cur"].Value)
                 && decimal.TryParse(mChg.Groups["amt"].Value, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal chg))
             {
-                Set(result.Rules, Kind.Change, true, true,
+                Set(result.Rules, Kind.Change, before, after,
                     chg == 0 ? RuleCharge.Free() : RuleCharge.Fee(chg));
                 counts[mChg.Groups["cur"].Value] = counts.GetValueOrDefault(mChg.Groups["cur"].Value) + 1;
             }

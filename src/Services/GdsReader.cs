@@ -27,9 +27,10 @@ public static class GdsReader
         @"(?<![\S])(?<no>\d{1,2})\.(?<inf>I/)?\d?(?<last>[A-Z][A-Z'\- ]*?)/(?<first>[A-Z][A-Z'\- ]*?)(?:[ \t]*(?<title>MRS|MR|MS|MISS|MSTR|DR))?(?<extra>(?:\*\S+|\([^)]*\))*)(?=[ \t]+\d{1,2}\.|[ \t]*$)",
         RegexOptions.Multiline | RegexOptions.CultureInvariant);
 
-    // Amadeus infant under an adult: (INFSURNAME/GIVEN NAME/DDMMMYY)
+    // Amadeus infant under an adult: (INFSURNAME/GIVEN NAME/DDMMMYY), or (INFGIVEN NAME/DDMMMYY)
+    // when the infant has the adult's surname
     static readonly Regex AmadeusInfant = new(
-        @"\(INF(?<last>[A-Z][A-Z'\-]*)/(?<first>[A-Z][A-Z'\- ]*?)(?:/(?<dob>\d{1,2}[A-Z]{3}\d{2}))?\)",
+        @"\(INF(?:(?<last>[A-Z][A-Z'\-]*)/)?(?<first>[A-Z][A-Z'\- ]*?)(?:/(?<dob>\d{1,2}[A-Z]{3}\d{2}))?\)",
         RegexOptions.Multiline | RegexOptions.CultureInvariant);
 
     // Ticket number: the issuing airline's 3 digit code followed by 10 more digits.
@@ -172,7 +173,8 @@ public static class GdsReader
             {
                 LastName = Names.Clean(m.Groups["last"].Value),
                 FirstName = Names.Clean(m.Groups["first"].Value),
-                Title = m.Groups["title"].Value
+                Title = m.Groups["title"].Value,
+                Number = int.Parse(m.Groups["no"].Value, System.Globalization.CultureInfo.InvariantCulture)
             };
             if (p.LastName.Length < 2 || p.FirstName.Length == 0) continue;
 
@@ -192,7 +194,7 @@ public static class GdsReader
             {
                 var baby = new GdsPassenger
                 {
-                    LastName = Names.Clean(i.Groups["last"].Value), FirstName = Names.Clean(i.Groups["first"].Value), PaxType = "INF"
+                    LastName = i.Groups["last"].Success ? Names.Clean(i.Groups["last"].Value) : p.LastName, FirstName = Names.Clean(i.Groups["first"].Value), PaxType = "INF"
                 };
                 if (!r.Passengers.Any(x => x.LastName == baby.LastName && x.FirstName == baby.FirstName))
                     r.Passengers.Add(baby);
@@ -324,8 +326,8 @@ public static class GdsReader
 
                 GdsPassenger? owner = null;
                 var pr = PaxRef.Match(line);
-                if (pr.Success && int.TryParse(pr.Groups["n"].Value, out var idx) && idx >= 1 && idx <= r.Passengers.Count)
-                    owner = r.Passengers[idx - 1];
+                if (pr.Success && int.TryParse(pr.Groups["n"].Value, out var idx))
+                    owner = r.Passengers.FirstOrDefault(p => p.Number == idx);
                 owner ??= r.Passengers.Where(p => p.TicketNumber.Length == 0 && line.Contains(p.LastName + "/" + p.FirstName)).FirstOrDefault();
                 owner ??= r.Passengers.Where(p => p.TicketNumber.Length == 0 && line.Contains(p.LastName + "/" + p.FirstName[..1])).FirstOrDefault();
                 owner ??= r.Passengers.FirstOrDefault(p => p.TicketNumber.Length == 0 && p.PaxType != "INF")
@@ -354,8 +356,8 @@ public static class GdsReader
             // The passenger number (2.1 before the name), else the name itself.
             GdsPassenger? owner = null;
             var who = Regex.Match(rest, @"(?<![\d.])(?<n>\d{1,2})\.1(?=[A-Z])");
-            if (who.Success && int.TryParse(who.Groups["n"].Value, out var idx) && idx >= 1 && idx <= r.Passengers.Count)
-                owner = r.Passengers[idx - 1];
+            if (who.Success && int.TryParse(who.Groups["n"].Value, out var idx))
+                owner = r.Passengers.FirstOrDefault(p => p.Number == idx);
             owner ??= r.Passengers.FirstOrDefault(p => rest.Contains((p.LastName + p.FirstName).Replace(" ", "")))
                    ?? (r.Passengers.Count == 1 ? r.Passengers[0] : null);
             if (owner is null) continue;
@@ -381,7 +383,7 @@ public static class GdsReader
 
             if (all.Select(x => x.number).Distinct().Count() > 1)
                 r.Checks.Add(("warn", L.F("{0} has {1} accounting lines (tickets {2}). The latest, {3}, was used; check that the others were voided or exchanged.",
-                    owner.TicketName, all.Count, string.Join(", ", all.Select(x => TicketNumbers.Show(x.number)).Distinct()), TicketNumbers.Show(owner.TicketNumber))));
+                    owner.TicketName, all.Count, string.Join(", ", all.Select(x => TicketNumbers.Show(x.number)).Distinct()), TicketNumbers.Show(last.number))));
         }
     }
 

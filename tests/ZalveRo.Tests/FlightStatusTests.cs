@@ -76,8 +76,21 @@ public class FlightStatusTests
             Assert.Equal(2, run!.Checked);
             Assert.StartsWith("This month's allowance of 5 units is nearly used up", run.Error);
         }
+        using (Service())
+        {
+            // An answer that is not JSON is noted on each flight, and the run is saved.
+            var run = await FlightWatch.CheckDueAsync(new HttpClient(new NotJson()), "good-key", DateTime.Now, 48);
+            Assert.Equal(new FlightRun(4, 0, "The service's answer could not be read."), run);
+            Assert.All(FlightWatch.Checks.All(), c => Assert.Equal("Not checked", FlightWatch.Describe(c)));
+        }
         Fmt.Settings.FlightChecks = false;
         Assert.Null(await FlightMonitor.RunAsync(false));
+    }
+
+    private sealed class NotJson : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)
+            => Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent("<html>Busy</html>") });
     }
 
     [Fact]

@@ -30,6 +30,15 @@ public class FoundationTests
         Assert.Contains(lines, l => l.en == "Change before departure: SAR 200 plus any fare difference");
         Assert.Contains(lines, l => l.en == "Cancellation before departure: non-refundable");
 
+        // Pasted with Windows line ends: each direction keeps its own fee, the no-show heading
+        // takes the amount below it, and the category after the penalties is not read.
+        var split = FareRuleText.Read(string.Join("\r\n", "PE.PENALTIES", "CHANGES",
+            "  BEFORE DEPARTURE CHANGE FEE SAR 200.00", "  AFTER DEPARTURE CHANGE FEE SAR 400.00",
+            "CANCELLATIONS", "  ANY TIME CANCELLATION FEE SAR 300.00", "NO-SHOW", "  SAR 500.00",
+            "SU.SURCHARGES", "  CANCEL OR REFUND CHARGE SAR 900.00"));
+        Assert.Equal((200m, false, 400m), (split.Rules.ChangeBefore.Amount, split.Rules.ChangeBefore.Varies, split.Rules.ChangeAfter.Amount));
+        Assert.Equal((300m, 300m, 500m), (split.Rules.RefundBefore.Amount, split.Rules.RefundAfter.Amount, split.Rules.NoShow.Amount));
+
         var nothing = FareRuleText.Read("FARE BASIS YOWSA ADULT");
         Assert.False(nothing.Found);
         Assert.Contains(nothing.Checks, c => c.Level == "bad");

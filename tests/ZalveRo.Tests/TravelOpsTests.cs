@@ -55,6 +55,18 @@ public class TravelOpsTests
         Assert.True(TravelOps.SaveBooking(amadeus, true).Ok);
         Assert.Equal(("XYZ789", "Amadeus", "1761234567890", "BK-00002", "INV-00002"),
             (amadeus.Pnr, amadeus.Gds, amadeus.Tickets[0].TicketNumber, amadeus.Number, amadeus.InvoiceNumber));
+
+        // An infant written inside the first adult's entry, with the adult's surname, is read,
+        // and the ticket of passenger 2 still goes to passenger 2.
+        var family = GdsReader.Parse("""
+            RP/JEDSV0100/JEDSV0100            AA/SU  10OCT26/0930Z   XYZ790
+              1.HADDAD/SAMIR MR(INFNOOR/15MAR26)   2.HADDAD/MONA MRS
+              3  EK 802 Y 24OCT 6 JEDDXB HK2  1530 1800  24OCT  E  EK/KLM456
+              4 FA PAX 176-1234567890/ETEK/SAR1450.00/10OCT26/JEDSV0100/00000000/P1
+              5 FA PAX 176-1234567891/ETEK/SAR1450.00/10OCT26/JEDSV0100/00000000/P2
+            """, new DateTime(2026, 10, 10));
+        Assert.Equal(new[] { ("HADDAD/SAMIR MR", "1761234567890"), ("HADDAD/NOOR", ""), ("HADDAD/MONA MRS", "1761234567891") },
+            family.Passengers.Select(p => (p.TicketName, p.TicketNumber)));
     }
 
     [Fact]

@@ -15,6 +15,8 @@ public sealed class GdsPassenger
     public string Title { get; set; } = "";
     public string PaxType { get; set; } = "ADT";
     public string TicketNumber { get; set; } = "";
+    /// <summary>The passenger's number on the screen (2 for 2.1); 0 for an infant inside an adult's entry.</summary>
+    public int Number { get; set; }
 
     /// <summary>The name as a ticket carries it.</summary>
     public string TicketName => Names.Ticket(LastName, FirstName, Title);

@@ -555,10 +555,10 @@ footer { position:absolute; bottom:9mm; inset-inline:15mm; display:flex; justify
         }
         body.Append("</table>");
 
-        // Signature lines: who took the money, and the other party.
+        // Signature lines: who took or paid out the money for the agency, and the other party.
         body.Append("<div class=\"signs\">" +
-                    $"<div><div class=\"sl\">{DocText.H("Received by")}</div><div class=\"sn\">{E(p.ReceivedBy)}</div><div class=\"sline\">{DocText.H("Signature")}</div></div>" +
-                    $"<div><div class=\"sl\">{DocText.H(incoming ? "Customer" : "Received by")}</div><div class=\"sn\">{E(name)}</div><div class=\"sline\">{DocText.H("Signature")}</div></div>" +
+                    $"<div><div class=\"sl\">{DocText.H(incoming ? "Received by" : "Paid by")}</div><div class=\"sn\">{E(p.ReceivedBy)}</div><div class=\"sline\">{DocText.H("Signature")}</div></div>" +
+                    $"<div><div class=\"sl\">{DocText.H(incoming ? (customer ? "Customer" : "Supplier") : "Received by")}</div><div class=\"sn\">{E(name)}</div><div class=\"sline\">{DocText.H("Signature")}</div></div>" +
                     "</div>");
         body.Append($"<p class=\"note\">{DocText.H("This is not a tax invoice.")}</p>");
 

@@ -289,7 +289,7 @@ public static class TravelOps
         if (issue)
         {
             var customer = TravelDb.Customer(b.CustomerId)!;
-            var after = Balance(customer.Id) - (wasIssued ? Money.SalesTotal(old!) : 0) + Money.SalesTotal(b);
+            var after = Balance(customer.Id) - (wasIssued && old!.CustomerId == b.CustomerId ? Money.SalesTotal(old) : 0) + Money.SalesTotal(b);
             if (customer.CreditLimit > 0 && after > customer.CreditLimit)
                 warnings.Add(L.F("{0} will owe {1}, over the credit limit of {2}.", customer.Name, Fmt.Money(after), Fmt.Money(customer.CreditLimit)));
             if (Money.Profit(b) < 0) warnings.Add(L.F("This booking makes a loss of {0}.", Fmt.Money(-Money.Profit(b))));

@@ -38,6 +38,7 @@ public static class Usage
         lock (Gate)
         {
             var s = Read();
+            if (s.Month.Length == 0) return;        // the office server's tally could not be read: it is not written over
             s.Units += units;
             if (Office.OfficeClient.Remote)
             {
@@ -69,7 +70,7 @@ public static class Usage
                     if (one != null && one.Month == key) return one;
                 }
             }
-            catch (Office.OfficeException) { }
+            catch (Office.OfficeException) { return new State(); }
             catch (JsonException) { }
             return new State { Month = key };
         }
@@ -195,6 +196,7 @@ public static class FlightWatch
             }
             catch (HttpRequestException ex) { return Finish(done, problems, L.T("No internet connection, or the flight-status service cannot be reached: ") + ex.Message); }
             catch (TaskCanceledException) when (!cancel.IsCancellationRequested) { c.Error = L.T("The service did not answer in time."); error = c.Error; }
+            catch (JsonException) { c.Error = L.T("The service's answer could not be read."); error = c.Error; }
 
             c.CheckedUtc = System.DateTime.UtcNow;
             Checks.Save(c);
