@@ -89,6 +89,10 @@ public static class OfficeSettings
     {
         var office = OfficeClient.Current;
         saveLocal(s);
+        if (office.Token.Length == 0)
+        {
+            return;
+        }
 
         lock (Gate)
         {

@@ -59,6 +59,11 @@ public sealed class OfficeTests : IDisposable
         Assert.Equal("Grom Altair", user!.DisplayName);
 
         Assert.Null(AppAuth.CreateUser("lina", "Lina", AppRoles.Agent, "Travel2026", false));
+        var lina = new OfficeClient(_config);
+        _others.Add(lina);
+        Assert.True(lina.Login("lina", "Travel2026", false, out _, out _));
+        Assert.Null(AppAuth.UpdateUser("lina", "Lina", AppRoles.Agent, true));          // disabled while signed in
+        Assert.Equal("auth", Assert.Throws<OfficeException>(() => lina.Load<Customer>("customers")).Code);
         Assert.Equal(new[] { "grom", "lina" }, AppAuth.GetUsers().Select(u => u.Username));
         var audit = AuditTrail.Read(out var intact);
         Assert.True(intact);
@@ -95,11 +100,21 @@ public sealed class OfficeTests : IDisposable
 
         var numbers = new[] { OfficeClient.Current.Number("INV", 1), other.Number("INV", 1), OfficeClient.Current.Number("INV", 1) };
         Assert.Equal(3, numbers.Distinct().Count());
+
+        // A write the disk refuses leaves the server's records, and what it sends, as the file has them.
+        var folder = Path.Combine(AppPaths.LocalFolder, "store");
+        var store = new RecordStore(folder);
+        store.Save("customers", new JsonObject { ["Id"] = "C1" }, "grom");
+        Directory.CreateDirectory(Path.Combine(folder, "customers.json.tmp"));
+        Assert.Throws<UnauthorizedAccessException>(() => store.Save("customers", new JsonObject { ["Id"] = "C2" }, "grom"));
+        Assert.Equal(new[] { "C1" }, store.Items("customers").Select(RecordStore.Id));
     }
 
     [Fact]
     public void SettingsAndFilesAreShared()
     {
+        new AppSettings { Language = "ar" }.Save();                         // before signing in: this PC's file only
+        Assert.Equal("ar", AppSettings.Load().Language);
         var other = SecondPc();
         TravelDb.ReloadAll();
         TravelDb.Customers.All();                                            // the first load starts the changes feed
@@ -135,5 +150,13 @@ public sealed class OfficeTests : IDisposable
         using var impostor = new OfficeClient(new OfficeConfig { Host = "127.0.0.1", Port = _server.Port, Fingerprint = new string('A', 64) });
         Assert.Equal("trust", Assert.Throws<OfficeException>(() => impostor.Hello()).Code);
         Assert.Equal("auth", Assert.Throws<OfficeException>(() => new OfficeClient(_config).Load<Customer>("customers")).Code);
+
+        // A server that drops the connection during the handshake.
+        var dropping = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        dropping.Start();
+        _ = dropping.AcceptTcpClientAsync().ContinueWith(t => t.Result.Dispose());
+        using var dropped = new OfficeClient(new OfficeConfig { Host = "127.0.0.1", Port = ((IPEndPoint)dropping.LocalEndpoint).Port, Fingerprint = _server.Fingerprint });
+        Assert.Equal("offline", Assert.Throws<OfficeException>(() => dropped.Hello()).Code);
+        dropping.Stop();
     }
 }

@@ -104,6 +104,17 @@ public class UserTests
         Assert.Contains("After", File.ReadAllText(Path.Combine(previous, "data", "customers.json")));
         Assert.NotNull(AppAuth.SignIn("grom", "Secret123", false, out _));
 
+        // A restore that cannot move the data aside leaves the data as it was.
+        var data = Path.GetFullPath(AppPaths.DataFolder).TrimEnd(Path.DirectorySeparatorChar);
+        for (var s = 0; s < 10; s++)
+            foreach (var entry in Directory.GetFileSystemEntries(data))
+                if (Path.Combine(data + ".before-restore-" + DateTime.Now.AddSeconds(s).ToString("yyyyMMdd-HHmmss"), Path.GetFileName(entry)) is var taken && !Path.Exists(taken))
+                    Directory.CreateDirectory(taken);
+        Assert.ThrowsAny<IOException>(() => AppBackup.Restore(zip, settings));
+        TravelDb.ReloadAll();
+        Assert.Equal(new[] { "Before" }, TravelDb.Customers.All().Select(c => c.Name));
+        Assert.NotNull(AppAuth.SignIn("grom", "Secret123", false, out _));
+
         // A zip without the users is refused.
         var bare = Path.Combine(Path.GetDirectoryName(zip)!, AppBackup.Prefix + "bare.zip");
         File.Copy(zip, bare);

@@ -135,6 +135,12 @@ public sealed class OfficeClient : IDisposable
                 ? L.F("The server at {0} is not the office server this PC was connected to (its code is {1}, expected {2}). If the server was reinstalled, connect this PC again in Settings › Office network.", Config.Host, OfficeWire.ShortCode(seen), OfficeWire.ShortCode(expected))
                 : L.T("A secure connection to the office server could not be made."));
         }
+        catch (IOException ex)
+        {
+            ssl.Dispose();
+            tcp.Dispose();
+            throw new OfficeException("offline", L.F("The connection to the office server was lost: {0}", ex.Message));
+        }
         _tcp = tcp;
         _ssl = ssl;
         var was = Connected;

@@ -94,8 +94,7 @@ public static class AppBackup
         if (!settings.AutoBackup) return false;
         if (settings.LastBackupUtc is { } last && utcNow - last < TimeSpan.FromHours(23)) return false;
         if (!Directory.Exists(AppPaths.DataFolder)) return false;
-        Record(settings, () => Create(settings, "Automatic daily backup"), utcNow);
-        return true;
+        return Record(settings, () => Create(settings, "Automatic daily backup"), utcNow) != null;
     }
 
     /// <summary>
@@ -238,6 +237,7 @@ public static class AppBackup
         // The Backups subfolder is not part of the data and stays where it is. If the
         // copy back in fails, what was moved out is put back.
         List<(string original, string saved)> moved = new();
+        bool emptied = false;
         try
         {
             foreach (string entry in Directory.GetFileSystemEntries(data))
@@ -247,6 +247,7 @@ public static class AppBackup
                 MoveEntry(entry, saved);
                 moved.Add((entry, saved));
             }
+            emptied = true;
             foreach (string entry in Directory.GetFileSystemEntries(staging))
                 MoveEntry(entry, Path.Combine(data, Path.GetFileName(entry)));
         }
@@ -255,7 +256,7 @@ public static class AppBackup
             foreach (string entry in Directory.GetFileSystemEntries(data))
             {
                 if (Path.GetFileName(entry).Equals("Backups", StringComparison.OrdinalIgnoreCase)) continue;
-                if (!moved.Any(m => m.original.Equals(entry, StringComparison.OrdinalIgnoreCase))) TryDelete(entry);
+                if (emptied) TryDelete(entry);      // once all was moved out, what is there came from the backup
             }
             foreach ((string original, string saved) in moved)
                 try { MoveEntry(saved, original); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }

@@ -154,7 +154,9 @@ public sealed class OfficeServer : IDisposable
         var op = OfficeWire.Str(request, "Op");
         var token = OfficeWire.Str(request, "Token");
         var data = request["Data"] as JsonObject ?? new JsonObject();
-        var user = token.Length > 0 && _sessions.TryGetValue(token, out var u) ? u : null;
+        // The user as the users file has them now: one disabled or given another role since signing in is held to that.
+        var user = token.Length > 0 && _sessions.TryGetValue(token, out var u)
+            ? AppAuth.GetUsers().FirstOrDefault(x => x.Username.Equals(u.Username, StringComparison.OrdinalIgnoreCase) && !x.Disabled) : null;
         using var acting = AuditTrail.ActAs(user);
         try
         {

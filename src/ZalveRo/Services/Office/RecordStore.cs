@@ -101,6 +101,14 @@ public sealed class RecordStore
         else File.Move(tmp, file);
     }
 
+    // A write that fails leaves memory, the numbers and the change list as the folder has them,
+    // so no PC is sent what never reached the disk.
+    private void PersistOrReload(string name, List<JsonObject> items)
+    {
+        try { Persist(name, items); }
+        catch { Reload(); throw; }
+    }
+
     // ------------- reading and writing
 
     /// Saves one record as it was sent. Returns the record as it is now.
@@ -164,7 +172,7 @@ public sealed class RecordStore
             changed.Add((JsonObject)item.DeepClone());
         }
 
-        if (changed.Count > 0) Persist(name, items);
+        if (changed.Count > 0) PersistOrReload(name, items);
         return changed;
     }
 
@@ -182,7 +190,7 @@ public sealed class RecordStore
             Log(name, id, true);
             removed++;
         }
-        if (removed > 0) Persist(name, items);
+        if (removed > 0) PersistOrReload(name, items);
         return removed;
     }
 
