@@ -81,7 +81,7 @@ public sealed class TextPrompt : EditorWindow
         Subtitle = subtitle;
         _required = required;
         SaveButton.Content = L.T(ok);
-        _box = Field<TextBox>(label, Text(value, 200), required: true);
+        _box = Field<TextBox>(label, Text(value, 200), required: required);
         Loaded += (_, _) => _box.Focus();
     }
 

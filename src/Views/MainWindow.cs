@@ -219,6 +219,7 @@ public sealed class MainWindow : Window
         AuditTrail.Write("Sign out", AuditTrail.CurrentUser);
         AuditTrail.SignOut();
         _idle.Stop();
+        _flights.Stop();
         Hide();
         var login = new LoginWindow(LoginMode.SignIn);
         if (login.ShowDialog() == true && login.Result is { } user)

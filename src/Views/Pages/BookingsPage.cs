@@ -102,17 +102,18 @@ public sealed class BookingsPage : UserControl, INxPage
     /// <summary>
     /// Open a record and make sure it is in view.
     ///
-    /// A record that the current filters hide clears the search, the Show
-    /// filter and the customer filter, so the record is not left hidden.
+    /// A record that the current filters hide is searched for by its number,
+    /// which reaches every date, and the Show filter and the customer filter
+    /// are cleared, so the record is not left hidden.
     /// </summary>
     public void Focus(string id)
     {
-        if (TravelDb.Booking(id) is null) return;
+        if (TravelDb.Booking(id) is not { } b) return;
 
         if (!_rows.Any(r => r.Id == id))
         {
             _filling = true;
-            _search.Text = "";
+            _search.Text = b.Number;
             _show.SelectedIndex = 0;
             _customerFilter = "";
             _filling = false;

@@ -170,7 +170,10 @@ public sealed class SettingsPage : UserControl, INxPage
             var code = Lists.Id(language);
             if (!Save(s => s.StartWithWindows = start, "This PC", office: false)) return;
             try { AppSettings.ApplyStartup(start); }
-            catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException or IOException) { }
+            catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException or IOException)
+            {
+                Ops.Show(Window.GetWindow(this), ex.Message, "Start with Windows", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
             if (code != L.Code) App.ChangeLanguage(code);
         }));
     }

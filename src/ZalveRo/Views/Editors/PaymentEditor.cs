@@ -68,7 +68,8 @@ public sealed class PaymentEditor : EditorWindow
     private void FillParties()
     {
         _filling = true;
-        var keep = ForCustomer ? (_p.CustomerId.Length > 0 ? _p.CustomerId : Lists.Id(_party)) : (_p.SupplierId.Length > 0 ? _p.SupplierId : "");
+        var picked = Lists.Id(_party);   // the party chosen stays when the kind changes, if it is of the same sort
+        var keep = ForCustomer ? (TravelDb.Customer(picked) is not null ? picked : _p.CustomerId) : (TravelDb.Supplier(picked) is not null ? picked : _p.SupplierId);
         var parties = ForCustomer ? Lists.Customers(keep, false) : Lists.Suppliers(keep, false);
         _party.ItemsSource = parties;
         _party.SelectedItem = parties.OfType<Pick>().FirstOrDefault(x => x.Id == keep);

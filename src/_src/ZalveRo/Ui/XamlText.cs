@@ -44,6 +44,7 @@ public static class XamlText
                 break;
             case ContentControl cc when cc.Content is string text && cc is not ComboBoxItem:
                 cc.Content = L.T(text);
+                if (cc is HeaderedContentControl { Header: string header } headered) headered.Header = L.T(header);
                 break;
             case HeaderedContentControl hc when hc.Header is string h:
                 hc.Header = L.T(h);
