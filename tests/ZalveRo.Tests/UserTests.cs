@@ -108,8 +108,10 @@ public class UserTests
         var data = Path.GetFullPath(AppPaths.DataFolder).TrimEnd(Path.DirectorySeparatorChar);
         for (var s = 0; s < 10; s++)
             foreach (var entry in Directory.GetFileSystemEntries(data))
-                if (Path.Combine(data + ".before-restore-" + DateTime.Now.AddSeconds(s).ToString("yyyyMMdd-HHmmss"), Path.GetFileName(entry)) is var taken && !Path.Exists(taken))
-                    Directory.CreateDirectory(taken);
+            {
+                var taken = Path.Combine(data + ".before-restore-" + DateTime.Now.AddSeconds(s).ToString("yyyyMMdd-HHmmss"), Path.GetFileName(entry));
+                if (!Path.Exists(taken)) Directory.CreateDirectory(taken);   // the restore above may have made this one
+            }
         Assert.ThrowsAny<IOException>(() => AppBackup.Restore(zip, settings));
         TravelDb.ReloadAll();
         Assert.Equal(new[] { "Before" }, TravelDb.Customers.All().Select(c => c.Name));
