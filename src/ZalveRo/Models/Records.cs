@@ -303,15 +303,16 @@ public sealed class Booking : AppRecord
     [JsonIgnore]
     public bool IsIssued => Status == BookingStatus.Issued;
 
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public DateTime? FirstDeparture => Segments.Count == 0 ? null : Segments.Min(s => s.Departure);
 
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public DateTime? LastArrival => Segments.Count == 0 ? null : Segments.Max(s => s.Arrival > s.Departure ? s.Arrival : s.Departure);
 
     /// <summary>Full travel sequence - origin, every stopover, final destination in order.
     /// Shows a break (//) wherever consecutive segments do not connect.</summary>
-    [System.Text.Json.Serialization.JsonIgnore]    public string Route
+    [JsonIgnore]
+    public string Route
     {
         get
         {
@@ -333,9 +334,11 @@ public sealed class Booking : AppRecord
         }
     }
 
-    [System.Text.Json.Serialization.JsonIgnore]    public string PassengerNames => string.Join(", ", Tickets.Select(t => t.Name));
+    [JsonIgnore]
+    public string PassengerNames => string.Join(", ", Tickets.Select(t => t.Name));
 
-    [System.Text.Json.Serialization.JsonIgnore]    public string LeadName =>
+    [JsonIgnore]
+    public string LeadName =>
         Tickets.Count == 0 ? "" :
         Tickets.Count == 1 ? Tickets[0].Name :
         $"{Tickets[0].Name} +{Tickets.Count - 1}";
@@ -381,7 +384,8 @@ public sealed class TicketChange : AppRecord
 
     /// <summary>Signed amount on the CUSTOMER's account: positive = the customer owes the
     /// agency, negative = the agency owes the customer.</summary>
-    [JsonIgnore]public decimal CustomerAmount
+    [JsonIgnore]
+    public decimal CustomerAmount
     {
         get
         {
@@ -396,7 +400,8 @@ public sealed class TicketChange : AppRecord
 
     /// <summary>Signed amount on the SUPPLIER's account: positive = the agency pays the
     /// supplier, negative = the supplier owes the agency (refund we receive).</summary>
-    [JsonIgnore]public decimal SupplierAmount
+    [JsonIgnore]
+    public decimal SupplierAmount
     {
         get
         {
@@ -411,17 +416,20 @@ public sealed class TicketChange : AppRecord
 
     /// <summary>The agency's own margin on this change: the agency fee on a reissue,
     /// otherwise the airline refund less the customer refund and VAT.</summary>
-    [JsonIgnore]public decimal ProfitAmount => Kind == ChangeKinds.Reissue
+    [JsonIgnore]
+    public decimal ProfitAmount => Kind == ChangeKinds.Reissue
         ? AgencyFee
         : AirlineRefund - CustomerRefund - Vat;
 
     /// <summary>What the sales report adds to the agency's sales total for this change.</summary>
-    [JsonIgnore]public decimal SalesAmount => Kind == ChangeKinds.Reissue
+    [JsonIgnore]
+    public decimal SalesAmount => Kind == ChangeKinds.Reissue
         ? FareDifference + ChangePenalty + AgencyFee
         : -(CustomerRefund + Vat);
 
     /// <summary>True for every change except a reissue.</summary>
-    [JsonIgnore]public bool IsCredit => Kind != ChangeKinds.Reissue;
+    [JsonIgnore]
+    public bool IsCredit => Kind != ChangeKinds.Reissue;
 }
 
 public static class PaymentKinds

@@ -31,7 +31,7 @@ public sealed class AppCollection<T> : IRemoteCollection where T : AppRecord
     }
 
     /// <summary>The client talking to Office, or null when running local/Office.</summary>
-    private static OfficeClient? R => OfficeClient.Remote ? OfficeClient.Current : null;
+    private static OfficeClient? Remote => OfficeClient.Remote ? OfficeClient.Current : null;
 
     private static JsonObject ToJson(T record) =>
         (JsonObject)JsonSerializer.SerializeToNode(record)!;
@@ -122,7 +122,7 @@ public sealed class AppCollection<T> : IRemoteCollection where T : AppRecord
     /// </summary>
     public T Save(T record)
     {
-        var remote = R;
+        var remote = Remote;
         if (remote != null)
         {
             lock (_gate)
@@ -177,7 +177,7 @@ public sealed class AppCollection<T> : IRemoteCollection where T : AppRecord
     /// </summary>
     public void SaveMany(IEnumerable<T> records)
     {
-        var remote = R;
+        var remote = Remote;
         if (remote != null)
         {
             var list = records.ToList();
@@ -246,7 +246,7 @@ public sealed class AppCollection<T> : IRemoteCollection where T : AppRecord
     public int DeleteMany(IEnumerable<string> ids)
     {
         var set = new HashSet<string>(ids);
-        var remote = R;
+        var remote = Remote;
         if (remote != null)
         {
             if (set.Count == 0) return 0;
@@ -276,7 +276,7 @@ public sealed class AppCollection<T> : IRemoteCollection where T : AppRecord
 
     public bool Delete(string id)
     {
-        if (R != null)
+        if (Remote != null)
             return DeleteMany(new[] { id }) > 0;
         bool removed;
         lock (_gate)

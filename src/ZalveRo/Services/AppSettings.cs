@@ -34,10 +34,7 @@ public sealed class AppSettings
 
     public string DocumentLanguage { get; set; } = "en";
     public bool ShowFareOnTicket { get; set; } = true;
-    public string TicketNotes { get; set; }
-        = "Please arrive at the airport at least 3 hours before an international flight and 2 hours before a domestic flight.\n"
-          + "Carry a passport valid for at least 6 months, and any visa needed for your destination and transit points.\n"
-          + "Baggage allowance and fare rules are those of the airline. Changes and refunds may carry airline penalties and agency fees.";
+    public string TicketNotes { get; set; } = DefaultTicketNotes;
     public string InvoiceNotes { get; set; } = "";
 
     /// <summary>The ticket wording in Arabic, printed when the ticket is issued in Arabic.</summary>

@@ -124,5 +124,5 @@ public static class DocText
     }
 
     /// <summary>Paragraph text: Arabic for "ar", English otherwise.</summary>
-    public static string P(string en) => Mode == "ar" ? (Arabic(en)) : (en);
+    public static string P(string en) => Mode == "ar" ? Arabic(en) : en;
 }

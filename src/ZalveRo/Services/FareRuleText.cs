@@ -46,56 +46,56 @@ public static class FareRuleText
         var counts = new Dictionary<string, int>();
         var pending = Kind.None;                /* set by a heading line without an amount
                                                    and applying to the lines that follow it */
-        bool pendB = true, pendA = true;
+        bool pendingBefore = true, pendingAfter = true;
 
         foreach (string rawLine in scan.Split('\n'))
         {
-            string L = Regex.Replace(rawLine, @"\s+", " ").Trim();
-            if (L.Length == 0) continue;
+            string line = Regex.Replace(rawLine, @"\s+", " ").Trim();
+            if (line.Length == 0) continue;
 
-            bool isChange = Regex.IsMatch(L, @"\b(CHANGES?|CHNG|CHG|REISSUE|REBOOK(?:ING)?|REVALIDATION|DATE CHANGE|REROUTING)\b");
-            bool isCancel = Regex.IsMatch(L, @"\b(CANCELL?ATIONS?|CANCEL|REFUNDS?|REFUNDABLE|NONREF|NON-REF|NON REF)\b");
+            bool isChange = Regex.IsMatch(line, @"\b(CHANGES?|CHNG|CHG|REISSUE|REBOOK(?:ING)?|REVALIDATION|DATE CHANGE|REROUTING)\b");
+            bool isCancel = Regex.IsMatch(line, @"\b(CANCELL?ATIONS?|CANCEL|REFUNDS?|REFUNDABLE|NONREF|NON-REF|NON REF)\b");
             /* a short line with no amount and no outcome is a heading
                for the lines below it */
-            bool isBare = !Money.Matches(L).Any(m => IsCurrency(m))
-                && L.Length < 60 && !Regex.IsMatch(L, @"NOT PERMITTED|NOT ALLOWED|NON-?REFUNDABLE|FREE|WAIVED|NO CHARGE");
-            bool isNoShow = Regex.IsMatch(L, @"\bNO[- ]?SHOW\b|FAILURE TO (?:CANCEL|SHOW)");
+            bool isBare = !Money.Matches(line).Any(m => IsCurrency(m))
+                && line.Length < 60 && !Regex.IsMatch(line, @"NOT PERMITTED|NOT ALLOWED|NON-?REFUNDABLE|FREE|WAIVED|NO CHARGE");
+            bool isNoShow = Regex.IsMatch(line, @"\bNO[- ]?SHOW\b|FAILURE TO (?:CANCEL|SHOW)");
 
-            Kind k = isNoShow ? Kind.NoShow
-                    : Regex.IsMatch(L, @"FOR (?:CANCEL|REFUND)") ? Kind.Refund
-                    : Regex.IsMatch(L, @"FOR (?:REISSUE|CHANGE|REBOOK|REVALIDATION)") ? Kind.Change
+            Kind lineKind = isNoShow ? Kind.NoShow
+                    : Regex.IsMatch(line, @"FOR (?:CANCEL|REFUND)") ? Kind.Refund
+                    : Regex.IsMatch(line, @"FOR (?:REISSUE|CHANGE|REBOOK|REVALIDATION)") ? Kind.Change
                     : isChange && !isCancel ? Kind.Change
                     : isCancel && !isChange ? Kind.Refund
                     : Kind.None;
 
-            if (isBare && k is Kind.Change or Kind.Refund or Kind.NoShow) { pending = k; pendB = pendA = true; }
-            if (Regex.IsMatch(L, @"BEFORE DEPARTURE|PRIOR TO DEPARTURE|BEFORE DEPT"))
-            { pendB = true; pendA = false; }
-            else if (Regex.IsMatch(L, @"AFTER DEPARTURE|AFTER DEPT"))
-            { pendB = false; pendA = true; }
-            else if (Regex.IsMatch(L, @"ANY ?TIME"))
-            { pendB = pendA = true; }
+            if (isBare && lineKind is Kind.Change or Kind.Refund or Kind.NoShow) { pending = lineKind; pendingBefore = pendingAfter = true; }
+            if (Regex.IsMatch(line, @"BEFORE DEPARTURE|PRIOR TO DEPARTURE|BEFORE DEPT"))
+            { pendingBefore = true; pendingAfter = false; }
+            else if (Regex.IsMatch(line, @"AFTER DEPARTURE|AFTER DEPT"))
+            { pendingBefore = false; pendingAfter = true; }
+            else if (Regex.IsMatch(line, @"ANY ?TIME"))
+            { pendingBefore = pendingAfter = true; }
 
-            Kind K = k != Kind.None ? k : pending;
-            bool before = pendB, after = pendA;
+            Kind kind = lineKind != Kind.None ? lineKind : pending;
+            bool before = pendingBefore, after = pendingAfter;
 
             /* tax refundability */
-            if (Regex.IsMatch(L, @"(UNUSED |ALL )?TAXES?(?: AND FEES)? (?:ARE |IS )?(?:REFUNDABLE|REFUNDED)|REFUND OF (?:UNUSED )?TAXES"))
+            if (Regex.IsMatch(line, @"(UNUSED |ALL )?TAXES?(?: AND FEES)? (?:ARE |IS )?(?:REFUNDABLE|REFUNDED)|REFUND OF (?:UNUSED )?TAXES"))
                 result.Rules.TaxesRefundable = true;
-            else if (Regex.IsMatch(L, @"TAXES?(?: AND FEES)? (?:ARE |IS )?NON-?REFUNDABLE|NO TAX REFUND"))
+            else if (Regex.IsMatch(line, @"TAXES?(?: AND FEES)? (?:ARE |IS )?NON-?REFUNDABLE|NO TAX REFUND"))
                 result.Rules.TaxesRefundable = false;
 
             /* a bare NON-REF / NONREF is itself a fare rule and says so for both directions */
-            if (Regex.IsMatch(L, @"\bNON-?REF\b|\bNONREF\b|\bNON REF\b"))
+            if (Regex.IsMatch(line, @"\bNON-?REF\b|\bNONREF\b|\bNON REF\b"))
                 Set(result.Rules, Kind.Refund, true, true, RuleCharge.No());
 
             /* Endorsement does not change any charge above; record it as a
                note, so the rule is not silently lost. */
-            if (Regex.IsMatch(L, @"\bNONEND\b") && result.Rules.Notes.Length == 0)
+            if (Regex.IsMatch(line, @"\bNONEND\b") && result.Rules.Notes.Length == 0)
                 result.Rules.Notes = "Not endorsable (cannot be used on another airline).";
 
             /* a change charge named with its amount (CHNG FEE USD 75.00) */
-            var mChg = Regex.Match(L, @"\b(?:CHNG|CHG|CHANGE|CHANGES|REISSUE|DATE CHANGE)\s*(?:FEE|PENALTY|CHARGE)?\s*(?<cur>[A-Z]{3})\s?(?<amt>\d{1,7}(?:\.\d{1,2})?)\b");
+            var mChg = Regex.Match(line, @"\b(?:CHNG|CHG|CHANGE|CHANGES|REISSUE|DATE CHANGE)\s*(?:FEE|PENALTY|CHARGE)?\s*(?<cur>[A-Z]{3})\s?(?<amt>\d{1,7}(?:\.\d{1,2})?)\b");
             if (mChg.Success && !NotCurrency.Contains(mChg.Groups["cur"].Value)
                 && decimal.TryParse(mChg.Groups["amt"].Value, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal chg))
             {
@@ -105,32 +105,32 @@ public static class FareRuleText
             }
 
             /* a separate no-show charge (NO-SHOW FEE USD 500.00) */
-            var mNs = Regex.Match(L, @"\bNO[- ]?SHOW\s*(?:FEE|PENALTY|CHARGE)?\s*(?<cur>[A-Z]{3})\s?(?<amt>\d{1,7}(?:\.\d{1,2})?)\b");
+            var mNs = Regex.Match(line, @"\bNO[- ]?SHOW\s*(?:FEE|PENALTY|CHARGE)?\s*(?<cur>[A-Z]{3})\s?(?<amt>\d{1,7}(?:\.\d{1,2})?)\b");
             if (mNs.Success && !NotCurrency.Contains(mNs.Groups["cur"].Value)
                 && decimal.TryParse(mNs.Groups["amt"].Value, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal ns))
                 Set(result.Rules, Kind.NoShow, true, true, RuleCharge.Fee(ns));
 
             if (isCancel && mChg.Success) continue;     /* it was the change charge above */
-            if (Regex.IsMatch(L, @"DEATH|ILLNESS|MEDICAL|BEREAVEMENT|INVOLUNTARY|SCHEDULE CHANGE|WAIVED FOR"))
+            if (Regex.IsMatch(line, @"DEATH|ILLNESS|MEDICAL|BEREAVEMENT|INVOLUNTARY|SCHEDULE CHANGE|WAIVED FOR"))
                 continue;                               /* exemption or WAIVER condition, not a stated charge */
 
             RuleCharge? c = null;
-            if (Regex.IsMatch(L, @"NON-?REFUNDABLE|NOT REFUNDABLE|NO REFUND|REFUND(?:S)? (?:ARE |IS )?NOT PERMITTED")
-                && (K is Kind.None or Kind.Refund))
+            if (Regex.IsMatch(line, @"NON-?REFUNDABLE|NOT REFUNDABLE|NO REFUND|REFUND(?:S)? (?:ARE |IS )?NOT PERMITTED")
+                && (kind is Kind.None or Kind.Refund))
             { Set(result.Rules, Kind.Refund, before, after, RuleCharge.No()); continue; }
 
-            if (Regex.IsMatch(L, @"NOT PERMITTED|NOT ALLOWED|NO CHANGES"))
+            if (Regex.IsMatch(line, @"NOT PERMITTED|NOT ALLOWED|NO CHANGES"))
                 c = RuleCharge.No();
-            else if (Regex.IsMatch(L, @"FREE OF CHARGE|WITHOUT (?:A )?(?:CHARGE|PENALTY|FEE)|NO CHARGE|NO PENALTY|CHARGES? WAIVED|PENALTY WAIVED|FULLY REFUNDABLE|FREE CHANGES?"))
+            else if (Regex.IsMatch(line, @"FREE OF CHARGE|WITHOUT (?:A )?(?:CHARGE|PENALTY|FEE)|NO CHARGE|NO PENALTY|CHARGES? WAIVED|PENALTY WAIVED|FULLY REFUNDABLE|FREE CHANGES?"))
                 c = RuleCharge.Free();
             else
             {
                 decimal best = -1;
                 int seen = 0;
-                foreach (Match m in Money.Matches(L))
+                foreach (Match m in Money.Matches(line))
                 {
                     if (!IsCurrency(m) || !TryAmount(m, out decimal amount, out string cur)) continue;
-                    if (Regex.IsMatch(L[..m.Index], @"(?:FARE|TOTAL|BASE)\s*$")) continue;   /* fare construction, not a charge */
+                    if (Regex.IsMatch(line[..m.Index], @"(?:FARE|TOTAL|BASE)\s*$")) continue;   /* fare construction, not a charge */
                     seen++;
                     counts[cur] = counts.GetValueOrDefault(cur) + 1;
                     if (amount > best) best = amount;
@@ -139,8 +139,8 @@ public static class FareRuleText
                 if (c != null && seen > 1) c.Varies = true;
             }
 
-            if (c != null && K != Kind.None)
-                Set(result.Rules, K, before, after, c);
+            if (c != null && kind != Kind.None)
+                Set(result.Rules, kind, before, after, c);
         }
 
         if (counts.Count > 0)

@@ -20,51 +20,51 @@ public static class GdsReader
     // status and extra fields (SS1, PN1, QD1) drift, so those are matched loosely.
     static readonly Regex SegmentLine = new(
         @"^[ \t]*(?:\d{1,2}[ \t]*\.?[ \t]+)?(?<al>[A-Z0-9]{2})[ \t]{0,2}(?<fn>\d{1,4})[ \t]{0,2}(?<cl>[A-Z])[ \t]+(?<d>\d{1,2}[A-Z]{3})(?:[ \t]+(?:[1-7]|[A-Z]{1,2}))?[ \t]+(?<from>[A-Z]{3})[ \t]?(?<to>[A-Z]{3})(?:[ \t*]+(?<st>[A-Z]{2})\d{0,2})?[ \t]+(?<dep>\d{3,4}[APNM]?)[ \t]+(?<arr>\d{3,4}[APNM]?)(?<plus>[ \t]*[+#]\d)?(?:[ \t]+(?<ad>\d{1,2}[A-Z]{3}))?(?<rest>.*)$",
-        RegexOptions.Multiline | RegexOptions.CultureInvariant);
+        Opt);
 
     // Name line: 1.1SURNAME/GIVEN NAMES MR, with an infant (I/) or child (*C) marker.
     static readonly Regex NameEntry = new(
         @"(?<![\S])(?<no>\d{1,2})\.(?<inf>I/)?\d?(?<last>[A-Z][A-Z'\- ]*?)/(?<first>[A-Z][A-Z'\- ]*?)(?:[ \t]*(?<title>MRS|MR|MS|MISS|MSTR|DR))?(?<extra>(?:\*\S+|\([^)]*\))*)(?=[ \t]+\d{1,2}\.|[ \t]*$)",
-        RegexOptions.Multiline | RegexOptions.CultureInvariant);
+        Opt);
 
     // Amadeus infant under an adult: (INFSURNAME/GIVEN NAME/DDMMMYY), or (INFGIVEN NAME/DDMMMYY)
     // when the infant has the adult's surname
     static readonly Regex AmadeusInfant = new(
         @"\(INF(?:(?<last>[A-Z][A-Z'\-]*)/)?(?<first>[A-Z][A-Z'\- ]*?)(?:/(?<dob>\d{1,2}[A-Z]{3}\d{2}))?\)",
-        RegexOptions.Multiline | RegexOptions.CultureInvariant);
+        Opt);
 
     // Ticket number: the issuing airline's 3 digit code followed by 10 more digits.
     static readonly Regex TicketNo = new(
         @"(?<!\d)(?<a>\d{3})[ \-]?(?<b>\d{4})[ ]?(?<c>\d{6})(?!\d)",
-        RegexOptions.Multiline | RegexOptions.CultureInvariant);
+        Opt);
 
-    static readonly Regex PaxRef = new(@"/P(?<n>\d{1,2})\b", RegexOptions.Multiline | RegexOptions.CultureInvariant);
+    static readonly Regex PaxRef = new(@"/P(?<n>\d{1,2})\b", Opt);
 
     // Amadeus PNR header: RP/SYD1S2125/SYDEM1234 ... 6QCKK6 (booking reference at line end)
     static readonly Regex AmadeusHeader = new(
         @"^[ \t]*RP/\S+.*?[ \t](?<pnr>[A-Z0-9]{6})[ \t]*$",
-        RegexOptions.Multiline | RegexOptions.CultureInvariant);
+        Opt);
 
     // Amadeus and others print the reference with a heading: PNR / RECORD LOCATOR / BOOKING REF
     static readonly Regex LabelledPnr = new(
         @"(?:PNR|RECORD[ \t]+LOCATOR|BOOKING[ \t]+REF(?:ERENCE)?|RLOC|LOCATOR|CONFIRMATION)[ \t]*(?:NO\.?|NUMBER|CODE)?[ \t]*[:#\-]?[ \t]*(?<pnr>[A-Z0-9]{6})\b",
-        RegexOptions.Multiline | RegexOptions.CultureInvariant);
+        Opt);
 
     // Galileo always starts with the reference: 6QCKK6/1G 01JUL16/1200Q. ...
     static readonly Regex GalileoHeader = new(
         @"^[ \t]*(?<pnr>[A-Z0-9]{6})/[A-Z0-9]{2}\b",
-        RegexOptions.Multiline | RegexOptions.CultureInvariant);
+        Opt);
 
     // A 6 character code on a line of its own. It must hold at least one letter, so a
     // plain number is not taken for a booking reference.
     static readonly Regex LoneLocator = new(
         @"^[ \t]*(?<pnr>(?=[A-Z0-9]*[A-Z])[A-Z0-9]{6})[ \t]*$",
-        RegexOptions.Multiline | RegexOptions.CultureInvariant);
+        Opt);
 
     // Airline reference in the flight line's remarks: DCSV*ABC123 or SV/ABC123
     static readonly Regex AirlineLocator = new(
         @"(?:DC(?<c1>[A-Z0-9]{2})\*|\b(?<c2>[A-Z0-9]{2})/)(?<loc>[A-Z0-9]{6})\b",
-        RegexOptions.Multiline | RegexOptions.CultureInvariant);
+        Opt);
 
     // Amadeus fare-quote line: FA PAX 065-3568168111/ETSV/EGP199.00 (ET<validating carrier>)
     static readonly Regex AmadeusFa = new(
@@ -101,9 +101,9 @@ public static class GdsReader
     // fare basis, optional validity dates and the baggage allowance.
     static readonly Regex PqSegment = new(
         @"^[ \t]*\d{2}[ \t]+(?:[OX][ \t]+)?(?<from>[A-Z]{3})[ \t]+(?<al>[A-Z0-9]{2})[ \t]*(?<fn>\d{1,4})(?<cl>[A-Z])[ \t]+(?<d>\d{1,2}[A-Z]{3})[ \t]+(?<t>\d{3,4}[APN]?)[ \t]+(?<fb>[A-Z0-9/]+)(?:[ \t]+(?:\d{2}[A-Z]{3}\d{2}){1,2})?[ \t]+(?<bag>\d{1,2}(?:KG|K|PC|P|L))[ \t]*$",
-        RegexOptions.Multiline | RegexOptions.CultureInvariant);
+        Opt);
 
-    static readonly Regex PqStart = new(@"^[ \t]*PQ[ \t]+\d+[ \t]*$", RegexOptions.Multiline | RegexOptions.CultureInvariant);
+    static readonly Regex PqStart = new(@"^[ \t]*PQ[ \t]+\d+[ \t]*$", Opt);
 
     /// <summary>Reads the GDS screen. Returns an empty result for blank text.</summary>
     public static GdsResult Parse(string text, DateTime reference)
@@ -116,7 +116,7 @@ public static class GdsReader
 
         r.Gds = t.Contains("RP/") || t.Contains("FA PAX")
             ? "Amadeus"
-            : t.Contains("TKT/TIME LIMIT") || t.Contains("/DC") || Regex.IsMatch(t, @"^\s*\d+\.T[EA]\b", RegexOptions.Multiline | RegexOptions.CultureInvariant) ? "Sabre"
+            : t.Contains("TKT/TIME LIMIT") || t.Contains("/DC") || Regex.IsMatch(t, @"^\s*\d+\.T[EA]\b", Opt) ? "Sabre"
             : t.Contains("TKT:") || GalileoHeader.IsMatch(t) || t.Contains(" O* ") ? "Galileo"
             : "";
 
@@ -277,7 +277,7 @@ public static class GdsReader
             => leap.Month == 2 && leap.Day == 29 && !DateTime.IsLeapYear(year) ? null : new DateTime(year, leap.Month, leap.Day);
 
         for (var i = center.Year; i <= center.Year + 4; i++)
-            if (Make(i, raw) is var year && year is DateTime y && y >= center) return y;
+            if (Make(i, raw) is DateTime y && y >= center) return y;
         return null;
     }
 
@@ -512,7 +512,7 @@ public static class GdsReader
             r.Checks.Add(("ok", L.T("Baggage allowance found for every flight.")));
 
         // ARNK marks an open part the passengers travel by other means from one place to the next.
-        if (Regex.IsMatch(t, @"^[ \t]*\d+[ \t]+ARNK\b", RegexOptions.Multiline | RegexOptions.CultureInvariant))
+        if (Regex.IsMatch(t, @"^[ \t]*\d+[ \t]+ARNK\b", Opt))
         {
             var ordered = r.Segments.OrderBy(s => s.Departure).ToList();
             for (var i = 1; i < ordered.Count; i++)
