@@ -4,8 +4,8 @@ namespace ZalveRo.Models;
 public abstract class AppRecord
 {
     public string Id { get; set; } = "";
-    public System.DateTime CreatedUtc { get; set; }
-    public System.DateTime ChangedUtc { get; set; }
+    public DateTime CreatedUtc { get; set; }
+    public DateTime ChangedUtc { get; set; }
     public long Rev { get; set; }
     public string CreatedBy { get; set; } = "";
     public string ChangedBy { get; set; } = "";

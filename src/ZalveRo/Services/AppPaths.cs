@@ -12,26 +12,26 @@ public static class AppPaths
         => _serverFolder ?? LocalFolder;
 
     public static string LocalFolder => _override
-        ?? Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "Lordanex-IT", "Travel");
+        ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Lordanex-IT", "Travel");
 
-    [System.ThreadStatic]
+    [ThreadStatic]
     private static string? _serverFolder;
 
     public static bool OnServerThread => _serverFolder is not null;
 
     public static string? ServerFolder => _serverFolder;
 
-    public static System.IDisposable ServerScope(string folder)
+    public static IDisposable ServerScope(string folder)
     {
         string? before = _serverFolder;
         _serverFolder = folder;
         return new Undo(() => _serverFolder = before);
     }
 
-    private sealed class Undo : System.IDisposable
+    private sealed class Undo : IDisposable
     {
-        private System.Action? _undo;
-        public Undo(System.Action undo) => _undo = undo;
+        private Action? _undo;
+        public Undo(Action undo) => _undo = undo;
         public void Dispose() { _undo?.Invoke(); _undo = null; }
     }
 

@@ -15,7 +15,7 @@ public sealed class AppSettings
             var iso = System.Globalization.RegionInfo.CurrentRegion.ISOCurrencySymbol;
             return iso is { Length: 3 } ? iso : "USD";
         }
-        catch (System.ArgumentException)
+        catch (ArgumentException)
         {
             return "USD";
         }
@@ -92,7 +92,7 @@ public sealed class AppSettings
     public string BackupFolder { get; set; } = "";
     public string ExtraBackupFolder { get; set; } = "";
     public int BackupsToKeep { get; set; } = 14;
-    public System.DateTime? LastBackupUtc { get; set; }
+    public DateTime? LastBackupUtc { get; set; }
     public string LastBackupResult { get; set; } = "";
 
     public string CompanyDisplay => CompanyName.Trim().Length > 0 ? CompanyName.Trim() : L.T("Your company");
@@ -122,7 +122,7 @@ public sealed class AppSettings
                 return settings;
             }
         }
-        catch (System.InvalidOperationException)
+        catch (InvalidOperationException)
         { }
 
         return new AppSettings();
@@ -151,10 +151,10 @@ public sealed class AppSettings
     public AppSettings Copy() => (AppSettings)MemberwiseClone();
     internal void Normalize()
     {
-        AutoLockMinutes = System.Math.Clamp(AutoLockMinutes, 0, 240);
-        BackupsToKeep = System.Math.Clamp(BackupsToKeep, 3, 365);
-        VatPercent = System.Math.Clamp(VatPercent, 0, 100);
-        PassportWarnMonths = System.Math.Clamp(PassportWarnMonths, 0, 24);
+        AutoLockMinutes = Math.Clamp(AutoLockMinutes, 0, 240);
+        BackupsToKeep = Math.Clamp(BackupsToKeep, 3, 365);
+        VatPercent = Math.Clamp(VatPercent, 0, 100);
+        PassportWarnMonths = Math.Clamp(PassportWarnMonths, 0, 24);
         if (string.IsNullOrWhiteSpace(Currency))
             Currency = DefaultCurrency();
         if (!VatModes.IsValid(VatOn))
@@ -166,8 +166,8 @@ public sealed class AppSettings
         TicketNotesAr ??= "";
         FlightStatusKey ??= "";
         PhoneCountryCode ??= "";
-        FlightCheckHours = System.Math.Clamp(FlightCheckHours, 6, 168);
-        FlightUnitsPerMonth = System.Math.Clamp(FlightUnitsPerMonth, 0, 10_000_000);
+        FlightCheckHours = Math.Clamp(FlightCheckHours, 6, 168);
+        FlightUnitsPerMonth = Math.Clamp(FlightUnitsPerMonth, 0, 10_000_000);
         InvoiceNotesAr ??= "";
         Language = L.Normalize(Language);
     }
@@ -184,7 +184,7 @@ public sealed class AppSettings
             using var key = Registry.CurrentUser.OpenSubKey(RunKey);
             return key?.GetValue(RunValue) is string;
         }
-        catch (System.Exception e) when (e is System.UnauthorizedAccessException or System.Security.SecurityException)
+        catch (Exception e) when (e is UnauthorizedAccessException or System.Security.SecurityException)
         { return false; }
     }
 
@@ -193,7 +193,7 @@ public sealed class AppSettings
         using var key = Registry.CurrentUser.CreateSubKey(RunKey);
         if (enabled)
         {
-            var exe = System.Environment.ProcessPath;
+            var exe = Environment.ProcessPath;
             if (exe is not null)
             {
                 key.SetValue(RunValue, "\"" + exe + "\"");
@@ -215,7 +215,7 @@ public static class VatModes
     public const string Total = "total";
     public const string None = "none";
     public static readonly string[] All = { Fee, Total, None };
-    public static bool IsValid(string v) => System.Array.IndexOf(All, v) >= 0;
+    public static bool IsValid(string v) => Array.IndexOf(All, v) >= 0;
     public static string Describe(string v) => v switch
     {
         Total => "On the whole selling price",

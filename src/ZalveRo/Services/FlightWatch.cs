@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.IO;
+using System.Net;
 using System.Net.Http;
 using System.Text.Json;
 
@@ -9,7 +10,7 @@ public static class Usage
 {
     private static string FilePath
     {
-        get { return System.IO.Path.Combine(AppPaths.DataFolder, "flight-usage.json"); }
+        get { return Path.Combine(AppPaths.DataFolder, "flight-usage.json"); }
     }
 
     public static int Limit
@@ -133,15 +134,15 @@ public static class FlightWatch
     }
 
     /// <summary>Flights due for a look, ticketed, flying inside the window.</summary>
-    public static List<Segment> Upcoming(System.DateTime now, int hours)
+    public static List<Segment> Upcoming(DateTime now, int hours)
     {
-        return TravelDb.Bookings.All().Where(b => b.Status != "Cancelled" && b.Tickets.Any(t => TicketStatus.IsActive(t.Status)))
+        return TravelDb.Bookings.All().Where(b => b.Status != BookingStatus.Cancelled && b.Tickets.Any(t => TicketStatus.IsActive(t.Status)))
             .SelectMany(b => b.Segments).Where(s => s.Departure >= now.AddHours(-3) && s.Departure <= now.AddHours(hours))
             .GroupBy(s => KeyOf(s)).Select(g => g.First()).OrderBy(s => s.Departure).ToList();
     }
 
     /// <summary>Flights whose stored check is old enough to look at again.</summary>
-    public static List<Segment> Due(System.DateTime now, int hours)
+    public static List<Segment> Due(DateTime now, int hours)
     {
         var result = new List<Segment>();
         foreach (var s in Upcoming(now, hours))
@@ -149,13 +150,13 @@ public static class FlightWatch
             var c = For(s);
             double hoursToGo = (s.Departure - now).TotalHours;
             TimeSpan gap = hoursToGo <= 6 ? TimeSpan.FromHours(1) : hoursToGo <= 24 ? TimeSpan.FromHours(4) : TimeSpan.FromHours(12);
-            if (c == null || System.DateTime.UtcNow - c.CheckedUtc >= gap) result.Add(s);
+            if (c == null || DateTime.UtcNow - c.CheckedUtc >= gap) result.Add(s);
         }
         return result;
     }
 
     /// <summary>Checks the flights for a key and returns how many answered and how many need action.</summary>
-    public static async Task<FlightRun> CheckDueAsync(HttpClient http, string apiKey, System.DateTime now, int hours, int max = 25, CancellationToken cancel = default)
+    public static async Task<FlightRun> CheckDueAsync(HttpClient http, string apiKey, DateTime now, int hours, int max = 25, CancellationToken cancel = default)
     {
         if (apiKey.Trim().Length == 0) return new FlightRun(0, 0, L.T("Enter your AeroDataBox key in Settings › Flight Status."));
 
@@ -179,11 +180,11 @@ public static class FlightWatch
                     {
                         Usage.Spend(UnitsPerCheck);
                         string body = await res.Content.ReadAsStringAsync(cancel).ConfigureAwait(false);
-                        if (res.StatusCode == System.Net.HttpStatusCode.Unauthorized || res.StatusCode == System.Net.HttpStatusCode.Forbidden)
+                        if (res.StatusCode == HttpStatusCode.Unauthorized || res.StatusCode == HttpStatusCode.Forbidden)
                             return Finish(done, problems, L.T("The flight-status key was not accepted. Check it in Settings › Flight Status."));
-                        if (res.StatusCode == System.Net.HttpStatusCode.TooManyRequests)
+                        if (res.StatusCode == HttpStatusCode.TooManyRequests)
                             return Finish(done, problems, L.T("The monthly allowance of the flight-status service is used up. Checks continue next month, or choose a bigger plan."));
-                        if (res.StatusCode == System.Net.HttpStatusCode.NoContent || res.StatusCode == System.Net.HttpStatusCode.NotFound || body.Trim().Length == 0)
+                        if (res.StatusCode == HttpStatusCode.NoContent || res.StatusCode == HttpStatusCode.NotFound || body.Trim().Length == 0)
                             Apply(c, null, s);
                         else if (!res.IsSuccessStatusCode)
                         {
@@ -198,7 +199,7 @@ public static class FlightWatch
             catch (TaskCanceledException) when (!cancel.IsCancellationRequested) { c.Error = L.T("The service did not answer in time."); error = c.Error; }
             catch (JsonException) { c.Error = L.T("The service's answer could not be read."); error = c.Error; }
 
-            c.CheckedUtc = System.DateTime.UtcNow;
+            c.CheckedUtc = DateTime.UtcNow;
             Checks.Save(c);
             done++;
             if (c.NeedsAction) problems++;
@@ -268,12 +269,12 @@ public static class FlightWatch
     }
 
     /// <summary>The local time of a field, or null.</summary>
-    private static System.DateTime? Time(JsonElement e, string side, string field)
+    private static DateTime? Time(JsonElement e, string side, string field)
     {
         string t = Str(e, side, field, "local");
         if (t.Length == 0) return null;
         // "2024-06-01 13:05+06:00" or with a "T"; the local part carries the airport's own clock.
-        if (DateTime.TryParseExact(t.Length >= 16 ? t.Substring(0, 16) : t, new[] { "yyyy-MM-dd HH:mm", "yyyy-MM-ddTHH:mm" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out System.DateTime d)) return d;
+        if (DateTime.TryParseExact(t.Length >= 16 ? t.Substring(0, 16) : t, new[] { "yyyy-MM-dd HH:mm", "yyyy-MM-ddTHH:mm" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime d)) return d;
         return null;
     }
 
@@ -306,7 +307,7 @@ public static class FlightWatch
     {
         FlightCheck? f = Checks.Get(c.Id);
         if (f == null) return;
-        f.NotifiedUtc = System.DateTime.UtcNow;
+        f.NotifiedUtc = DateTime.UtcNow;
         f.NotifiedAlert = f.Alert + (f.ExpectedDeparture is { } d ? d.ToString("HHmm", CultureInfo.InvariantCulture) : null);
         Checks.Save(f);
     }
