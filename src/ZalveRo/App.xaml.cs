@@ -140,14 +140,14 @@ public partial class App : Application
                 return;
             }
         }
-        var lw = new LoginWindow(configured ? LoginMode.SignIn : LoginMode.CreateFirst);
-        MainWindow = lw;
-        if (lw.ShowDialog() != true || lw.Result is null) { Shutdown(); return; }
+        var login = new LoginWindow(configured ? LoginMode.SignIn : LoginMode.CreateFirst);
+        MainWindow = login;
+        if (login.ShowDialog() != true || login.Result is null) { Shutdown(); return; }
         var main = new MainWindow();
         MainWindow = main;
         ShutdownMode = ShutdownMode.OnMainWindowClose;
         main.Show();
-        main.RecordSignIn(lw.Result);
+        main.RecordSignIn(login.Result);
     }
 
     private void BringToFront()
@@ -210,8 +210,7 @@ public partial class App : Application
         for (int depth = 0; ex is not null && depth < 6; depth++)
         {
             if (ex is AccessDeniedException a) return a;
-            var inner = ex is AggregateException ag && ag.InnerExceptions.Count == 1 ? ag.InnerExceptions[0] : ex.InnerException;
-            ex = inner;
+            ex = ex is AggregateException ag && ag.InnerExceptions.Count == 1 ? ag.InnerExceptions[0] : ex.InnerException;
         }
         return null;
     }
@@ -222,8 +221,7 @@ public partial class App : Application
         for (int depth = 0; ex is not null && depth < 6; depth++)
         {
             if (ex is OfficeException o) return o;
-            var inner = ex is AggregateException ag && ag.InnerExceptions.Count == 1 ? ag.InnerExceptions[0] : ex.InnerException;
-            ex = inner;
+            ex = ex is AggregateException ag && ag.InnerExceptions.Count == 1 ? ag.InnerExceptions[0] : ex.InnerException;
         }
         return null;
     }

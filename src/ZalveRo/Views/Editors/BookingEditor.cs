@@ -19,7 +19,6 @@ public sealed class BookingEditor : EditorWindow
     static readonly string[] GdsNames = ["", "Sabre", "Amadeus", "Galileo", "Worldspan", "Airline website", "Other"];
 
     readonly Booking _b;
-    readonly bool _isNew;
     readonly bool _wasIssued;          // a saved, already-issued booking keeps its rate and date
     readonly HashSet<string> _locked;  // passengers already refunded or reissued
 
@@ -39,10 +38,9 @@ public sealed class BookingEditor : EditorWindow
     readonly TextBlock _rulesInfo;
 
     public BookingEditor(Booking b, bool isNew = false, string subtitle = "")
-        : base(isNew ? (b.Status == "Reserved" ? "New Reservation" : "New Booking") : L.T("Booking ") + b.Number, 1220)
+        : base(isNew ? (b.Status == BookingStatus.Reserved ? "New Reservation" : "New Booking") : L.T("Booking ") + b.Number, 1220)
     {
         _b = b;
-        _isNew = isNew;
         _wasIssued = !isNew && b.IsIssued;
         _locked = TravelDb.ChangesFor(b).Select(c => c.TicketLineId).ToHashSet();
         _rules = b.Rules.Copy();
@@ -59,8 +57,8 @@ public sealed class BookingEditor : EditorWindow
         _customer.IsTextSearchEnabled = true;
         var suppliers = Lists.Suppliers(b.SupplierId);
         _supplier = Choice(suppliers, suppliers.OfType<Pick>().FirstOrDefault(s => s.Id == b.SupplierId) ?? suppliers[0], false);
-        var statuses = new List<object> { new Pick("Reserved", L.T("Reservation")), new Pick("Issued", L.T("Issued tickets")) };
-        _status = Choice(statuses, statuses.OfType<Pick>().First(s => s.Id == (b.Status == "Reserved" ? "Reserved" : "Issued")), false);
+        var statuses = new List<object> { new Pick(BookingStatus.Reserved, L.T("Reservation")), new Pick(BookingStatus.Issued, L.T("Issued tickets")) };
+        _status = Choice(statuses, statuses.OfType<Pick>().First(s => s.Id == (b.Status == BookingStatus.Reserved ? BookingStatus.Reserved : BookingStatus.Issued)), false);
         _issueDate = Date(b.IssueDate == default ? AppClock.Now().Date : b.IssueDate.Date);
         _timeLimit = new DateTimeInput { Value = b.TimeLimit };
         _remarks = Multiline(b.TicketRemarks);
@@ -123,14 +121,14 @@ public sealed class BookingEditor : EditorWindow
         UpdateStatusFields();
     }
 
-    bool Issued => (_status.SelectedItem as Pick)?.Id != "Reserved";
+    bool Issued => (_status.SelectedItem as Pick)?.Id != BookingStatus.Reserved;
 
     void UpdateStatusFields()
     {
         _timeLimit.IsEnabled = !Issued;
         _issueDate.IsEnabled = Issued;
         foreach (var p in _pax) p.SetIssued(Issued);
-        if (!_wasIssued) SaveButton.Content = L.T(Issued ? (_isNew || _b.Status == "Issued" ? "Issue Tickets" : "Issue Tickets") : "Save Reservation");
+        if (!_wasIssued) SaveButton.Content = L.T(Issued ? "Issue Tickets" : "Save Reservation");
         UpdateTotals();
     }
 
@@ -266,7 +264,7 @@ public sealed class BookingEditor : EditorWindow
 
         // A ticketed PNR is an issued booking — switch to Issued and date it.
         if ((window.Result.Ticketed || window.Result.Passengers.Any(p => p.TicketNumber.Length > 0)) && !_wasIssued)
-            SelectStatus("Issued");
+            SelectStatus(BookingStatus.Issued);
         if (_b.IssueDate != default && !_wasIssued)
             _issueDate.SelectedDate = _b.IssueDate.Date;
         if (_b.TimeLimit is not null) _timeLimit.Value = _b.TimeLimit;
@@ -302,7 +300,7 @@ public sealed class BookingEditor : EditorWindow
         _b.Gds = _gds.Text.Trim();
         _b.ValidatingCarrier = _carrier.Text;
         _b.SupplierId = Lists.Id(_supplier);
-        _b.Status = (_status.SelectedItem as Pick)?.Id ?? "Issued";
+        _b.Status = (_status.SelectedItem as Pick)?.Id ?? BookingStatus.Issued;
         var day = _issueDate.SelectedDate?.Date ?? AppClock.Now().Date;
         _b.IssueDate = (_b.IssueDate != default && _b.IssueDate.Date == day) ? _b.IssueDate : (day == AppClock.Now().Date ? AppClock.Now() : day.AddHours(12));
         if (!_b.IsIssued && _b.InvoiceNumber.Length == 0) _b.IssueDate = default;
@@ -405,12 +403,12 @@ public sealed class BookingEditor : EditorWindow
             _totals.Inlines.Add(new Run(Fmt.Money(v)) { FontWeight = strong ? FontWeights.Bold : FontWeights.SemiBold, Foreground = color ?? NxColors.Text });
         }
         Add("Sale", sale);
-        if (preview.VatPercent > 0 && preview.VatOn != "none") Add("VAT", vat);
+        if (preview.VatPercent > 0 && preview.VatOn != VatModes.None) Add("VAT", vat);
         Add("Customer pays", sale + vat, true);
         Add("Cost", cost);
         Add("Profit", profit, true, profit < 0 ? Danger : Success);
 
-        _vatNote.Text = preview.VatPercent > 0 && preview.VatOn != "none"
+        _vatNote.Text = preview.VatPercent > 0 && preview.VatOn != VatModes.None
             ? L.F("VAT {0}% {1}", preview.VatPercent.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture), L.T(VatModes.Describe(preview.VatOn)).ToLowerInvariant())
               + (_wasIssued ? "  ·  " + L.T("the rate kept from the day of issue") : "")
             : L.T("No VAT is added (Settings › General › VAT %).");
@@ -476,7 +474,7 @@ public sealed class BookingEditor : EditorWindow
         public StackPanel Ui { get; }
         public bool Locked { get; }
         public string PassengerId => _t.PassengerId;
-        public string TypeId => (_type.SelectedItem as Pick)?.Id ?? "ADT";
+        public string TypeId => (_type.SelectedItem as Pick)?.Id ?? PaxTypes.Adult;
         public bool IsBlank => _name.Text.Trim().Length == 0 && _number.Text.Trim().Length == 0 && _t.PassengerId.Length == 0;
 
         public PaxRow(TicketLine t, bool locked, Action changed, Action<PaxRow> remove)
@@ -638,7 +636,7 @@ public sealed class BookingEditor : EditorWindow
             s = new Segment
             {
                 Airline = _airline.Text.Trim(), FlightNumber = _flight.Text.Trim(), BookingClass = _class.Text.Trim(),
-                Cabin = (_cabin.SelectedItem as Pick)?.Id ?? "Economy",
+                Cabin = (_cabin.SelectedItem as Pick)?.Id ?? Cabins.Economy,
                 From = _from.Text.Trim(), To = _to.Text.Trim(), Baggage = _bag.Text.Trim(), Status = _status.Text.Trim(),
                 DepartureTerminal = _s.DepartureTerminal, ArrivalTerminal = _s.ArrivalTerminal, FareBasis = _s.FareBasis, AirlinePnr = _s.AirlinePnr,
                 // An empty date is stored as no date.
