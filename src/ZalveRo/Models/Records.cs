@@ -298,7 +298,7 @@ public sealed class Booking : AppRecord
     /// <summary>VAT percent; zero disables it.</summary>
     public decimal VatPercent { get; set; }
     /// <summary>What the VAT applies to: "fee" or "total".</summary>
-    public string VatOn { get; set; } = "fee";
+    public string VatOn { get; set; } = VatModes.Fee;
 
     [JsonIgnore]
     public bool IsIssued => Status == BookingStatus.Issued;

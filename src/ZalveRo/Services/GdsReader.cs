@@ -184,8 +184,8 @@ public static class GdsReader
             if (dob.Success && DateTime.TryParseExact(dob.Groups["d"].Value, "ddMMMyy",
                     System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var borndate))
                 p.DateOfBirth = borndate > DateTime.Today ? borndate.AddYears(-100) : borndate;
-            if (m.Groups["inf"].Success || Regex.IsMatch(extra, @"(?:^|[*(/])INF(?![A-Z])")) p.PaxType = "INF";
-            else if (extra.Contains("CHD") || extra.Contains("CNN") || Regex.IsMatch(extra, @"\*C\d")) p.PaxType = "CHD";
+            if (m.Groups["inf"].Success || Regex.IsMatch(extra, @"(?:^|[*(/])INF(?![A-Z])")) p.PaxType = PaxTypes.Infant;
+            else if (extra.Contains("CHD") || extra.Contains("CNN") || Regex.IsMatch(extra, @"\*C\d")) p.PaxType = PaxTypes.Child;
             if (r.Passengers.Any(x => x.LastName == p.LastName && x.FirstName == p.FirstName)) continue;
             r.Passengers.Add(p);
 
@@ -194,7 +194,7 @@ public static class GdsReader
             {
                 var baby = new GdsPassenger
                 {
-                    LastName = i.Groups["last"].Success ? Names.Clean(i.Groups["last"].Value) : p.LastName, FirstName = Names.Clean(i.Groups["first"].Value), PaxType = "INF"
+                    LastName = i.Groups["last"].Success ? Names.Clean(i.Groups["last"].Value) : p.LastName, FirstName = Names.Clean(i.Groups["first"].Value), PaxType = PaxTypes.Infant
                 };
                 if (!r.Passengers.Any(x => x.LastName == baby.LastName && x.FirstName == baby.FirstName))
                     r.Passengers.Add(baby);
@@ -330,7 +330,7 @@ public static class GdsReader
                     owner = r.Passengers.FirstOrDefault(p => p.Number == idx);
                 owner ??= r.Passengers.Where(p => p.TicketNumber.Length == 0 && line.Contains(p.LastName + "/" + p.FirstName)).FirstOrDefault();
                 owner ??= r.Passengers.Where(p => p.TicketNumber.Length == 0 && line.Contains(p.LastName + "/" + p.FirstName[..1])).FirstOrDefault();
-                owner ??= r.Passengers.FirstOrDefault(p => p.TicketNumber.Length == 0 && p.PaxType != "INF")
+                owner ??= r.Passengers.FirstOrDefault(p => p.TicketNumber.Length == 0 && p.PaxType != PaxTypes.Infant)
                        ?? r.Passengers.FirstOrDefault(p => p.TicketNumber.Length == 0);
 
                 if (owner is { TicketNumber.Length: 0 }) owner.TicketNumber = ticket;
@@ -364,7 +364,7 @@ public static class GdsReader
             if (!per.TryGetValue(owner, out var list)) per[owner] = list = [];
             list.Add((prefix.Length == 3 ? prefix + m.Groups["tk"].Value : "",
                       Dec(m.Groups["comm"].Value), Dec(m.Groups["base"].Value), Dec(m.Groups["tax"].Value)));
-            if (rest.Contains("CHD") && owner.PaxType == "ADT") owner.PaxType = "CHD";
+            if (rest.Contains("CHD") && owner.PaxType == PaxTypes.Adult) owner.PaxType = PaxTypes.Child;
             if (r.ValidatingCarrier.Length == 0) r.ValidatingCarrier = al;
         }
         foreach (var (owner, all) in per)
@@ -429,7 +429,7 @@ public static class GdsReader
         foreach (var p in r.Passengers.Where(p => p.DateOfBirth is not null))
         {
             var t = new Passenger { DateOfBirth = p.DateOfBirth }.TypeOn(departure);
-            if (p.PaxType == "ADT" || t == "INF") p.PaxType = t;
+            if (p.PaxType == PaxTypes.Adult || t == PaxTypes.Infant) p.PaxType = t;
         }
     }
 
@@ -469,7 +469,7 @@ public static class GdsReader
         var disagree = false;
         foreach (var p in r.Passengers.Where(p => p.Base is not null))
         {
-            if (!(r.Fares.TryGetValue(p.PaxType, out var fare) || (p.PaxType != "INF" && r.Fares.TryGetValue("ADT", out fare)))) continue;
+            if (!(r.Fares.TryGetValue(p.PaxType, out var fare) || (p.PaxType != PaxTypes.Infant && r.Fares.TryGetValue("ADT", out fare)))) continue;
             if (Math.Abs(fare.Base - p.Base!.Value) <= 0.005m && Math.Abs(fare.Taxes - (p.Taxes ?? 0)) <= 0.005m) continue;
             disagree = true;
             r.Checks.Add(("warn", L.F("{0}: the accounting line says {1} + {2}, the price quote {3} + {4}. Check which is right.",
@@ -525,7 +525,7 @@ public static class GdsReader
             if (limit < reference) r.Checks.Add(("bad", L.F("The ticketing time limit ({0}) has passed. The airline may cancel the booking.", Fmt.DateTime(limit))));
         }
 
-        foreach (var p in r.Passengers.Where(p => p.DateOfBirth is not null && p.PaxType != "ADT"))
+        foreach (var p in r.Passengers.Where(p => p.DateOfBirth is not null && p.PaxType != PaxTypes.Adult))
             r.Checks.Add(("ok", L.F("{0}: {1}, born {2}.", p.TicketName, L.T(PaxTypes.Describe(p.PaxType)).ToLowerInvariant(), Fmt.Date(p.DateOfBirth))));
     }
 
@@ -654,7 +654,7 @@ public static class GdsReader
                 continue;
             }
             if (!sameCurrency) continue;
-            if (!(r.Fares.TryGetValue(p.PaxType, out var fare) || (p.PaxType != "INF" && r.Fares.TryGetValue("ADT", out fare)))) continue;
+            if (!(r.Fares.TryGetValue(p.PaxType, out var fare) || (p.PaxType != PaxTypes.Infant && r.Fares.TryGetValue("ADT", out fare)))) continue;
             if (line.BaseFare == 0 && line.Taxes == 0) { line.BaseFare = fare.Base; line.Taxes = fare.Taxes; if (line.Cost == 0) line.Cost = fare.Base + fare.Taxes; }
         }
         if (added > 0) filled.Add(L.F("{0} passenger(s)", added));

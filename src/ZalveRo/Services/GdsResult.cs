@@ -13,7 +13,7 @@ public sealed class GdsPassenger
     public string LastName { get; set; } = "";
     public string FirstName { get; set; } = "";
     public string Title { get; set; } = "";
-    public string PaxType { get; set; } = "ADT";
+    public string PaxType { get; set; } = PaxTypes.Adult;
     public string TicketNumber { get; set; } = "";
     /// <summary>The passenger's number on the screen (2 for 2.1); 0 for an infant inside an adult's entry.</summary>
     public int Number { get; set; }

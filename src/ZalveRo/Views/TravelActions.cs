@@ -113,7 +113,7 @@ public static class TravelActions
 
     public static string? AddCustomer() => !Allowed(Permission.EditCustomers) ? null
 
-        : ShowId(new Editors.CustomerEditor(null));
+        : ShowId(new CustomerEditor(null));
 
 
 
@@ -123,7 +123,7 @@ public static class TravelActions
 
         Customer? x = TravelDb.Customers.Get(id);
 
-        return x is not null && Allowed(Permission.EditCustomers) && Show(new Editors.CustomerEditor(x));
+        return x is not null && Allowed(Permission.EditCustomers) && Show(new CustomerEditor(x));
 
     }
 
@@ -145,7 +145,7 @@ public static class TravelActions
 
     public static string? AddPassenger(string customerId = "") => !Allowed(Permission.EditCustomers) ? null
 
-        : ShowId(new Editors.PassengerEditor(null, customerId));
+        : ShowId(new PassengerEditor(null, customerId));
 
 
 
@@ -155,7 +155,7 @@ public static class TravelActions
 
         Passenger? x = TravelDb.Passengers.Get(id);
 
-        return x is not null && Allowed(Permission.EditCustomers) && Show(new Editors.PassengerEditor(x));
+        return x is not null && Allowed(Permission.EditCustomers) && Show(new PassengerEditor(x));
 
     }
 
@@ -181,7 +181,7 @@ public static class TravelActions
 
     public static string? AddSupplier() => !Allowed(Permission.EditSetup) ? null
 
-        : ShowId(new Editors.SupplierEditor(null));
+        : ShowId(new SupplierEditor(null));
 
 
 
@@ -191,7 +191,7 @@ public static class TravelActions
 
         Supplier? x = TravelDb.Suppliers.Get(id);
 
-        return x is not null && Allowed(Permission.EditSetup) && Show(new Editors.SupplierEditor(x));
+        return x is not null && Allowed(Permission.EditSetup) && Show(new SupplierEditor(x));
 
     }
 
@@ -217,7 +217,7 @@ public static class TravelActions
 
     public static string? AddAirline() => !Allowed(Permission.EditSetup) ? null
 
-        : ShowId(new Editors.AirlineEditor(null));
+        : ShowId(new AirlineEditor(null));
 
 
 
@@ -227,7 +227,7 @@ public static class TravelActions
 
         Airline? x = TravelDb.Airlines.Get(id);
 
-        return x is not null && Allowed(Permission.EditSetup) && Show(new Editors.AirlineEditor(x));
+        return x is not null && Allowed(Permission.EditSetup) && Show(new AirlineEditor(x));
 
     }
 
@@ -253,7 +253,7 @@ public static class TravelActions
 
     public static string? AddAirport(string code = "") => !Allowed(Permission.EditSetup) ? null
 
-        : ShowId(new Editors.AirportEditor(null, code));
+        : ShowId(new AirportEditor(null, code));
 
 
 
@@ -263,7 +263,7 @@ public static class TravelActions
 
         Airport? x = TravelDb.Airports.Get(id);
 
-        return x is not null && Allowed(Permission.EditSetup) && Show(new Editors.AirportEditor(x));
+        return x is not null && Allowed(Permission.EditSetup) && Show(new AirportEditor(x));
 
     }
 
@@ -293,9 +293,9 @@ public static class TravelActions
 
         if (!Allowed(Permission.IssueTickets)) return null;
 
-        return ShowId(new Editors.BookingEditor(new Booking
+        return ShowId(new BookingEditor(new Booking
 
-            { CustomerId = customerId, Status = reservation ? "Reserved" : "Issued" }, true));
+            { CustomerId = customerId, Status = reservation ? BookingStatus.Reserved : BookingStatus.Issued }, true));
 
     }
 
@@ -320,11 +320,11 @@ public static class TravelActions
         if (paste.ShowDialog() != true || paste.Result is null) return null;
 
         var b = new Booking { Status = paste.Result.Ticketed
-            || paste.Result.Passengers.Any(p => p.TicketNumber.Length > 0) ? "Issued" : "Reserved" };
+            || paste.Result.Passengers.Any(p => p.TicketNumber.Length > 0) ? BookingStatus.Issued : BookingStatus.Reserved };
 
-        System.Collections.Generic.List<string> got = GdsReader.ApplyTo(b, paste.Result, true);
+        List<string> got = GdsReader.ApplyTo(b, paste.Result, true);
 
-        return ShowId(new Editors.BookingEditor(b, true,
+        return ShowId(new BookingEditor(b, true,
             L.T("Read from the GDS: ") + string.Join(", ", got) + ". "
             + (paste.Result.Problems > 0 ? L.F("{0} thing(s) to check (shown when pasting). ", paste.Result.Problems) : L.T("All checks passed. "))
             + L.T("Choose the customer and check the cost and service fee.")));
@@ -341,9 +341,9 @@ public static class TravelActions
 
         return b is not null && Allowed(Permission.IssueTickets)
 
-            && Need(b.Status != "Cancelled", "This reservation is cancelled.", "Edit booking")
+            && Need(b.Status != BookingStatus.Cancelled, "This reservation is cancelled.", "Edit booking")
 
-            && Show(new Editors.BookingEditor(b));
+            && Show(new BookingEditor(b));
 
     }
 
@@ -363,11 +363,11 @@ public static class TravelActions
 
         Booking? b = TravelDb.Bookings.Get(id);
 
-        if (b is null || b.Status != "Reserved" || !Allowed(Permission.IssueTickets)) return false;
+        if (b is null || b.Status != BookingStatus.Reserved || !Allowed(Permission.IssueTickets)) return false;
 
-        b.Status = "Issued";
+        b.Status = BookingStatus.Issued;
 
-        return Show(new Editors.BookingEditor(b, false,
+        return Show(new BookingEditor(b, false,
 
             L.T("Enter the ticket numbers and check the prices, then save to issue the tickets and make the invoice.")));
 
@@ -383,7 +383,7 @@ public static class TravelActions
 
         if (b is null || !Allowed(Permission.IssueTickets)) return null;
 
-        return ShowId(new Editors.BookingEditor(TravelOps.CopyForNew(b), true,
+        return ShowId(new BookingEditor(TravelOps.CopyForNew(b), true,
 
             L.T("A copy of ") + b.Number + L.T(": change the dates and enter the new ticket numbers.")));
 
@@ -397,7 +397,7 @@ public static class TravelActions
 
         Booking? b = TravelDb.Booking(id);
 
-        if (b is null || b.Status != "Reserved" || !Allowed(Permission.IssueTickets)) return false;
+        if (b is null || b.Status != BookingStatus.Reserved || !Allowed(Permission.IssueTickets)) return false;
 
         var r = new TextPrompt(L.T("Cancel ") + b.Number, "Reason", "The reservation stays in the list as Cancelled. Remember to cancel it in the GDS too.", "", false, "Cancel Reservation") { Owner = Owner };
 
@@ -439,13 +439,13 @@ public static class TravelActions
 
         Booking? b = TravelDb.Booking(bookingId);
 
-        var p = new Payment { Kind = "Received from customer", CustomerId = b?.CustomerId ?? customerId,
+        var p = new Payment { Kind = PaymentKinds.Received, CustomerId = b?.CustomerId ?? customerId,
 
             BookingId = b?.Id ?? "", Date = AppClock.Now() };
 
         if (b is not null && TravelOps.Due(b) > 0) p.Amount = TravelOps.Due(b);   // suggest what is outstanding
 
-        return ShowId(new Editors.PaymentEditor(p, true));
+        return ShowId(new PaymentEditor(p, true));
 
     }
 
@@ -459,7 +459,7 @@ public static class TravelActions
 
         Booking? b = TravelDb.Booking(bookingId);
 
-        var p = new Payment { Kind = "Paid back to customer", CustomerId = b?.CustomerId ?? customerId,
+        var p = new Payment { Kind = PaymentKinds.Refunded, CustomerId = b?.CustomerId ?? customerId,
 
             BookingId = b?.Id ?? "", Date = AppClock.Now() };
 
@@ -467,7 +467,7 @@ public static class TravelActions
 
         if (refund > 0) p.Amount = refund;
 
-        return ShowId(new Editors.PaymentEditor(p, true));
+        return ShowId(new PaymentEditor(p, true));
 
     }
 
@@ -481,11 +481,11 @@ public static class TravelActions
 
         if (!Need(TravelDb.Suppliers.Count > 0, "Add the supplier first (Suppliers › Add Supplier).", "No suppliers")) return null;
 
-        var p = new Payment { Kind = "Paid to supplier", SupplierId = supplierId, Date = AppClock.Now() };
+        var p = new Payment { Kind = PaymentKinds.SupplierPaid, SupplierId = supplierId, Date = AppClock.Now() };
 
         if (supplierId.Length > 0 && TravelOps.SupplierBalance(supplierId) > 0) p.Amount = TravelOps.SupplierBalance(supplierId);
 
-        return ShowId(new Editors.PaymentEditor(p, true));
+        return ShowId(new PaymentEditor(p, true));
 
     }
 
@@ -497,7 +497,7 @@ public static class TravelActions
 
         Payment? p = TravelDb.Payments.Get(id);
 
-        return p is not null && Allowed(Permission.Payments) && Show(new Editors.PaymentEditor(p));
+        return p is not null && Allowed(Permission.Payments) && Show(new PaymentEditor(p));
 
     }
 
@@ -539,7 +539,7 @@ public static class TravelActions
 
                 "Ticket")) return false;
 
-        return Show(new Editors.ChangeEditor(b, line, kind));
+        return Show(new ChangeEditor(b, line, kind));
 
     }
 
@@ -610,7 +610,7 @@ public static class TravelActions
 
         if (seg is null || check is null) return false;
 
-        var wa = new Editors.WhatsAppWindow(L.T("Flight update") + " · " + seg.Flight,
+        var wa = new WhatsAppWindow(L.T("Flight update") + " · " + seg.Flight,
 
             WhatsApp.PhonesFor(b), WhatsApp.FlightUpdate(b, seg, check)) { Owner = Owner };
 
@@ -652,7 +652,7 @@ public static class TravelActions
 
 
 
-        var win = new Editors.FlightStatusWindow(b, seg) { Owner = Owner };
+        var win = new FlightStatusWindow(b, seg) { Owner = Owner };
 
         win.ShowDialog();
 
@@ -682,7 +682,7 @@ public static class TravelActions
 
         List<(Booking B, Segment S)> queue = TravelDb.Bookings.All()
 
-            .Where(b => b.Status != "Cancelled" && b.Tickets.Any(t => TicketStatus.IsActive(t.Status)))
+            .Where(b => b.Status != BookingStatus.Cancelled && b.Tickets.Any(t => TicketStatus.IsActive(t.Status)))
 
             .SelectMany(b => b.Segments.Where(s => s.Departure >= now.AddHours(-1) && s.Departure <= now.AddHours(hours))
 
@@ -756,7 +756,7 @@ public static class TravelActions
 
         }
 
-        new Editors.WhatsAppWindow(L.T("Send on WhatsApp") + " · " + (b.Pnr.Length > 0 ? b.Pnr : b.Number),
+        new WhatsAppWindow(L.T("Send on WhatsApp") + " · " + (b.Pnr.Length > 0 ? b.Pnr : b.Number),
 
             WhatsApp.PhonesFor(b), WhatsApp.Itinerary(b), hint) { Owner = Owner }.ShowDialog();
 
@@ -804,9 +804,9 @@ public static class TravelActions
 
         Booking? b = TravelDb.Booking(c.BookingId);
 
-        string what = c.Kind == "Reissue" ? "Invoice" : "Credit note";
+        string what = c.Kind == ChangeKinds.Reissue ? "Invoice" : "Credit note";
 
-        return new(TravelDocs.ChangeDocument(c), (c.Kind == "Reissue" ? "Reissue-" : "Credit-note-") + c.Number,
+        return new(TravelDocs.ChangeDocument(c), (c.Kind == ChangeKinds.Reissue ? "Reissue-" : "Credit-note-") + c.Number,
 
             att => TravelEmail.ForDocument(b is null ? "" : TravelEmail.AddressFor(b),
 
@@ -1102,7 +1102,7 @@ public static class TravelActions
 
             foreach ((string l, string name) in langs)
 
-            { string lang = l; Action<Doc> g = go; menu.Add((what + " › " + name, () => { Doc? d = InLanguage(lang, make); if (d is not null) g(d); })); }
+            menu.Add((what + " › " + name, () => { Doc? d = InLanguage(l, make); if (d is not null) go(d); }));
 
         return menu.ToArray();
 

@@ -73,18 +73,18 @@ public sealed class ChangeEditor : EditorWindow
         _newNumber.LostFocus += (_, _) => { if (TicketNumbers.IsValid(_newNumber.Text)) _newNumber.Text = TicketNumbers.Show(_newNumber.Text); };
 
         Arrange();
-        Loaded += (_, _) => (Kind == "Reissue" ? (Control)_newNumber : _penalty).Focus();
+        Loaded += (_, _) => (Kind == ChangeKinds.Reissue ? (Control)_newNumber : _penalty).Focus();
     }
 
     private static FrameworkElement Wrap(Control c) => (FrameworkElement)c.Parent;
-    private string Kind => (_kind.SelectedItem as Pick)?.Id ?? "Refund";
+    private string Kind => (_kind.SelectedItem as Pick)?.Id ?? ChangeKinds.Refund;
 
     private void Arrange()
     {
-        var re = Kind == "Reissue";
+        var re = Kind == ChangeKinds.Reissue;
         foreach (var f in _refundFields) f.Visibility = re ? Visibility.Collapsed : Visibility.Visible;
         foreach (var f in _reissueFields) f.Visibility = re ? Visibility.Visible : Visibility.Collapsed;
-        SaveButton.Content = L.T(Kind == "Void" ? "Void Ticket" : Kind == "Refund" ? "Refund Ticket" : "Reissue Ticket");
+        SaveButton.Content = L.T(Kind == ChangeKinds.Void ? "Void Ticket" : Kind == ChangeKinds.Refund ? "Refund Ticket" : "Reissue Ticket");
         _penaltyTyped = false;
         ApplyRules();
         if (!re) Suggest();
@@ -102,8 +102,8 @@ public sealed class ChangeEditor : EditorWindow
         if (penalty is not { } amount || _penaltyTyped) return;
         _setting = true;
         // A reissue's penalty is the airline change fee; a refund's is the airline penalty. Voids need none.
-        if (Kind == "Reissue") _changePenalty.Text = Num.Show(amount);
-        else if (Kind == "Refund") _penalty.Text = Num.Show(amount);
+        if (Kind == ChangeKinds.Reissue) _changePenalty.Text = Num.Show(amount);
+        else if (Kind == ChangeKinds.Refund) _penalty.Text = Num.Show(amount);
         _setting = false;
     }
 
@@ -120,7 +120,7 @@ public sealed class ChangeEditor : EditorWindow
     private void Update()
     {
         var vat = Money.FeeVat(V(_fee), Fmt.Settings.VatPercent, Fmt.Settings.VatOn);
-        if (Kind == "Reissue")
+        if (Kind == ChangeKinds.Reissue)
         {
             var charge = V(_fareDiff) + V(_changePenalty) + V(_fee) + vat;
             _summary.Text = L.F("The customer is charged {0}", Fmt.Money(charge)) + (vat > 0 ? " " + L.F("(VAT {0})", Fmt.Money(vat)) : "") + ".  "
@@ -137,7 +137,7 @@ public sealed class ChangeEditor : EditorWindow
 
     protected override void OnSave()
     {
-        var reissue = Kind == "Reissue";
+        var reissue = Kind == ChangeKinds.Reissue;
         foreach (var (box, what) in reissue
             ? new (TextBox, string)[] { (_fareDiff, "the fare difference"), (_changePenalty, "the airline change fee"), (_fee, "the agency fee") }
             : [(_penalty, "the airline penalty"), (_fee, "the agency fee"), (_airlineRefund, "the airline refund"), (_customerRefund, "the refund to the customer")])

@@ -62,7 +62,7 @@ public sealed class PaymentEditor : EditorWindow
         Loaded += (_, _) => _amount.Focus();
     }
 
-    private string Kind => (_kind.SelectedItem as Pick)?.Id ?? "Received from customer";
+    private string Kind => (_kind.SelectedItem as Pick)?.Id ?? PaymentKinds.Received;
     private bool ForCustomer => PaymentKinds.IsCustomer(Kind);
 
     private void FillParties()
@@ -86,7 +86,7 @@ public sealed class PaymentEditor : EditorWindow
         var bookings = ForCustomer
             ? TravelDb.Bookings.All().Where(b => b.CustomerId == party)
             : TravelDb.Bookings.All().Where(b => b.SupplierId == party && b.IsIssued);
-        foreach (var b in bookings.Where(b => b.Status != "Cancelled" || b.Id == _p.BookingId).OrderByDescending(b => b.IssueDate == DateTime.MinValue ? b.CreatedUtc : b.IssueDate).Take(200))
+        foreach (var b in bookings.Where(b => b.Status != BookingStatus.Cancelled || b.Id == _p.BookingId).OrderByDescending(b => b.IssueDate == DateTime.MinValue ? b.CreatedUtc : b.IssueDate).Take(200))
         {
             var due = TravelOps.Due(b);
             var owing = ForCustomer
@@ -106,8 +106,8 @@ public sealed class PaymentEditor : EditorWindow
         if (!Num.TryDecimal(_amount.Text, out var a) || a != 0) return;
         if (TravelDb.Booking(Lists.Id(_booking)) is not { } b || !ForCustomer) return;
         var due = TravelOps.Due(b);
-        if (Kind == "Received from customer" && due > 0) _amount.Text = Num.Show(due);
-        if (Kind == "Paid back to customer" && due < 0) _amount.Text = Num.Show(-due);
+        if (Kind == PaymentKinds.Received && due > 0) _amount.Text = Num.Show(due);
+        if (Kind == PaymentKinds.Refunded && due < 0) _amount.Text = Num.Show(-due);
     }
 
     private void UpdateInfo()

@@ -192,13 +192,13 @@ public sealed class BookingsPage : UserControl, INxPage
         filtered = typed switch
         {
             "issued" => filtered.Where(b => b.IsIssued),
-            "reserved" => filtered.Where(b => b.Status == "Reserved"),
-            "cancelled" => filtered.Where(b => b.Status == "Cancelled"),
+            "reserved" => filtered.Where(b => b.Status == BookingStatus.Reserved),
+            "cancelled" => filtered.Where(b => b.Status == BookingStatus.Cancelled),
             "unpaid" => filtered.Where(b => b.IsIssued && TravelOps.Due(b) > 0.005m),
 
             // Flying soon is a fact about a booking, not a title, so it
             // reads every segment rather than the first one.
-            "flying" => filtered.Where(b => b.Status != "Cancelled"
+            "flying" => filtered.Where(b => b.Status != BookingStatus.Cancelled
                                         && b.Segments.Any(s => s.Departure >= now && s.Departure < now.AddDays(14))),
             "changed" => filtered.Where(b => changed.Contains(b.Id)),
             _ => filtered,
@@ -239,7 +239,7 @@ public sealed class BookingsPage : UserControl, INxPage
                 // An issued booking with changes shows Refunded once no
                 // ticket is active, and Changed otherwise. Any other
                 // booking shows its own status.
-                Status = b.Status == "Issued" && changed.Contains(b.Id)
+                Status = b.Status == BookingStatus.Issued && changed.Contains(b.Id)
                     ? b.Tickets.All(t => !TicketStatus.IsActive(t.Status)) ? "Refunded" : "Changed"
                     : b.Status,
 
@@ -254,7 +254,7 @@ public sealed class BookingsPage : UserControl, INxPage
         _grid.SelectedItem = _rows.FirstOrDefault(r => r.Id == _openId);
         _filling = false;
 
-        var reservedWaiting = bookings.Count(b => b.Status == "Reserved");
+        var reservedWaiting = bookings.Count(b => b.Status == BookingStatus.Reserved);
         var stillToPay = bookings.Count(b => b.IsIssued && TravelOps.Due(b) > 0.005m);
 
         _subtitle.Text = bookings.Count == 0
@@ -370,7 +370,7 @@ public sealed class BookingsPage : UserControl, INxPage
             actions.Children.Add(Detail.Menu("More", [.. more]));
             actions.Children.Add(WhatsAppMenu(b));
         }
-        else if (b.Status == "Reserved")
+        else if (b.Status == BookingStatus.Reserved)
         {
             actions.Children.Add(Detail.Small("Issue Tickets", () => TravelActions.IssueReservation(id), Refresh, true, false));
             actions.Children.Add(Detail.Menu("Itinerary", TravelActions.DocMenu(() => Doc(id, x => TravelActions.TicketDoc(x, null)))));
@@ -391,7 +391,7 @@ public sealed class BookingsPage : UserControl, INxPage
 
         p.Children.Add(actions);
 
-        if (b.Status == "Reserved" && b.TimeLimit is { } limit)
+        if (b.Status == BookingStatus.Reserved && b.TimeLimit is { } limit)
             p.Children.Add(Detail.Box(
                 L.F("Ticketing time limit: {0}", Fmt.DateTime(limit)) + (limit < AppClock.Now() ? $"  ·  {L.T("passed")}" : ""),
                 limit < AppClock.Now().AddHours(24) ? NxColors.DangerSoft : NxColors.WarningSoft));
@@ -522,7 +522,7 @@ public sealed class BookingsPage : UserControl, INxPage
             // Offered until six hours after departure. A check against a
             // flight long gone would tell nothing.
             if (s.Departure > AppClock.Now().AddHours(-6)
-                && b.Status != "Cancelled")
+                && b.Status != BookingStatus.Cancelled)
             {
                 var id2 = b.Id;
                 var key = FlightWatch.KeyOf(s);
@@ -561,7 +561,7 @@ public sealed class BookingsPage : UserControl, INxPage
             foreach (var pay in TravelDb.PaymentsFor(b).OrderBy(p => p.Date))
             {
                 var pid = pay.Id;
-                var paidIn = pay.Kind == "Received from customer";
+                var paidIn = pay.Kind == PaymentKinds.Received;
                 if (PaymentKinds.IsCustomer(pay.Kind))
                 {
                     p.Children.Add(Detail.Line(

@@ -35,9 +35,9 @@ public sealed class ChangesPage : UserControl, INxPage
         _period = new PeriodPicker("Last 3 months", () => { if (!_filling) Refresh(); });
 
         var header = PageKit.Header("Refunds & Changes", _subtitle,
-            PageKit.Plain("Void Ticket", () => { if (TravelActions.ChangeByNumber("Void")) Refresh(); }),
-            PageKit.Plain("Reissue Ticket", () => { if (TravelActions.ChangeByNumber("Reissue")) Refresh(); }),
-            PageKit.Primary("Refund Ticket", () => { if (TravelActions.ChangeByNumber("Refund")) Refresh(); }));
+            PageKit.Plain("Void Ticket", () => { if (TravelActions.ChangeByNumber(ChangeKinds.Void)) Refresh(); }),
+            PageKit.Plain("Reissue Ticket", () => { if (TravelActions.ChangeByNumber(ChangeKinds.Reissue)) Refresh(); }),
+            PageKit.Primary("Refund Ticket", () => { if (TravelActions.ChangeByNumber(ChangeKinds.Refund)) Refresh(); }));
 
         _grid = PageKit.Grid(o => { if (o is ChangeRow r) Open(r.Id); });
         _grid.SelectionChanged += (_, _) => { if (!_filling && _grid.SelectedItem is ChangeRow r) Open(r.Id); };
@@ -87,7 +87,7 @@ public sealed class ChangesPage : UserControl, INxPage
             .Select(c => { var b = TravelDb.Booking(c.BookingId); var cust = b is null ? "" : TravelDb.CustomerName(b.CustomerId); return new ChangeRow
             {
                 Id = c.Id, Number = c.Number, When = Fmt.Date(c.Date), Sort = c.Date, Kind = c.Kind,
-                Ticket = TicketNumbers.Show(c.TicketNumber) + (c.Kind == "Reissue" ? " → " + TicketNumbers.Show(c.NewTicketNumber) : ""),
+                Ticket = TicketNumbers.Show(c.TicketNumber) + (c.Kind == ChangeKinds.Reissue ? " → " + TicketNumbers.Show(c.NewTicketNumber) : ""),
                 Passenger = c.PassengerName,
                 Booking = b is null ? "" : b.Number + (b.Pnr.Length > 0 ? " · " + b.Pnr : ""),
                 Customer = cust,
@@ -127,9 +127,9 @@ public sealed class ChangesPage : UserControl, INxPage
         p.Children.Add(PageKit.Muted($"{TicketNumbers.Show(c.TicketNumber)}  ·  {c.PassengerName}  ·  {Fmt.Date(c.Date)}", 13));
 
         var actions = new WrapPanel { Margin = new Thickness(0, 12, 0, 4) };
-        actions.Children.Add(Detail.Menu(c.Kind == "Reissue" ? "Invoice" : "Credit note",
+        actions.Children.Add(Detail.Menu(c.Kind == ChangeKinds.Reissue ? "Invoice" : "Credit note",
             TravelActions.DocMenu(() => { var x = TravelDb.Change(id); return x is null ? null : TravelActions.ChangeDoc(x); })));
-        if (c.Kind == "Reissue" && booking is not null)
+        if (c.Kind == ChangeKinds.Reissue && booking is not null)
         {
             var bid = booking.Id; var lineId = c.TicketLineId;
             actions.Children.Add(Detail.Menu("New e-ticket", TravelActions.DocMenu(() =>
@@ -146,13 +146,13 @@ public sealed class ChangesPage : UserControl, INxPage
         p.Children.Add(Detail.Facts(
             ("Booking", booking is null ? "" : booking.Number + "  ·  " + TravelOps.Describe(booking)),
             ("Customer", booking is null ? "" : TravelDb.CustomerName(booking.CustomerId)),
-            ("New ticket", c.Kind == "Reissue" ? TicketNumbers.Show(c.NewTicketNumber) : ""),
+            ("New ticket", c.Kind == ChangeKinds.Reissue ? TicketNumbers.Show(c.NewTicketNumber) : ""),
             ("Reason", c.Reason),
             ("Entered by", c.AgentName),
             ("Notes", c.Notes)));
 
         p.Children.Add(Detail.Heading("Amounts"));
-        if (c.Kind == "Reissue")
+        if (c.Kind == ChangeKinds.Reissue)
         {
             p.Children.Add(Detail.Line(L.T("Fare difference"), Fmt.Money(c.FareDifference)));
             p.Children.Add(Detail.Line(L.T("Airline change fee"), Fmt.Money(c.ChangePenalty)));

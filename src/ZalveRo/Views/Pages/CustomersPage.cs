@@ -206,7 +206,7 @@ public sealed class CustomersPage : UserControl, INxPage
         }
         else
         {
-            var trips = bookings.Where(b => b.Status != "Cancelled")
+            var trips = bookings.Where(b => b.Status != BookingStatus.Cancelled)
                 .SelectMany(b => b.Tickets.Select(t => t.PassengerId))
                 .GroupBy(x => x).ToDictionary(g => g.Key, g => g.Count());
 

@@ -52,7 +52,7 @@ public sealed class DashboardPage : UserControl, INxPage
         _issue.Click += (_, _) => { var id = TravelActions.NewBooking(); if (id != null) MainWindow.Current?.OpenBooking(id); };
         _paste.Click += (_, _) => { var id = TravelActions.NewFromGds(); if (id != null) MainWindow.Current?.OpenBooking(id); };
         _pay.Click += (_, _) => { var id = TravelActions.ReceivePayment(); if (id != null) MainWindow.Current?.OpenPayment(id); };
-        _refund.Click += (_, _) => { if (TravelActions.ChangeByNumber("Refund")) MainWindow.Current?.NavigateTo("changes"); };
+        _refund.Click += (_, _) => { if (TravelActions.ChangeByNumber(ChangeKinds.Refund)) MainWindow.Current?.NavigateTo("changes"); };
 
         var page = new StackPanel { Margin = new Thickness(28, 22, 28, 28) };
 
@@ -269,7 +269,7 @@ public sealed class DashboardPage : UserControl, INxPage
         _owed.Value = Fmt.MoneyShort(owing.Sum(x => x.balance));
         _owed.Hint = owing.Count > 0 ? L.F("{0} customers", owing.Count) : L.T("everything is paid");
 
-        var reserved = bookings.Where(b => b.Status == "Reserved").ToList();
+        var reserved = bookings.Where(b => b.Status == BookingStatus.Reserved).ToList();
         _reserved.Value = reserved.Count.ToString();
         var urgent = reserved.Count(b => b.TimeLimit < now.AddHours(24));
         _reserved.Hint = urgent > 0 ? L.F("{0} time limits within 24 hours", urgent) : L.T("no time limit is close");
@@ -287,7 +287,7 @@ public sealed class DashboardPage : UserControl, INxPage
         var checks = FlightMonitor.Enabled;
         var hours = Math.Max(Fmt.Settings.FlightCheckHours, 72);
         var flying = bookings
-            .Where(b => b.Status != "Cancelled" && b.Tickets.Any(t => TicketStatus.IsActive(t.Status)))
+            .Where(b => b.Status != BookingStatus.Cancelled && b.Tickets.Any(t => TicketStatus.IsActive(t.Status)))
             .SelectMany(b => b.Segments.Where(seg => seg.Departure >= now.AddHours(-3) && seg.Departure < now.AddHours(hours))
                 .Take(1).Select(seg => (b, seg)))
             .OrderBy(x => FlightWatch.For(x.seg)?.NeedsAction == true ? 0 : 1)
@@ -332,7 +332,7 @@ public sealed class DashboardPage : UserControl, INxPage
                 }
                 else
                     badge.Text = checks ? "Not checked"
-                        : x.b.Status == "Reserved" ? "Not issued"
+                        : x.b.Status == BookingStatus.Reserved ? "Not issued"
                         : TravelOps.PayState(x.b) == "Paid" ? "Paid"
                         : TravelOps.PayState(x.b);
 
@@ -488,7 +488,7 @@ public sealed class DashboardPage : UserControl, INxPage
         {
             var key = c.Key;
             var affected = TravelDb.Bookings.All()
-                .Where(b => b.Status != "Cancelled" && b.Segments.Any(s => FlightWatch.KeyOf(s) == key)).ToList();
+                .Where(b => b.Status != BookingStatus.Cancelled && b.Segments.Any(s => FlightWatch.KeyOf(s) == key)).ToList();
             if (affected.Count == 0)
                 continue;            // the booking was removed, or its flight was edited
             var first = affected[0].Id;
@@ -521,7 +521,7 @@ public sealed class DashboardPage : UserControl, INxPage
         var today = now.Date;
         var months = Fmt.Settings.PassportWarnMonths;
         var expiring = TravelDb.Bookings.All()
-            .Where(b => b.Status != "Cancelled" && b.FirstDeparture is { } d && d >= now && d < today.AddDays(30))
+            .Where(b => b.Status != BookingStatus.Cancelled && b.FirstDeparture is { } d && d >= now && d < today.AddDays(30))
             .SelectMany(b => b.Tickets.Where(t => TicketStatus.IsActive(t.Status)
                 && TravelDb.Passenger(t.PassengerId)?.PassportExpiry is { } exp && b.LastArrival is { } back && exp < back.Date.AddMonths(months))
                 .Select(t => t.Name))
