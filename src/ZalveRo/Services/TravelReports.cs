@@ -122,10 +122,10 @@ public static class TravelReports
             case "payments":
             {
                 var pays = TravelDb.Payments.All().Where(p => p.Date >= from && p.Date < to).OrderBy(p => p.Date).ToList();
-                decimal money = pays.Where(p => PaymentKinds.IsIncoming(p.Kind)).Sum(p => p.Amount), money2 = pays.Where(p => !PaymentKinds.IsIncoming(p.Kind)).Sum(p => p.Amount);
-                r.Kpis(("Money in", M(money), L.F("{0} receipts", pays.Count(p => PaymentKinds.IsIncoming(p.Kind))), "good"),
-                       ("Money out", M(money2), L.F("{0} vouchers", pays.Count(p => !PaymentKinds.IsIncoming(p.Kind))), "warn"),
-                       ("Net", M(money - money2), "", money - money2 >= 0 ? "good" : "bad"));
+                decimal moneyIn = pays.Where(p => PaymentKinds.IsIncoming(p.Kind)).Sum(p => p.Amount), moneyOut = pays.Where(p => !PaymentKinds.IsIncoming(p.Kind)).Sum(p => p.Amount);
+                r.Kpis(("Money in", M(moneyIn), L.F("{0} receipts", pays.Count(p => PaymentKinds.IsIncoming(p.Kind))), "good"),
+                       ("Money out", M(moneyOut), L.F("{0} vouchers", pays.Count(p => !PaymentKinds.IsIncoming(p.Kind))), "warn"),
+                       ("Net", M(moneyIn - moneyOut), "", moneyIn - moneyOut >= 0 ? "good" : "bad"));
                 r.Section("By method");
                 r.Table(["Method", "In", "Out", "Net"],
                     PaymentMethods.All.Select(m => new { m, In = pays.Where(p => p.Method == m && PaymentKinds.IsIncoming(p.Kind)).Sum(p => p.Amount), Out = pays.Where(p => p.Method == m && !PaymentKinds.IsIncoming(p.Kind)).Sum(p => p.Amount) })

@@ -59,12 +59,12 @@ public static class Detail
         DockPanel head = new();
         if (badge.Length > 0)
         {
-            StatusBadge seal = new()
+            StatusBadge status = new()
             {
                 Text = badge, VerticalAlignment = VerticalAlignment.Center
             };
-            DockPanel.SetDock(seal, Dock.Right);
-            head.Children.Add(seal);
+            DockPanel.SetDock(status, Dock.Right);
+            head.Children.Add(status);
         }
         head.Children.Add(new TextBlock
         {
@@ -78,21 +78,21 @@ public static class Detail
     public static Button Small(string text, Func<bool> action, Action refresh,
         bool primary = false, bool danger = false)
     {
-        Button action1 = new()
+        Button button = new()
         {
             Content = L.T(text), Padding = new Thickness(12, 5, 12, 5), MinHeight = 30,
             Margin = new Thickness(0, 0, 6, 6), FontSize = 12.5
         };
         if (primary)
-            action1.Style = PageKit.Style("NxPrimaryButton");
+            button.Style = PageKit.Style("NxPrimaryButton");
         if (danger)
-            action1.Style = PageKit.Style("NxDangerButton");
-        action1.Click += (_, _) =>
+            button.Style = PageKit.Style("NxDangerButton");
+        button.Click += (_, _) =>
         {
             if (action())
                 refresh();
         };
-        return action1;
+        return button;
     }
 
     /// <summary>A drawer action that simply runs when clicked; whatever reloading it needs is up
@@ -128,7 +128,7 @@ public static class Detail
             // Menu entries written as "Group › Item" are grouped under sub-menus, so a page with
             // many Create/Print entries stays navigable instead of being one long flat list.
             Dictionary<string, MenuItem> groups = new();
-            foreach ((string item, Action item1) in items)
+            foreach ((string item, Action run) in items)
             {
                 if (item == "-")
                 {
@@ -139,7 +139,7 @@ public static class Detail
                 string group = cut > 0 ? item[..cut] : item;
                 string leaf = cut > 0 ? item[(cut + 3)..] : "";
                 MenuItem entry = new() { Header = L.T(leaf.Length > 0 ? leaf : group), Padding = new Thickness(6, 5, 14, 5) };
-                entry.Click += (_, _) => item1();
+                entry.Click += (_, _) => run();
                 if (leaf.Length == 0)
                     popup.Items.Add(entry);
                 else
@@ -203,16 +203,16 @@ public static class Detail
     /// never overlap however the language changes the title's width.</summary>
     public static DockPanel Head(string title, string badge, Action close)
     {
-        Button close1 = new()
+        Button closeButton = new()
         {
             Content = "✕", Width = 28, MinHeight = 26, Padding = new Thickness(0),
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
+            HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
             ToolTip = L.T("Close"), Margin = new Thickness(8, 0, 0, 0)
         };
-        close1.Click += (_, _) => close();
+        closeButton.Click += (_, _) => close();
         DockPanel head = new();
-        DockPanel.SetDock(close1, Dock.Right);
-        head.Children.Add(close1);
+        DockPanel.SetDock(closeButton, Dock.Right);
+        head.Children.Add(closeButton);
         head.Children.Add(TitleLine(title, badge));
         return head;
     }

@@ -10,10 +10,10 @@ public static class Layout
     /// <summary>A left-to-right row of controls.</summary>
     public static StackPanel Row(params UIElement[] items)
     {
-        StackPanel wrap = new() { Orientation = System.Windows.Controls.Orientation.Horizontal };
+        StackPanel row = new() { Orientation = Orientation.Horizontal };
         foreach (UIElement item in items)
-            wrap.Children.Add(item);
-        return wrap;
+            row.Children.Add(item);
+        return row;
     }
 
     /// <summary>A top-to-bottom stack, for a card whose rows are not worth a <see cref="Grid"/>.</summary>

@@ -169,7 +169,7 @@ public static class PageKit
         };
         if (right)
         {
-            var head = new Style(typeof(System.Windows.Controls.Primitives.DataGridColumnHeader), (Style)Application.Current.FindResource("NxGridHeader"));
+            var head = new Style(typeof(System.Windows.Controls.Primitives.DataGridColumnHeader), Style("NxGridHeader"));
             head.Setters.Add(new Setter(Control.HorizontalContentAlignmentProperty, HorizontalAlignment.Right));
             col.HeaderStyle = head;
         }
@@ -242,11 +242,10 @@ public static class PageKit
                 {
                     Converter = new System.Windows.Controls.BooleanToVisibilityConverter()
                 });
-            var handler = action;
             btn.AddHandler(Button.ClickEvent, new RoutedEventHandler((s, e) =>
             {
                 e.Handled = true;
-                if (s is FrameworkElement { Tag: { } row }) handler(row);
+                if (s is FrameworkElement { Tag: { } row }) action(row);
             }));
             panel.AppendChild(btn);
         }
@@ -270,8 +269,8 @@ public static class PageKit
 public sealed class Pills : StackPanel
 {
     public string Selected { get; private set; } = "";
-    private readonly System.Collections.Generic.Dictionary<string, RadioButton> _buttons = new();
-    private readonly string _group = "pills-" + System.Guid.NewGuid().ToString("N");
+    private readonly Dictionary<string, RadioButton> _buttons = new();
+    private readonly string _group = "pills-" + Guid.NewGuid().ToString("N");
     private bool _starting;
 
     public Pills(Action<string> onChanged, (string Key, string Text)[] options)
@@ -316,7 +315,7 @@ public sealed class Pills : StackPanel
 public sealed class UnderlineTabs : Border
 {
     public string Selected { get; private set; } = "";
-    private readonly System.Collections.Generic.Dictionary<string, RadioButton> _buttons = new();
+    private readonly Dictionary<string, RadioButton> _buttons = new();
 
     public UnderlineTabs(Action<string> onChanged, (string Key, string Text)[] options)
     {
@@ -324,12 +323,12 @@ public sealed class UnderlineTabs : Border
         BorderThickness = new Thickness(0, 0, 0, 1);
         Margin = new Thickness(0, 0, 0, 14);
         var row = new StackPanel { Orientation = Orientation.Horizontal };
-        var host = "tabs-" + System.Guid.NewGuid().ToString("N");
+        var group = "tabs-" + Guid.NewGuid().ToString("N");
         foreach (var (key, text) in options)
         {
             var rb = new RadioButton
             {
-                Content = L.T(text), GroupName = host,
+                Content = L.T(text), GroupName = group,
                 Style = PageKit.Style("NxUnderlineTab")
             };
             rb.Checked += (_, _) => { Selected = key; onChanged(key); };

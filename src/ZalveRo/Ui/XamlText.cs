@@ -59,7 +59,7 @@ public static class XamlText
             case Image image:
                 // Images keep their left-to-right orientation.
                 if (L.Rtl)
-                    image.FlowDirection = System.Windows.FlowDirection.LeftToRight;
+                    image.FlowDirection = FlowDirection.LeftToRight;
                 break;
         }
         if (d is FrameworkElement fe && fe.ToolTip is string tip)

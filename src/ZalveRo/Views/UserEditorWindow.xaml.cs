@@ -50,7 +50,7 @@ public partial class UserEditorWindow : Window
         }
 
         Loaded += (_, _) => (mode == EditorMode.Add ? UsernameBox
-            : mode == EditorMode.Edit ? (UIElement)DisplayNameBox : PasswordBox1).Focus();
+            : mode == EditorMode.Edit ? (UIElement)DisplayNameBox : NewPasswordBox).Focus();
     }
 
     private void Role_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e) =>
@@ -64,17 +64,17 @@ public partial class UserEditorWindow : Window
         if (_mode != EditorMode.Edit)
         {
             var why = (_mode == EditorMode.Add ? AppAuth.ValidateUsername(username) : null)
-                      ?? AppAuth.ValidateNewPassword(PasswordBox1.Password, PasswordBox2.Password, username);
+                      ?? AppAuth.ValidateNewPassword(NewPasswordBox.Password, ConfirmPasswordBox.Password, username);
             if (why is not null) { Show(why); return; }
         }
 
         var error = _mode switch
         {
             EditorMode.Add => AppAuth.CreateUser(username, DisplayNameBox.Text, role,
-                                                 PasswordBox1.Password, MustChangeBox.IsChecked == true),
+                                                 NewPasswordBox.Password, MustChangeBox.IsChecked == true),
             EditorMode.Edit => AppAuth.UpdateUser(username, DisplayNameBox.Text, role,
                                                   DisabledBox.IsChecked == true),
-            _ => AppAuth.ResetPassword(username, PasswordBox1.Password, MustChangeBox.IsChecked == true)
+            _ => AppAuth.ResetPassword(username, NewPasswordBox.Password, MustChangeBox.IsChecked == true)
         };
         if (error is not null) { Show(error); return; }
 

@@ -690,8 +690,8 @@ public sealed class BookingEditor : EditorWindow
             x = new ExtraItem { Kind = (_kind.SelectedItem as Pick)?.Id ?? "Other", Description = _text.Text.Trim(), Taxable = _vat.IsChecked == true };
             string who = x.Description.Length > 0 ? x.Description : L.T(x.Kind);
             bool okCost = Dec(_cost, "the cost", who, out decimal cost, out error);
-            bool okPrice = Dec(_price, "the price", who, out decimal price, out string e2);
-            if (okCost && !okPrice) error = e2;
+            bool okPrice = Dec(_price, "the price", who, out decimal price, out string priceError);
+            if (okCost && !okPrice) error = priceError;
             x.Cost = cost; x.Price = price;
             return okCost && okPrice;
         }

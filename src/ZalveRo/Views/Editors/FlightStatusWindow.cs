@@ -89,11 +89,11 @@ public sealed partial class FlightStatusWindow : Window
         gates.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         gates.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(12) });
         gates.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        var t1 = Layout.Stack(Label("Terminal"), _terminal);
-        var g1 = Layout.Stack(Label("Gate"), _gate);
-        Grid.SetColumn(g1, 2);
-        gates.Children.Add(t1);
-        gates.Children.Add(g1);
+        var terminal = Layout.Stack(Label("Terminal"), _terminal);
+        var gate = Layout.Stack(Label("Gate"), _gate);
+        Grid.SetColumn(gate, 2);
+        gates.Children.Add(terminal);
+        gates.Children.Add(gate);
         right.Children.Add(gates);
         right.Children.Add(_error);
         var acts = new WrapPanel { Margin = new Thickness(0, 14, 0, 0) };
@@ -108,8 +108,8 @@ public sealed partial class FlightStatusWindow : Window
         _onTime.IsChecked = true;
         _newTime.Value = s.Departure;
 
-        var right0 = new ScrollViewer { Content = right, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        var side = PageKit.Card(right0);
+        var scroll = new ScrollViewer { Content = right, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        var side = PageKit.Card(scroll);
         var body = new Grid { Margin = new Thickness(14) };
         body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(14) });

@@ -410,7 +410,7 @@ public sealed class BookingsPage : UserControl, INxPage
         foreach (var t in b.Tickets)
         {
             var tid = t.Id;
-            var b2 = new DockPanel { Margin = new Thickness(0, 3, 0, 5) };
+            var row = new DockPanel { Margin = new Thickness(0, 3, 0, 5) };
 
             if (b.IsIssued)
             {
@@ -429,11 +429,8 @@ public sealed class BookingsPage : UserControl, INxPage
                 if (TicketStatus.IsActive(t.Status))
                 {
                     items.Add(("-", () => { }));
-                    foreach (var k in ChangeKinds.All)
-                    {
-                        var kind = k;
+                    foreach (var kind in ChangeKinds.All)
                         items.Add((kind + "…", () => { if (TravelActions.Change(id, tid, kind)) Refresh(); }));
-                    }
                 }
 
                 var menu = Detail.Menu("…", [.. items]);
@@ -443,7 +440,7 @@ public sealed class BookingsPage : UserControl, INxPage
                 menu.Margin = new Thickness(6, 0, 0, 0);
                 menu.ToolTip = L.T("This passenger's e-ticket, void, refund or reissue");
                 DockPanel.SetDock(menu, Dock.Right);
-                b2.Children.Add(menu);
+                row.Children.Add(menu);
             }
 
             var tail = new StackPanel { HorizontalAlignment = HorizontalAlignment.Right };
@@ -459,7 +456,7 @@ public sealed class BookingsPage : UserControl, INxPage
                 });
 
             DockPanel.SetDock(tail, Dock.Right);
-            b2.Children.Add(tail);
+            row.Children.Add(tail);
 
             var detailText = new StackPanel();
             detailText.Children.Add(new TextBlock { Text = $"{t.Name}  ·  {L.T(PaxTypes.Describe(t.PaxType))}", FontSize = 12.5, FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis });
@@ -482,8 +479,8 @@ public sealed class BookingsPage : UserControl, INxPage
                     Foreground = NxColors.Danger
                 });
 
-            b2.Children.Add(detailText);
-            p.Children.Add(b2);
+            row.Children.Add(detailText);
+            p.Children.Add(row);
         }
 
         p.Children.Add(Detail.Heading("Flights"));
@@ -524,11 +521,10 @@ public sealed class BookingsPage : UserControl, INxPage
             if (s.Departure > AppClock.Now().AddHours(-6)
                 && b.Status != BookingStatus.Cancelled)
             {
-                var id2 = b.Id;
                 var key = FlightWatch.KeyOf(s);
                 var check = PageKit.LinkButton("Check status on Google", () =>
                 {
-                    if (TravelActions.CheckStatus(id2, key)) Refresh();
+                    if (TravelActions.CheckStatus(id, key)) Refresh();
                 });
                 check.HorizontalAlignment = HorizontalAlignment.Left;
                 check.FontSize = 12;
