@@ -28,7 +28,7 @@ public sealed class ActionTile : Button
         _subtitle = new TextBlock { FontSize = 12.5, Foreground = NxColors.Muted, TextTrimming = TextTrimming.CharacterEllipsis };
         var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(14, 0, 8, 0) };
         text.Children.Add(_title); text.Children.Add(_subtitle);
-        var chevron = new TextBlock { Text = "\uE76C", FontFamily = NxColors.IconFont, FontSize = 12, Foreground = NxColors.Muted, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 14, 0) };
+        var chevron = new TextBlock { Text = Glyphs.ChevronRight, FontFamily = NxColors.IconFont, FontSize = 12, Foreground = NxColors.Muted, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 14, 0) };
 
         var grid = new Grid();
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });

@@ -34,14 +34,14 @@ public sealed class DashboardPage : UserControl, INxPage
         _time = new TextBlock { FontSize = 13.5, Foreground = NxColors.Brush("#334155") };
         _alerts = new StackPanel();
         _checklist = new StackPanel();
-        _today = new KpiTile { Tone = "blue", Glyph = "\uE709", Caption = L.T("Tickets Today") };
-        _month = new KpiTile { Tone = "green", Glyph = "\uE9D2", Caption = L.T("Sales This Month") };
-        _owed = new KpiTile { Tone = "red", Glyph = "\uE8C7", Caption = L.T("Customers Owe") };
-        _reserved = new KpiTile { Tone = "amber", Glyph = "\uE823", Caption = L.T("Reservations Waiting"), Margin = new Thickness(0) };
-        _issue = new ActionTile { Tone = "blue", Glyph = "\uE8C7", Title = L.T("Issue Tickets"), Subtitle = L.T("Enter a new booking") };
-        _paste = new ActionTile { Tone = "purple", Glyph = "\uE77F", Title = L.T("Paste from GDS"), Subtitle = L.T("Sabre, Amadeus, Galileo") };
-        _pay = new ActionTile { Tone = "green", Glyph = "\uE8C7", Title = L.T("Receive Payment"), Subtitle = L.T("Cash, card or transfer") };
-        _refund = new ActionTile { Tone = "gray", Glyph = "\uE7A7", Title = L.T("Refund / Void"), Subtitle = L.T("By ticket number"), Margin = new Thickness(0) };
+        _today = new KpiTile { Tone = "blue", Glyph = TravelGlyphs.Plane, Caption = L.T("Tickets Today") };
+        _month = new KpiTile { Tone = "green", Glyph = TravelGlyphs.Chart, Caption = L.T("Sales This Month") };
+        _owed = new KpiTile { Tone = "red", Glyph = TravelGlyphs.Money, Caption = L.T("Customers Owe") };
+        _reserved = new KpiTile { Tone = "amber", Glyph = TravelGlyphs.Clock, Caption = L.T("Reservations Waiting"), Margin = new Thickness(0) };
+        _issue = new ActionTile { Tone = "blue", Glyph = TravelGlyphs.Ticket, Title = L.T("Issue Tickets"), Subtitle = L.T("Enter a new booking") };
+        _paste = new ActionTile { Tone = "purple", Glyph = TravelGlyphs.Paste, Title = L.T("Paste from GDS"), Subtitle = L.T("Sabre, Amadeus, Galileo") };
+        _pay = new ActionTile { Tone = "green", Glyph = TravelGlyphs.Money, Title = L.T("Receive Payment"), Subtitle = L.T("Cash, card or transfer") };
+        _refund = new ActionTile { Tone = "gray", Glyph = TravelGlyphs.Refund, Title = L.T("Refund / Void"), Subtitle = L.T("By ticket number"), Margin = new Thickness(0) };
         _flying = new ContentControl(); _limits = new ContentControl(); _unpaid = new ContentControl();
         _flyingNote = new TextBlock { FontSize = 12, Foreground = NxColors.Muted, Margin = new Thickness(2, -6, 0, 8), TextWrapping = TextWrapping.Wrap };
         _chart = new BarChart { BarBrush = NxColors.Brush("#3B82F6"), Format = "#,0" };
@@ -61,7 +61,7 @@ public sealed class DashboardPage : UserControl, INxPage
             Background = Brushes.White, BorderBrush = NxColors.Border, BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(10), Padding = new Thickness(16, 10, 16, 10),
             Child = Layout.Row(
-                new TextBlock { Text = "\uE787", FontFamily = NxColors.IconFont, FontSize = 24, Foreground = NxColors.Brush("#334155"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 14, 0) },
+                new TextBlock { Text = TravelGlyphs.Calendar, FontFamily = NxColors.IconFont, FontSize = 24, Foreground = NxColors.Brush("#334155"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 14, 0) },
                 Layout.Stack(_date, _time))
         };
         page.Children.Add(PageKit.Header("Dashboard", _subtitle, datePill));
@@ -174,8 +174,7 @@ public sealed class DashboardPage : UserControl, INxPage
             if (click != null)
             {
                 back.Cursor = Cursors.Hand;
-                var go = click;
-                back.MouseLeftButtonUp += (_, _) => go();
+                back.MouseLeftButtonUp += (_, _) => click();
             }
             Grid.SetRow(back, row);
             Grid.SetColumnSpan(back, widths.Length);
