@@ -111,20 +111,20 @@ public static class AppBackup
             string file = backup();
             fresh.LastBackupUtc = utcNow;
             fresh.LastBackupResult = "OK";
-            AuditTrail.Write("Backup created", Path.GetFileName(file), "", "OK");
+            AuditTrail.Write("Backup created", Path.GetFileName(file), "", AuditResult.Ok);
             return file;
         }
         catch (BackupPartlyFailedException ex)
         {
             fresh.LastBackupUtc = utcNow;
             fresh.LastBackupResult = "Saved, but the second copy failed: " + ex.Reason;
-            AuditTrail.Write("Backup created", Path.GetFileName(ex.MainBackup), "second copy failed: " + ex.Reason, "Failed");
+            AuditTrail.Write("Backup created", Path.GetFileName(ex.MainBackup), "second copy failed: " + ex.Reason, AuditResult.Failed);
             return ex.MainBackup;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
         {
             fresh.LastBackupResult = "Failed: " + ex.Message;
-            AuditTrail.Write("Backup failed", "", ex.Message, "Failed");
+            AuditTrail.Write("Backup failed", "", ex.Message, AuditResult.Failed);
             return null;
         }
         finally

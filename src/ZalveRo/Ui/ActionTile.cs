@@ -37,20 +37,20 @@ public sealed class ActionTile : Button
         Grid.SetColumn(text, 1); Grid.SetColumn(chevron, 2);
         grid.Children.Add(_square); grid.Children.Add(text); grid.Children.Add(chevron);
 
-        var tmpl = new ControlTemplate(typeof(Button));
+        var template = new ControlTemplate(typeof(Button));
         var factory = new FrameworkElementFactory(typeof(Border), "Chrome");
         factory.SetValue(Border.BackgroundProperty, Brushes.White);
         factory.SetValue(Border.BorderBrushProperty, NxColors.Border);
         factory.SetValue(Border.BorderThicknessProperty, new Thickness(1));
         factory.SetValue(Border.CornerRadiusProperty, new CornerRadius(10));
         factory.AppendChild(new FrameworkElementFactory(typeof(ContentPresenter)));
-        tmpl.VisualTree = factory;
+        template.VisualTree = factory;
         var hover = new Trigger { Property = IsMouseOverProperty, Value = true };
         hover.Setters.Add(new Setter(Border.BorderBrushProperty, NxColors.Brush("#93C5FD"), "Chrome"));
         var disabled = new Trigger { Property = IsEnabledProperty, Value = false };
         disabled.Setters.Add(new Setter(OpacityProperty, 0.55));
-        tmpl.Triggers.Add(hover); tmpl.Triggers.Add(disabled);
-        Template = tmpl;
+        template.Triggers.Add(hover); template.Triggers.Add(disabled);
+        Template = template;
 
         Content = grid;
         Tone = "blue";
@@ -69,10 +69,10 @@ public sealed class ActionTile : Button
             _tone = value;
             (string fill, string titleHex, Brush glyph) = value switch
             {
-                "green" => ("#16A34A", "#15803D", (Brush)Brushes.White),
-                "purple" => ("#7C3AED", "#6D28D9", (Brush)Brushes.White),
-                "gray" => ("#E2E8F0", "#0F172A", (Brush)NxColors.Text),
-                _ => ("#2563EB", "#1D4ED8", (Brush)Brushes.White),
+                "green" => ("#16A34A", "#15803D", Brushes.White),
+                "purple" => ("#7C3AED", "#6D28D9", Brushes.White),
+                "gray" => ("#E2E8F0", "#0F172A", NxColors.Text),
+                _ => ("#2563EB", "#1D4ED8", Brushes.White),
             };
             _square.Background = NxColors.Brush(fill);
             _title.Foreground = NxColors.Brush(titleHex);

@@ -24,7 +24,7 @@ public partial class UserEditorWindow : Window
 
         var roles = AppRoles.All.Select(r => new Pick(r, L.T(r))).ToList();
         RoleBox.ItemsSource = roles;
-        RoleBox.SelectedItem = roles.FirstOrDefault(p => p.Id == (user?.Role ?? "Travel Agent"));
+        RoleBox.SelectedItem = roles.FirstOrDefault(p => p.Id == (user?.Role ?? AppRoles.Agent));
 
         switch (mode)
         {

@@ -223,7 +223,7 @@ public sealed class WhatsAppWindow : EditorWindow
             { ShowError(L.T("Could not open WhatsApp: ") + ex2.Message); return; }
         }
         AuditTrail.Write("WhatsApp message opened", "+" + wa,
-            text.Length > 80 ? text[..80] + "…" : text, "OK");
+            text.Length > 80 ? text[..80] + "…" : text, AuditResult.Ok);
         DialogResult = true;
     }
 }

@@ -14,7 +14,7 @@ internal static class Lists
         list.AddRange(TravelDb.Customers.All()
             .Where(c => c.Active || c.Id == keepId)
             .OrderBy(c => c.Name, StringComparer.CurrentCultureIgnoreCase)
-            .Select(c => (object)new Pick(c.Id, c.Name + (c.Kind == "Company" ? "  ·  " + L.T("company") : c.Phone.Length > 0 ? "  ·  " + c.Phone : ""))));
+            .Select(c => (object)new Pick(c.Id, c.Name + (c.Kind == CustomerKinds.Company ? "  ·  " + L.T("company") : c.Phone.Length > 0 ? "  ·  " + c.Phone : ""))));
         return list;
     }
 
@@ -91,7 +91,7 @@ public sealed class CustomerEditor : EditorWindow
         e.Active = _active.IsChecked == true;
         e.Notes = _notes.Text;
 
-        Commit("Save customer", keepOpen => TravelOps.SaveCustomer(e, keepOpen));
+        Commit("Save customer", ok => TravelOps.SaveCustomer(e, ok));
     }
 }
 
@@ -165,7 +165,7 @@ public sealed class PassengerEditor : EditorWindow
         e.Active = _active.IsChecked == true;
         e.Notes = _notes.Text;
 
-        Commit("Save passenger", keepOpen => TravelOps.SavePassenger(e, keepOpen));
+        Commit("Save passenger", ok => TravelOps.SavePassenger(e, ok));
     }
 
     private void Preview()

@@ -194,7 +194,7 @@ public sealed class ReportsPage : UserControl, INxPage
             Shell.Busy(true);
             ReportHtml report = TravelReports.Build(kind.Id, from, to, _period.Describe(), Shell.Logo());
             string path = TravelReports.Save(report, L.T(kind.Title), TravelReports.DefaultFolder, _csv.IsChecked == true);
-            AuditTrail.Write("Report created", kind.Title, kind.UsesPeriod ? _period.Describe() : "", "OK");
+            AuditTrail.Write("Report created", kind.Title, kind.UsesPeriod ? _period.Describe() : "", AuditResult.Ok);
             _status.Text = L.T("Saved ") + Path.GetFileName(path) + L.T(" in Documents › Lordanex-IT Travel Reports.");
             _status.Foreground = NxColors.Success;
             Shell.Open(Window.GetWindow(this), path);
