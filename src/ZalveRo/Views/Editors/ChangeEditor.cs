@@ -81,13 +81,13 @@ public sealed class ChangeEditor : EditorWindow
 
     private void Arrange()
     {
-        var re = Kind == ChangeKinds.Reissue;
-        foreach (var f in _refundFields) f.Visibility = re ? Visibility.Collapsed : Visibility.Visible;
-        foreach (var f in _reissueFields) f.Visibility = re ? Visibility.Visible : Visibility.Collapsed;
+        var reissue = Kind == ChangeKinds.Reissue;
+        foreach (var f in _refundFields) f.Visibility = reissue ? Visibility.Collapsed : Visibility.Visible;
+        foreach (var f in _reissueFields) f.Visibility = reissue ? Visibility.Visible : Visibility.Collapsed;
         SaveButton.Content = L.T(Kind == ChangeKinds.Void ? "Void Ticket" : Kind == ChangeKinds.Refund ? "Refund Ticket" : "Reissue Ticket");
         _penaltyTyped = false;
         ApplyRules();
-        if (!re) Suggest();
+        if (!reissue) Suggest();
         Update();
     }
 
@@ -96,8 +96,8 @@ public sealed class ChangeEditor : EditorWindow
     {
         if (_rulesBox is null) return;
         var d = _date.SelectedDate ?? AppClock.Now().Date;
-        var a = d == AppClock.Now().Date ? AppClock.Now() : d.AddHours(12);
-        var (penalty, note) = TravelOps.RuleAdvice(Kind, _b, _t, a);
+        var at = d == AppClock.Now().Date ? AppClock.Now() : d.AddHours(12);
+        var (penalty, note) = TravelOps.RuleAdvice(Kind, _b, _t, at);
         _rulesNote.Text = note; _rulesBox.Visibility = note.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
         if (penalty is not { } amount || _penaltyTyped) return;
         _setting = true;
@@ -107,30 +107,30 @@ public sealed class ChangeEditor : EditorWindow
         _setting = false;
     }
 
-    private static decimal V(TextBox b) => Num.TryDecimal(b.Text, out var d) ? Math.Max(0, d) : 0;
+    private static decimal Amount(TextBox b) => Num.TryDecimal(b.Text, out var d) ? Math.Max(0, d) : 0;
 
     /// <summary>The defaults for this kind, leaving what the operator typed untouched.</summary>
     private void Suggest()
     {
-        var (air, customer, _) = TravelOps.Suggest(Kind, _b, _t, V(_penalty), V(_fee));
-        _setting = true; _airlineRefund.Text = Num.Show(air); _customerRefund.Text = Num.Show(customer); _setting = false;
+        var (airline, customer, _) = TravelOps.Suggest(Kind, _b, _t, Amount(_penalty), Amount(_fee));
+        _setting = true; _airlineRefund.Text = Num.Show(airline); _customerRefund.Text = Num.Show(customer); _setting = false;
     }
 
     /// <summary>The booking's supplier and customer balances before and after this change.</summary>
     private void Update()
     {
-        var vat = Money.FeeVat(V(_fee), Fmt.Settings.VatPercent, Fmt.Settings.VatOn);
+        var vat = Money.FeeVat(Amount(_fee), Fmt.Settings.VatPercent, Fmt.Settings.VatOn);
         if (Kind == ChangeKinds.Reissue)
         {
-            var charge = V(_fareDiff) + V(_changePenalty) + V(_fee) + vat;
+            var charge = Amount(_fareDiff) + Amount(_changePenalty) + Amount(_fee) + vat;
             _summary.Text = L.F("The customer is charged {0}", Fmt.Money(charge)) + (vat > 0 ? " " + L.F("(VAT {0})", Fmt.Money(vat)) : "") + ".  "
-                + L.F("You owe the supplier {0} more.", Fmt.Money(V(_fareDiff) + V(_changePenalty))) + "  "
+                + L.F("You owe the supplier {0} more.", Fmt.Money(Amount(_fareDiff) + Amount(_changePenalty))) + "  "
                 + L.T("An invoice is made for the reissue; the ticket keeps its old number in its history.");
             return;
         }
-        var saved = V(_airlineRefund) - V(_customerRefund) - vat;
-        _summary.Text = L.F("The customer gets {0} back as credit", Fmt.Money(V(_customerRefund))) + (vat > 0 ? " " + L.F("(after the agency fee and VAT {0})", Fmt.Money(vat)) : "") + ".  "
-            + L.F("Your supplier balance goes down by {0}.", Fmt.Money(V(_airlineRefund))) + "  "
+        var saved = Amount(_airlineRefund) - Amount(_customerRefund) - vat;
+        _summary.Text = L.F("The customer gets {0} back as credit", Fmt.Money(Amount(_customerRefund))) + (vat > 0 ? " " + L.F("(after the agency fee and VAT {0})", Fmt.Money(vat)) : "") + ".  "
+            + L.F("Your supplier balance goes down by {0}.", Fmt.Money(Amount(_airlineRefund))) + "  "
             + L.F("Effect on profit: {0}.", Fmt.Money(saved)) + "  "
             + L.T("A credit note is made.");
     }
@@ -145,8 +145,8 @@ public sealed class ChangeEditor : EditorWindow
         var c = new TicketChange
         {
             Kind = Kind, BookingId = _b.Id, TicketLineId = _t.Id, Reason = _reason.Text, Notes = _notes.Text,
-            AirlinePenalty = V(_penalty), AgencyFee = V(_fee), AirlineRefund = V(_airlineRefund), CustomerRefund = V(_customerRefund),
-            NewTicketNumber = _newNumber.Text, FareDifference = V(_fareDiff), ChangePenalty = V(_changePenalty)
+            AirlinePenalty = Amount(_penalty), AgencyFee = Amount(_fee), AirlineRefund = Amount(_airlineRefund), CustomerRefund = Amount(_customerRefund),
+            NewTicketNumber = _newNumber.Text, FareDifference = Amount(_fareDiff), ChangePenalty = Amount(_changePenalty)
         };
         var date = _date.SelectedDate ?? AppClock.Now().Date;
         c.Date = date == AppClock.Now().Date ? AppClock.Now() : date.AddHours(12);

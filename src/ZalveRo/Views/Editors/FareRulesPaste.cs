@@ -34,8 +34,8 @@ public sealed class FareRulesPasteWindow : EditorWindow
             _text.Focus();
             try { if (Clipboard.ContainsText() && _text.Text.Length == 0)
             {
-                var cb = Clipboard.GetText();
-                if (FareRuleText.Read(cb).Found) _text.Text = cb;
+                var clipboard = Clipboard.GetText();
+                if (FareRuleText.Read(clipboard).Found) _text.Text = clipboard;
             } } catch (System.Runtime.InteropServices.ExternalException) { }
         };
         Read();

@@ -11,8 +11,8 @@ public sealed partial class FlightStatusWindow
     /// <summary>Reads the page's text and fills in the status it shows; a flight as on the ticket saves and closes by itself.</summary>
     private async Task ReadPage()
     {
-        if (!_ready || _reading_) return;
-        _reading_ = true;
+        if (!_ready || _readingPage) return;
+        _readingPage = true;
         try
         {
             string text = System.Text.Json.JsonSerializer.Deserialize<string>(
@@ -41,18 +41,18 @@ public sealed partial class FlightStatusWindow
             if (r.Alert.Length == 0 && AutoClose && !_autoDone)
             {
                 _autoDone = true;
-                SaveIt(false);
+                SaveStatus(false);
             }
         }
         catch (Exception ex) when (ex is System.Text.Json.JsonException or InvalidOperationException)
         {
             _reading.Text = L.T("The page could not be read. Choose the status yourself.");
         }
-        finally { _reading_ = false; }
+        finally { _readingPage = false; }
     }
 
     /// <summary>Saves the status chosen as this flight's check, then closes.</summary>
-    private void SaveIt(bool whatsApp)
+    private void SaveStatus(bool whatsApp)
     {
         var onTime = _onTime.IsChecked == true;
         var alert = _delayed.IsChecked == true ? "Delayed" : _changed.IsChecked == true ? "Time changed"

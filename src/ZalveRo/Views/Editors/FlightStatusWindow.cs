@@ -25,7 +25,7 @@ public sealed partial class FlightStatusWindow : Window
     private readonly DateTimeInput _newTime = new();
     private readonly TextBox _terminal = new(), _gate = new();
     private readonly TextBlock _error = new();
-    private bool _ready, _reading_, _autoDone;
+    private bool _ready, _readingPage, _autoDone;
 
     public bool Saved { get; private set; }
     public bool SameAsTicket { get; private set; }
@@ -96,14 +96,14 @@ public sealed partial class FlightStatusWindow : Window
         gates.Children.Add(gate);
         right.Children.Add(gates);
         right.Children.Add(_error);
-        var acts = new WrapPanel { Margin = new Thickness(0, 14, 0, 0) };
-        var whats = PageKit.Primary("Save & WhatsApp", () => SaveIt(true));
-        whats.Background = NxColors.Brush("#25D366");
-        acts.Children.Add(whats);
-        acts.Children.Add(PageKit.Plain("Save", () => SaveIt(false)));
-        acts.Children.Add(PageKit.Plain("Close", Close));
-        foreach (UIElement x in acts.Children) if (x is FrameworkElement f) f.Margin = new Thickness(0, 0, 8, 8);
-        right.Children.Add(acts);
+        var actions = new WrapPanel { Margin = new Thickness(0, 14, 0, 0) };
+        var whatsApp = PageKit.Primary("Save & WhatsApp", () => SaveStatus(true));
+        whatsApp.Background = NxColors.Brush("#25D366");
+        actions.Children.Add(whatsApp);
+        actions.Children.Add(PageKit.Plain("Save", () => SaveStatus(false)));
+        actions.Children.Add(PageKit.Plain("Close", Close));
+        foreach (UIElement x in actions.Children) if (x is FrameworkElement f) f.Margin = new Thickness(0, 0, 8, 8);
+        right.Children.Add(actions);
         right.Children.Add(PageKit.Muted("The app reads Google's page to fill in the status. Look at the page too: if Google shows something else, change the choice before saving.", 11.5));
         _onTime.IsChecked = true;
         _newTime.Value = s.Departure;

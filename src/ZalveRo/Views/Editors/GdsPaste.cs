@@ -44,8 +44,8 @@ public sealed class GdsPasteWindow : EditorWindow
             // A run of display text already on the clipboard is almost always what was meant
             try { if (Clipboard.ContainsText() && _text.Text.Length == 0)
             {
-                var cb = Clipboard.GetText();
-                if (GdsReader.Parse(cb, _reference).FoundAnything) _text.Text = cb;
+                var clipboard = Clipboard.GetText();
+                if (GdsReader.Parse(clipboard, _reference).FoundAnything) _text.Text = clipboard;
             } } catch (System.Runtime.InteropServices.ExternalException) { }
         };
         Read();
