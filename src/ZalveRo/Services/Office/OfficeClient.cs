@@ -457,8 +457,8 @@ public sealed class OfficeClient : IDisposable
         {
             // IPv4 only.
             using var udp = new UdpClient(AddressFamily.InterNetwork) { EnableBroadcast = true };
-            var probe = Encoding.ASCII.GetBytes("LORDANEX-IT-TRAVEL-DISCOVER-1");
-            udp.Send(probe, probe.Length, new IPEndPoint(target ?? IPAddress.Broadcast, 45831));
+            var probe = Encoding.ASCII.GetBytes(OfficeWire.DiscoverText);
+            udp.Send(probe, probe.Length, new IPEndPoint(target ?? IPAddress.Broadcast, OfficeWire.DiscoveryPort));
             var until = DateTime.UtcNow.AddMilliseconds(waitMs);
             while (DateTime.UtcNow < until)
             {
@@ -467,7 +467,7 @@ public sealed class OfficeClient : IDisposable
                 try
                 {
                     var json = JsonNode.Parse(task.Result.Buffer) as JsonObject;
-                    if (json == null || OfficeWire.Str(json, "Product") != "Lordanex-IT Travel") continue;
+                    if (json == null || OfficeWire.Str(json, "Product") != OfficeWire.Product) continue;
                     var f = new FoundServer
                     {
                         Name = OfficeWire.Str(json, "Name"), Address = task.Result.RemoteEndPoint.Address.ToString(),

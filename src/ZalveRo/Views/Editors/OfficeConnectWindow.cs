@@ -22,7 +22,7 @@ public sealed class OfficeConnectWindow : EditorWindow
     };
 
     private string _fingerprint = "", _name = "", _host = "";
-    private int _portNumber = 45830;
+    private int _portNumber = OfficeWire.Port;
 
     public OfficeConnectWindow()
         : base("Connect to an office server", 680)
@@ -41,7 +41,7 @@ public sealed class OfficeConnectWindow : EditorWindow
 
         Section("Or type its address", "For example from home over the VPN: the server's office address.");
         _address = Field("Address (IP or computer name)", Text("", 120));
-        _port = Field("Port", Text(45830.ToString(), 5));
+        _port = Field("Port", Text(OfficeWire.Port.ToString(), 5));
         AddElement(Layout.Row(PageKit.Plain("Check This Address", () => _ = ProbeAsync())), stretch: true);
 
         Section("2. Compare the code", "Open Settings › Office network on the server PC: it shows the same code. If it is different, do not connect.");
