@@ -411,7 +411,7 @@ footer { position:absolute; bottom:9mm; inset-inline:15mm; display:flex; justify
     public static string Invoice(Booking b)
     {
         Use();
-        var cust = TravelDb.Customer(b.CustomerId);
+        var customer = TravelDb.Customer(b.CustomerId);
         var vat = b.VatPercent > 0 && b.VatOn != "none";
         var heading = vat ? DocText.H("Tax Invoice") : DocText.H("Invoice");
 
@@ -424,7 +424,7 @@ footer { position:absolute; bottom:9mm; inset-inline:15mm; display:flex; justify
         };
 
         var body = new StringBuilder();
-        body.Append(BillTo(cust));
+        body.Append(BillTo(customer));
 
         body.Append("<table class=\"grid money\"><thead><tr><th>" + DocText.H("Description") + "</th><th>" + DocText.H("Fare and taxes") + "</th>" +
                     $"<th>{DocText.H("Service fee")}</th><th>{DocText.H("Discount")}</th>");
@@ -477,7 +477,7 @@ footer { position:absolute; bottom:9mm; inset-inline:15mm; display:flex; justify
     {
         Use();
         var b = TravelDb.Booking(ch.BookingId);
-        var cust = b == null ? null : TravelDb.Customer(b.CustomerId);
+        var customer = b == null ? null : TravelDb.Customer(b.CustomerId);
 
         bool isReissue = ch.Kind == "Reissue";
         var head = new List<(string, string)>
@@ -488,7 +488,7 @@ footer { position:absolute; bottom:9mm; inset-inline:15mm; display:flex; justify
             (DocText.H("Booking reference (PNR)"), Ltr(b?.Pnr ?? "")),
         };
 
-        var body = new StringBuilder(BillTo(cust));
+        var body = new StringBuilder(BillTo(customer));
         var title = ch.Kind switch { "Void" => "Void ticket", "Refund" => "Ticket refund", _ => "Reissued ticket" };
         body.Append($"<p class=\"lead\"><b>{DocText.I(title)}</b> · {Ltr(ch.PassengerName)} · {Ltr(TicketNumbers.Show(ch.TicketNumber))}" +
                     $"{(isReissue ? " → " + Ltr(TicketNumbers.Show(ch.NewTicketNumber)) : "")}{(b != null ? " · " + Ltr(b.Route) : "")}</p>");

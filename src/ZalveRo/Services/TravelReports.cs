@@ -146,8 +146,8 @@ public static class TravelReports
             case "vat":
             {
                 var withVat = issued.Where(b => Money.VatTotal(b) != 0).ToList();
-                decimal bVat = issued.Sum(Money.VatTotal);
-                r.Kpis(("VAT on invoices", M(bVat), L.F("{0} invoices", withVat.Count), "info"), ("VAT on changes", M(chVat), "", ""), ("Total VAT", M(bVat + chVat), "", "info"));
+                decimal invoiceVat = issued.Sum(Money.VatTotal);
+                r.Kpis(("VAT on invoices", M(invoiceVat), L.F("{0} invoices", withVat.Count), "info"), ("VAT on changes", M(chVat), "", ""), ("Total VAT", M(invoiceVat + chVat), "", "info"));
                 r.Table(["Date", "Document", "Customer", "VAT number", "Taxable amount", "VAT", "Total"],
                     withVat.OrderBy(Day).Select(b => new[] { Fmt.Date(Day(b)), b.InvoiceNumber, TravelDb.CustomerName(b.CustomerId), TravelDb.Customer(b.CustomerId)?.VatNumber ?? "", A(b.Tickets.Sum(t => b.VatOn == "total" ? Money.Net(t) : Math.Max(0, t.ServiceFee - t.Discount)) + b.Extras.Where(x => x.Taxable).Sum(x => x.Price)), A(Money.VatTotal(b)), A(Money.SalesTotal(b)) })
                     .Concat(changes.Where(c => c.Vat != 0).Select(c => new[] { Fmt.Date(c.Date), c.Number, TravelDb.CustomerName(TravelDb.Booking(c.BookingId)?.CustomerId ?? ""), "", A(c.AgencyFee), A(c.Vat), A(c.Kind == "Reissue" ? c.CustomerAmount : c.AgencyFee + c.Vat) })), limit: 500);

@@ -219,8 +219,8 @@ public sealed class WhatsAppWindow : EditorWindow
         {
             // The app link could not be opened: open the web link instead.
             try { Process.Start(new ProcessStartInfo(WhatsApp.WebLink(wa, text)) { UseShellExecute = true }); }
-            catch (Exception ex2) when (ex2 is System.ComponentModel.Win32Exception or InvalidOperationException)
-            { ShowError(L.T("Could not open WhatsApp: ") + ex2.Message); return; }
+            catch (Exception webError) when (webError is System.ComponentModel.Win32Exception or InvalidOperationException)
+            { ShowError(L.T("Could not open WhatsApp: ") + webError.Message); return; }
         }
         AuditTrail.Write("WhatsApp message opened", "+" + wa,
             text.Length > 80 ? text[..80] + "…" : text, AuditResult.Ok);
