@@ -84,16 +84,16 @@ public sealed class ChangesPage : UserControl, INxPage
         // A search of 3 or more characters scans every change ever recorded, ignoring the period.
         _rows = TravelDb.Changes.All()
             .Where(c => (q.Length >= 3 || c.Date >= from && c.Date < to) && (kind.Length == 0 || c.Kind == kind))
-            .Select(c => { var b = TravelDb.Booking(c.BookingId); var cust = b is null ? "" : TravelDb.CustomerName(b.CustomerId); return new ChangeRow
+            .Select(c => { var b = TravelDb.Booking(c.BookingId); var customer = b is null ? "" : TravelDb.CustomerName(b.CustomerId); return new ChangeRow
             {
                 Id = c.Id, Number = c.Number, When = Fmt.Date(c.Date), Sort = c.Date, Kind = c.Kind,
                 Ticket = TicketNumbers.Show(c.TicketNumber) + (c.Kind == ChangeKinds.Reissue ? " → " + TicketNumbers.Show(c.NewTicketNumber) : ""),
                 Passenger = c.PassengerName,
                 Booking = b is null ? "" : b.Number + (b.Pnr.Length > 0 ? " · " + b.Pnr : ""),
-                Customer = cust,
+                Customer = customer,
                 Amount = (c.CustomerAmount >= 0 ? "+" : "−") + Fmt.Amount(Math.Abs(c.CustomerAmount)),
                 AmountValue = c.CustomerAmount,
-                Search = $"{c.Number} {c.TicketNumber} {c.NewTicketNumber} {c.PassengerName} {b?.Number} {b?.Pnr} {cust} {c.Reason}".ToLowerInvariant(),
+                Search = $"{c.Number} {c.TicketNumber} {c.NewTicketNumber} {c.PassengerName} {b?.Number} {b?.Pnr} {customer} {c.Reason}".ToLowerInvariant(),
             }; })
             .Where(r => q.Length == 0 || r.Search.Contains(q) || qd.Length >= 6 && r.Search.Contains(qd))
             .OrderByDescending(r => r.Sort)

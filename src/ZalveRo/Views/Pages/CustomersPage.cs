@@ -302,8 +302,8 @@ public sealed class CustomersPage : UserControl, INxPage
         var actions = new WrapPanel { Margin = new Thickness(0, 12, 0, 4) };
         actions.Children.Add(Detail.Small("New Booking", () =>
         {
-            var b = TravelActions.NewBooking(id, false);
-            if (b != null) MainWindow.Current?.OpenBooking(b);
+            var bookingId = TravelActions.NewBooking(id, false);
+            if (bookingId != null) MainWindow.Current?.OpenBooking(bookingId);
             return false;
         }, Refresh, true, false));
         actions.Children.Add(Detail.Small("Receive Payment", () => TravelActions.ReceivePayment("", id) != null, Refresh, false, false));

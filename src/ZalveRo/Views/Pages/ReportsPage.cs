@@ -56,7 +56,7 @@ public sealed class ReportsPage : UserControl, INxPage
         _selectedTitle = new TextBlock { FontSize = 18, FontWeight = FontWeights.SemiBold, Foreground = NxColors.Text };
         _selectedText = PageKit.Muted("", 13);
         _status = new TextBlock { Margin = new Thickness(0, 10, 0, 0), TextWrapping = TextWrapping.Wrap };
-        _buttons = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 18, 0, 0) };
+        _buttons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 18, 0, 0) };
         _recent = new StackPanel();
 
         var root = new Grid { Margin = new Thickness(28, 22, 28, 22) };
